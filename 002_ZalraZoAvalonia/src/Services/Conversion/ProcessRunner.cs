@@ -1,0 +1,5 @@
+namespace ZalraZo.Avalonia.MVVM.Services.Conversion;
+public readonly record struct ProcessResult(int ExitCode, string StandardOutput, string StandardError)
+{
+  public bool IsSuccess => ExitCode == 0;
+}

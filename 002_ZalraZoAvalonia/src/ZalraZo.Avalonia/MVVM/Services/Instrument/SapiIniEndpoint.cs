@@ -1,0 +1,3 @@
+namespace ZalraZo.Avalonia.MVVM.Services.Instrument;
+
+public sealed record SapiIniEndpoint(string HostIp, int? SapiServicePort);

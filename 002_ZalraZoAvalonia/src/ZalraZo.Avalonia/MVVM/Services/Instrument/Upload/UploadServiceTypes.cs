@@ -1,0 +1,14 @@
+namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer;
+
+/// <summary>
+/// Stable failure taxonomy for upload runs (local staging only).
+/// </summary>
+public enum UploadFailureKind
+{
+    None,
+    LocalSourceMissing,
+    PartialTransfer,
+    RemoteWriteFailed,
+    RemoteConnectionLost,
+    Cancelled
+}

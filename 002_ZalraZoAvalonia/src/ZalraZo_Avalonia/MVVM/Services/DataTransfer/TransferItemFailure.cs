@@ -1,0 +1,3 @@
+namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer;
+
+public sealed record TransferItemFailure(string Path, string Reason, TransferItemFailureKind Kind);

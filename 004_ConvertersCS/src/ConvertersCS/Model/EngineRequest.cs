@@ -1,0 +1,7 @@
+namespace ConvertersCS.Model;
+
+public sealed record EngineRequest(
+    string InputPath,
+    EngineInstrument Instrument,
+    string? InstrumentTypeName = null,
+    string? Mode = null);
