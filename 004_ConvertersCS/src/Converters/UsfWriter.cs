@@ -7,6 +7,8 @@ using FileReaderNET.RALNEVAN;
 
 namespace ConvertersCS.Writers;
 
+using Math = System.Math;
+
 public sealed class UsfHeaderInfo
 {
     public string ExeVer = AppVersion.Current;

@@ -3,6 +3,8 @@ using ConvertersCS.Ralnevan;
 
 namespace ConvertersCS.Waveform;
 
+using Math = System.Math;
+
 internal static class ConversionWaveform
 {
     public static void ApplyAlternatingWaveform(Header header)

@@ -6,6 +6,8 @@ using FileReaderNET.RALNEVAN;
 
 namespace ConvertersCS.Writers;
 
+using Math = System.Math;
+
 /// <summary>
 /// Writes .xyz files (SaveType 1/2/3) like STBreader writeXYZfile.
 /// </summary>
@@ -174,12 +176,12 @@ public sealed class XyzWriter
             double hmDamp = _header.Timing.HM_Damper_TimeOn * 1e-6;
             var lmTup = GateIndex.GateIdx2GateTime(lm0, lm1, lmDamp);
             var hmTup = GateIndex.GateIdx2GateTime(hm0, hm1, hmDamp);
-            lmOpen = lmTup.Open;
-            lmClose = lmTup.Close;
-            lmCenter = lmTup.Center;
-            hmOpen = hmTup.Open;
-            hmClose = hmTup.Close;
-            hmCenter = hmTup.Center;
+            lmOpen = lmTup.timeStart;
+            lmClose = lmTup.timeEnd;
+            lmCenter = lmTup.time;
+            hmOpen = hmTup.timeStart;
+            hmClose = hmTup.timeEnd;
+            hmCenter = hmTup.time;
             w.Write("[GateTimes] \n");
         }
         else

@@ -1,5 +1,4 @@
 using FileReaderNET.RALNEVAN;
-using FileReaderNET.STN;
 using BrabeLio.Protocol;
 using ConvertersCS.Geo;
 using ConvertersCS.Math;

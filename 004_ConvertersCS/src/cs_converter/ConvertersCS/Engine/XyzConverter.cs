@@ -105,18 +105,18 @@ public sealed class XyzConverter : IRalnevanConverter
                     if (RalnevanHelpers.HasSaveType2or3DataPart(estype))
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        if (ds.Channel == Datastack.ChannelID.channelA)
+                        if (ds.Channel == Datastack.ChannelID.A)
                             writerA?.WriteRecord(streamA!, ds);
-                        else if (ds.Channel == Datastack.ChannelID.channelB)
+                        else if (ds.Channel == Datastack.ChannelID.B)
                             writerB?.WriteRecord(streamB!, ds);
                     }
 
                     if (RalnevanHelpers.IntContains(estype, 1))
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        if (ds.Channel == Datastack.ChannelID.channelA)
+                        if (ds.Channel == Datastack.ChannelID.A)
                             writerAsti?.WriteRecord(streamAsti!, ds);
-                        else if (ds.Channel == Datastack.ChannelID.channelB)
+                        else if (ds.Channel == Datastack.ChannelID.B)
                             writerBsti?.WriteRecord(streamBsti!, ds);
                     }
                 }

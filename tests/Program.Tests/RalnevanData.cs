@@ -1,0 +1,67 @@
+using System.Text;
+using BrabeLio.RALNEVAN;
+using FileReaderNET.RALNEVAN;
+
+namespace Program.Tests;
+
+/// <summary>Writes small version 4.4 .ralnevan files (save type 2) with 003's RALNEVANWriter, field by field in the order the reader reads them.</summary>
+public static class RalnevanData
+{
+    public record Stack(bool HighMoment, char Channel, DateTime Time, float[] Data, bool GpsLock = true, double Latitude = 56.1, double Longitude = 10.2);
+
+    public static string Protocol(string instrumentType, string activeChannel = "A", string txPos = "0,0,0") => string.Join("\n",
+        "[Meta]", "Version_Major=2", "Version_Minor=0",
+        "[Aux]", "SaveStackType=2", "ActiveChannel=" + activeChannel, "GPS_InUse=1",
+        "[Timing]", "LM_StackSize=10", "LM_OnTime=100", "LM_PeriodTime=400", "LM_Damper_TimeOn=1", "LM_Damper_TimeOff=1",
+        "HM_StackSize=10", "HM_OnTime=1000", "HM_PeriodTime=4000", "HM_Damper_TimeOn=1", "HM_Damper_TimeOff=1",
+        "[Gate]", "LM_ChA_GateNum=3", "LM_ChB_GateNum=3", "HM_ChA_GateNum=3", "HM_ChB_GateNum=3",
+        "LM_ChA_GateIndex0=10,20,40", "LM_ChA_GateIndex1=19,39,79", "LM_ChB_GateIndex0=10,20,40", "LM_ChB_GateIndex1=19,39,79",
+        "HM_ChA_GateIndex0=10,20,40", "HM_ChA_GateIndex1=19,39,79", "HM_ChB_GateIndex0=10,20,40", "HM_ChB_GateIndex1=19,39,79",
+        "[RxTxSpecs]", "RxCoil_XYZPos=0,0,0.5", "RxCoil_AreaChA=100", "RxCoil_AreaChB=100", "TxLoop_XYZPos=" + txPos,
+        "TxLoop_XYLength=40,40", "TxLoop_NTurns=1", "LM_Waveform_Time=-1e-4,0", "LM_Waveform_Amplitude=0,1",
+        "HM_Waveform_Time=-1e-3,0", "HM_Waveform_Amplitude=0,1", "LM_Tx_TargetCurrent=2", "HM_Tx_TargetCurrent=20", "Calibration_ID=1", "LPFilter_1order=300000,450000",
+        "[ProcessedGateTimes]", "LM_ChA_OpenTime=2.5,5,10", "LM_ChA_CenterTime=3.75,7.5,15", "LM_ChA_CloseTime=5,10,20",
+        "HM_ChA_OpenTime=2.5,5,10", "HM_ChA_CenterTime=3.75,7.5,15", "HM_ChA_CloseTime=5,10,20",
+        "LM_ChB_OpenTime=2.5,5,10", "LM_ChB_CenterTime=3.75,7.5,15", "LM_ChB_CloseTime=5,10,20",
+        "HM_ChB_OpenTime=2.5,5,10", "HM_ChB_CenterTime=3.75,7.5,15", "HM_ChB_CloseTime=5,10,20",
+        "[InstrumentInfo]", "InstrumentID=T042", "InstrumentType=" + instrumentType, "SampleRateInMHz=4", "SAPIVersion=1.2.3", "");
+
+    public static void Write(string path, string protocol, char txRx, IEnumerable<Stack> stacks)
+    {
+        using var writer = new RALNEVANWriter(File.Create(path));
+        writer.Write((byte)4);
+        writer.Write((byte)4);
+        writer.WriteString("VERSION 4.4");
+        writer.WriteString(protocol);
+        writer.Write(2u);
+        writer.Write((byte)1);
+        writer.Write(txRx);
+        writer.Write(Encoding.ASCII.GetBytes("T0420001"));
+        writer.Write(1.5f);
+        writer.Write(new byte[4]);
+        foreach (var s in stacks)
+        {
+            writer.Write(s.HighMoment);
+            writer.Write(s.Channel == 'B');
+            writer.Write((uint)s.Data.Length);
+            writer.Write(10u);
+            writer.Write(true);
+            writer.Write(12.5f);
+            for (int g = 0; g < 4; g++)
+            {
+                writer.Write((ulong)(s.Time - DateTime.UnixEpoch).TotalMicroseconds);
+                writer.Write(1f); writer.Write(90f); writer.Write(s.GpsLock); writer.Write((byte)1);
+                writer.Write(s.Latitude); writer.Write(s.Longitude); writer.Write(30f);
+                writer.Write((byte)9); writer.Write((byte)1);
+            }
+            for (int a = 0; a < 4; a++) writer.Write(0d);
+            writer.Write(7u);
+            writer.Write(new byte[4]);
+            writer.Write(24f); writer.Write(24f); writer.Write(24f); writer.Write(s.HighMoment ? 20f : 2f);
+            writer.Write(10u);
+            writer.WriteFloats(s.Data);
+            writer.WriteFloats(s.Data.Select(v => v / 10).ToArray());
+            writer.WriteEndTag();
+        }
+    }
+}
