@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace ZalraZo.Avalonia.MVVM.Models;
+namespace ZalraZo.Avalonia.Configuration;
 
 /// <summary>
 /// This class stores instrument connection information e.g. IP address, Username, and Password.
@@ -15,6 +15,17 @@ public class ConnectionSettings : INotifyPropertyChanged
         {
             _instrumentIPAddress = value;
             OnPropertyChanged(nameof(InstrumentIPAddress));
+        }
+    }
+
+    private string _defaultIPAddress = string.Empty;
+    public string DefaultIPAddress
+    {
+        get => _defaultIPAddress;
+        set
+        {
+            _defaultIPAddress = value;
+            OnPropertyChanged(nameof(DefaultIPAddress));
         }
     }
 
@@ -84,14 +95,25 @@ public class ConnectionSettings : INotifyPropertyChanged
         }
     }
 
-    private int _connectionTimeout;
-    public int ConnectionTimeout
+    private int _connectionTimeoutSeconds;
+    public int ConnectionTimeoutSeconds
     {
-        get => _connectionTimeout;
+        get => _connectionTimeoutSeconds;
         set
         {
-            _connectionTimeout = value;
-            OnPropertyChanged(nameof(ConnectionTimeout));
+            _connectionTimeoutSeconds = value;
+            OnPropertyChanged(nameof(ConnectionTimeoutSeconds));
+        }
+    }
+
+    private int _retryAttempts;
+    public int RetryAttempts
+    {
+        get => _retryAttempts;
+        set
+        {
+            _retryAttempts = value;
+            OnPropertyChanged(nameof(RetryAttempts));
         }
     }
 

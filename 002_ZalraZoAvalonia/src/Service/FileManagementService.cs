@@ -713,7 +713,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
                         }
 
                         // Merge in memory (no process spawning)
-                        var mergedFile = FileReaderNET.RALNEVAN.RALNEVANFile.Merge(txFile, rxFile, broadcast: true);
+                        var mergedFile = FileReaderNET.RALNEVAN.RALNEVANFile.Merge(txFile, rxFile);
                         
                         // Save to same directory with pattern-based name
                         var txDirectory = Path.GetDirectoryName(txFile) ?? directoryPath;

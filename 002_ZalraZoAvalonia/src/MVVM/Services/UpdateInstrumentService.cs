@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia;
 using Renci.SshNet;
 using Microsoft.Extensions.Logging;
-using ZalraZo.Avalonia.Localization;
 using ZalraZo.Avalonia.MVVM.Models.DataTransfer;
 
 namespace ZalraZo.Avalonia.MVVM.Services;

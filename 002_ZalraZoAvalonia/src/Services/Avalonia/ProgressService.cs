@@ -24,9 +24,22 @@ namespace ZalraZo.Avalonia.MVVM.Services
         public string ServiceName => "Progress Service";
 
         /// <summary>
+        /// Delay before a dialog shown with autoClose: false closes after success, so its last status can be read.
+        /// </summary>
+        private static readonly TimeSpan CompletedDialogHoldTime = TimeSpan.FromSeconds(2);
+
+        /// <summary>
+        /// Shows a progress dialog for an operation reporting (status, step, total steps, percent)
+        /// </summary>
+        public Task<bool> ShowProgressDialogAsync(string title, Func<IProgress<(string status, int step, int totalSteps, double percent)>, System.Threading.CancellationToken, Task> operation, bool canCancel = true, bool autoClose = true)
+        {
+            return ShowProgressDialogAsync<(string status, int step, int totalSteps, double percent)>(title, operation, canCancel, autoClose);
+        }
+
+        /// <summary>
         /// Shows a progress dialog for a long-running operation
         /// </summary>
-        public async Task<bool> ShowProgressDialogAsync<T>(string title, Func<IProgress<T>, System.Threading.CancellationToken, Task> operation, bool canCancel = true)
+        public async Task<bool> ShowProgressDialogAsync<T>(string title, Func<IProgress<T>, System.Threading.CancellationToken, Task> operation, bool canCancel = true, bool autoClose = true)
         {
             var progressViewModel = new ProgressDialogViewModel(title, canCancel);
             var progressDialog = new ProgressDialogView(progressViewModel, _dialogService);
@@ -42,6 +55,10 @@ namespace ZalraZo.Avalonia.MVVM.Services
                     {
                         ApplyConversionUpdate(update, progressViewModel);
                     }
+                    else if (value is ValueTuple<string, int, int, double> step)
+                    {
+                        progressViewModel.UpdateProgress(step.Item1, step.Item2, step.Item3, step.Item4);
+                    }
                 });
             });
 
@@ -52,6 +69,10 @@ namespace ZalraZo.Avalonia.MVVM.Services
                     await operation(progress, cancellationTokenSource.Token);
                     if (!cancellationTokenSource.Token.IsCancellationRequested)
                     {
+                        if (!autoClose)
+                        {
+                            await Task.Delay(CompletedDialogHoldTime);
+                        }
                         RunOnUiThread(() => progressViewModel.SetCompleted());
                         return true;
                     }

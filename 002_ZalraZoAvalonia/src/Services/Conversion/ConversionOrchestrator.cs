@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalraZo.Avalonia.MVVM.Services.Conversion.Converters;
-using ZalraZo.Avalonia.MVVM.Services.Conversion.Models;
-namespace ZalraZo.Avalonia.MVVM.Services.Conversion;
+using ZalraZo.Avalonia.MVVM.Services.DataConversion.ConversionFormats;
+using ZalraZo.Avalonia.MVVM.Services.DataConversion.Models;
+namespace ZalraZo.Avalonia.MVVM.Services.DataConversion;
 /// <summary>
 /// Coordinates converter execution and progress aggregation.
 /// </summary>
@@ -33,7 +33,7 @@ public sealed class ConversionOrchestrator : IConversionOrchestrator
     /// </summary>
     public async Task<ConversionSummary> ConvertAsync(
         ConversionRequest request,
-        IProgress<ConversionProgressUpdate> progress,
+        IProgress<ConversionProgressUpdate>? progress,
         CancellationToken cancellationToken)
     {
         var summary = new ConversionSummary();
@@ -90,11 +90,11 @@ public sealed class ConversionOrchestrator : IConversionOrchestrator
 
         if (totalOperations == 0)
         {
-            progress.Report(new ConversionProgressUpdate("No conversion tasks detected.", 0, 0, 0, null, null));
+            progress?.Report(new ConversionProgressUpdate("No conversion tasks detected.", 0, 0, 0, null, null));
             return summary;
         }
 
-        progress.Report(new ConversionProgressUpdate("Preparing conversions...", 0, totalOperations, 0, null, null));
+        progress?.Report(new ConversionProgressUpdate("Preparing conversions...", 0, totalOperations, 0, null, null));
 
         foreach (var (format, items) in executionPlan)
         {

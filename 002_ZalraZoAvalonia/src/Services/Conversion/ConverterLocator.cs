@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-namespace ZalraZo.Avalonia.MVVM.Services.Conversion;
+namespace ZalraZo.Avalonia.MVVM.Services.DataConversion;
 /// <summary>
 /// Resolves converter executable paths under the platform-specific folder.
 /// </summary>

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using ZalraZo.Avalonia.MVVM.Services.Conversion.Models;
-namespace ZalraZo.Avalonia.MVVM.Services.Conversion;
+using ZalraZo.Avalonia.MVVM.Services.DataConversion.Models;
+namespace ZalraZo.Avalonia.MVVM.Services.DataConversion;
 public sealed class DataDiscoveryService : IDataDiscoveryService
 {
   private static readonly HashSet<string> SystemFolderCandidates;
@@ -36,7 +36,7 @@ public sealed class DataDiscoveryService : IDataDiscoveryService
     }
     foreach (var stationDir in Directory.EnumerateDirectories(dateDir))
     {
-      yield return new ConversionItem(stationDir, isDirectory: true);
+      yield return new ConversionItem(stationDir, IsDirectory: true);
     }
   }
   public IEnumerable<ConversionItem> GetAllRalnevanFiles(string projectFolder)
@@ -51,7 +51,7 @@ public sealed class DataDiscoveryService : IDataDiscoveryService
     }
     foreach (var file in Directory.EnumerateFiles(projectFolder, "*.ralnevan", SearchOption.AllDirectories))
     {
-      yield return new ConversionItem(file, isDirectory: false);
+      yield return new ConversionItem(file, IsDirectory: false);
     }
   }
   public bool HasValidStationFile(string ralnevanPath)

@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalraZo.Avalonia.MVVM.Services.Conversion.Models;
-using BrabeLio.RALNEVAN;
-namespace ZalraZo.Avalonia.MVVM.Services.Conversion;
+using ZalraZo.Avalonia.MVVM.Services.DataConversion.Models;
+using FileReaderNET.RALNEVAN;
+namespace ZalraZo.Avalonia.MVVM.Services.DataConversion;
 public sealed class InstrumentDetectionService : IInstrumentDetectionService
 {
   public string ServiceName => nameof(InstrumentDetectionService);

@@ -11,7 +11,6 @@ using Avalonia.Threading;
 using ZalraZo.Avalonia.Configuration;
 using ZalraZo.Avalonia.MVVM.Commands;
 using ZalraZo.Avalonia.MVVM.Models.FileManagement;
-using ZalraZo.Avalonia.MVVM.Models.Instrument;
 using ZalraZo.Avalonia.MVVM.Services;
 using ZalraZo.Avalonia.MVVM.Services.DataTransfer;
 using ZalraZo.Avalonia.MVVM.Services.DataConversion;
@@ -950,7 +949,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
                                 summary.SkippedItems.Add("Conversion failed: " + convertEx.Message);
                             }
                         },
-                        allowMinimize: true);
+                        canCancel: true);
 
                     var wasCancelled = !progressResult;
                     if (wasCancelled)

@@ -5,7 +5,7 @@ using ZalraZo.Avalonia.MVVM.ViewModels;
 
 namespace ZalraZo.Avalonia.MVVM.Views
 {
-    public class ProgressDialogView : ProgressDialogWindowBase
+    public partial class ProgressDialogView : ProgressDialogWindowBase
     {
         public ProgressDialogView()
         {
@@ -16,14 +16,6 @@ namespace ZalraZo.Avalonia.MVVM.Views
             : base(viewModel, dialogService)
         {
             InitializeComponent();
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using ZalraZo.Avalonia.MVVM.Models.FileManagement;
 using Renci.SshNet.Sftp;
-using Cls;
 using Microsoft.Extensions.Logging;
 using ZalraZo.Avalonia.Configuration;
 using Renci.SshNet;
@@ -13,8 +12,6 @@ using System.Text.Json.Serialization;
 using ZalraZo.Avalonia.MVVM.Services;
 using ZalraZo.Avalonia.MVVM.Models;
 using ZalraZo.Avalonia.MVVM.Models.DataTransfer;
-using ZalraZo.Avalonia.MVVM.Models.FileTransfer;
-using ZalraZo.Avalonia.Platform.Utils;
 
 namespace ZalraZo.Avalonia.MVVM.Services;
 

@@ -31,7 +31,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
             {
                 try
                 {
-                    sshCommand.CancelAsync(noWait: false, waitTime: 500);
+                    sshCommand.CancelAsync(forceKill: false, millisecondsTimeout: 500);
                 }
                 catch
                 {

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using ZalraZo.Avalonia.Configuration;
-using Cls;
 
 namespace ZalraZo.Avalonia.MVVM.Services;
 

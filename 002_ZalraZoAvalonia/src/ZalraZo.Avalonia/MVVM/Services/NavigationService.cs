@@ -3,12 +3,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml;
 using ZalraZo.Avalonia.Configuration;
-using ZalraZo.Avalonia.Infrastructure.Logging;
 using ZalraZo.Avalonia.MVVM.ViewModels;
-using ZalraZo.Avalonia.Views;
 using Microsoft.Extensions.Logging;
 using ZalraZo.Avalonia;
-using ZalraZo.Avalonia.Localization;
 
 namespace ZalraZo.Avalonia.MVVM.Services;
 

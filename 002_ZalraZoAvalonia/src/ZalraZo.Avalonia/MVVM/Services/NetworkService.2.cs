@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using ManagedNativeWifi;
 using Microsoft.Extensions.Logging;
 using ZalraZo.Avalonia.Configuration;
 using ZalraZo.Avalonia.MVVM.ViewModels;

@@ -13,10 +13,11 @@ namespace ZalraZo.Avalonia.MVVM.Services;
 /// </summary>
 public interface IProgressService : IService
 {
-    Task<bool> ShowProgressDialogAsync<T>(string title, Func<IProgress<T>, CancellationToken, Task> operation, bool canCancel = true);
+    Task<bool> ShowProgressDialogAsync<T>(string title, Func<IProgress<T>, CancellationToken, Task> operation, bool canCancel = true, bool autoClose = true);
+    Task<bool> ShowProgressDialogAsync(string title, Func<IProgress<(string status, int step, int totalSteps, double percent)>, CancellationToken, Task> operation, bool canCancel = true, bool autoClose = true);
     Task<bool> ShowDownloadProgressAsync(Func<IProgress<FileTransferProgress>, CancellationToken, Task> operation);
     Task<bool> ShowUploadProgressAsync(Func<IProgress<FileTransferProgress>, CancellationToken, Task> operation);
-    Task<bool> ShowConversionProgressAsync(Func<IProgress<(string CurrentFile, int Processed, int Total)>, CancellationToken, Task> operation);
+    Task<bool> ShowConversionProgressAsync(Func<IProgress<(string status, int current, int total)>, CancellationToken, Task> operation);
     ProgressDialogViewModel CreateProgressDialog(string title, bool canCancel = true);
     Task<bool> ShowProgressDialogAsync(ProgressDialogViewModel progressDialog);
     Task<bool> ShowConnectionProgressAsync(string title, Func<CancellationToken, Task> operation, bool canCancel = true);

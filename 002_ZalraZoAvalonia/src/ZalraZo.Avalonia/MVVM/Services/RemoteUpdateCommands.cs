@@ -235,7 +235,7 @@ internal static class RemoteUpdateCommands
     internal static string BuildFindUniqueLinuxFileCommand(
         string directory,
         string pattern,
-        bool returnDirectory)
+        bool returnDirectory = false)
     {
         return BuildLinuxScriptCommand(
             $"matches=$(find {QuoteLinux(directory)} -type f -iname {QuoteLinux(pattern)} " +

@@ -10,6 +10,6 @@ namespace ZalraZo.Avalonia.MVVM.Services;
 
 public interface IUpdateCalibrationIdService : IService
 {
-    Task<(List<Calibration> Rows, string Header)> LoadAsync(CancellationToken cancellationToken = default);
+    Task<(List<Calibration> calibrations, string header)> LoadAsync(CancellationToken cancellationToken = default);
     Task SaveAsync(IEnumerable<Calibration> calibrations, string header, CancellationToken cancellationToken = default);
 }

@@ -36,7 +36,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
         /// Downloads and parses InstConfig.ini into a calibration profile list.
         /// Populates <see cref="_trailer"/> with any content after the last Calibration_N block.
         /// </summary>
-        public async Task<(List<Calibration> Calibrations, string Header)> LoadAsync(
+        public async Task<(List<Calibration> calibrations, string header)> LoadAsync(
             CancellationToken cancellationToken = default)
         {
             if (!_sftpClient.IsConnected)

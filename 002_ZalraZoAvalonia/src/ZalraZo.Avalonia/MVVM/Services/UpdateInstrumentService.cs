@@ -1231,7 +1231,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
 
         private async Task<string?> FindPayloadDirectoryContainingBootBinAsync(string extractRoot)
         {
-            var command = RemoteUpdateCommands.BuildFindUniqueLinuxFileCommand(extractRoot, "BOOT.BIN", fileOnly: true);
+            var command = RemoteUpdateCommands.BuildFindUniqueLinuxFileCommand(extractRoot, "BOOT.BIN", returnDirectory: true);
             return (await ExecuteCommandAsync(_connectionService.SshClient, command)).Trim();
         }
 

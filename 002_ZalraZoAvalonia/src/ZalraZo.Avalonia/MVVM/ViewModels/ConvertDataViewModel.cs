@@ -443,7 +443,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
 
             ConversionSummary? summary = null;
 
-            var wasCancelled = await _progressService.ShowProgressDialogAsync<ConversionProgressUpdate>(
+            var wasCancelled = !await _progressService.ShowProgressDialogAsync<ConversionProgressUpdate>(
                 "Converting Data",
                 async (progress, cancellationToken) =>
                 {
@@ -458,7 +458,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
                         summary.SkippedItems.Add($"Conversion failed: {ex.Message}");
                     }
                 },
-                isCancellable: true);
+                canCancel: true);
 
             if (wasCancelled)
             {

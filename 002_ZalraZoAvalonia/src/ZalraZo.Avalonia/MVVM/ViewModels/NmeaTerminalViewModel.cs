@@ -225,7 +225,7 @@ row.CurrentComName = $"ttycom{comTarget}";
 comPath = $"/dev/ttycom{comTarget}";
 row.AssignStatus = "Mapped → " + comPath + "  ✓";
 }
-else if (row.SelectedComTarget == SerialDeviceRowViewModel.NoneOptionLabel && row.CurrentComName != null)
+else if (row.SelectedComTarget == SerialDeviceRowViewModel.NoneOption && row.CurrentComName != null)
 {
 // "— None —" selected: remove this device's current mapping if one exists.
 row.AssignStatus = "Removing mapping…";
@@ -373,7 +373,7 @@ if (comTarget > 0)
 effectiveComPath = $"/dev/ttycom{comTarget}";
 lines.Add("• Map to a stable name: " + effectiveComPath);
 }
-else if (row.SelectedComTarget == SerialDeviceRowViewModel.NoneOptionLabel && row.CurrentComName != null)
+else if (row.SelectedComTarget == SerialDeviceRowViewModel.NoneOption && row.CurrentComName != null)
 {
 lines.Add("• Remove the current mapping (/dev/" + row.CurrentComName + ")");
 effectiveComPath = null;

@@ -407,9 +407,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
                     return;
                 }
 
-                var loaded = await _updateCalibrationIdService.LoadAsync().ConfigureAwait(false);
-                var calibrations = loaded.calibrations;
-                var header = loaded.header;
+                var (calibrations, header) = await _updateCalibrationIdService.LoadAsync().ConfigureAwait(false);
 
                 var existing = calibrations.FirstOrDefault(c => c.CalibrationID == CalibrationID);
                 if (existing != null)
@@ -516,8 +514,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
         {
             try
             {
-                var loaded = await _updateCalibrationIdService.LoadAsync().ConfigureAwait(false);
-                var calibrations = loaded.calibrations;
+                var (calibrations, _) = await _updateCalibrationIdService.LoadAsync().ConfigureAwait(false);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     Calibrations.Clear();

@@ -3,11 +3,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using ZalraZo;
 using Avalonia.Data.Converters;
-using TEMControlLib.AFM;
-using TEMControlLib.OpticalMicroscope;
-using TEMControlLib.SEM.FEG;
-using TEMControlLib.Shared;
-using ZalraZo.Avalonia.Services;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls.Shapes;
@@ -15,7 +10,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Xaml.Interactivity;
 using ConvertersCS;
 using Renci.SshNet;
 using ZalraZo.Avalonia.MVVM.ViewModels;
@@ -26,9 +20,20 @@ public partial class MainFormView : Window
 {
     private void InitializeComponent()
     {
-      AvaloniaXamlLoader.Load(this);
       AddLayoutResources();
+      AvaloniaXamlLoader.Load(this);
     }
+
+    // Named controls of the layout, looked up by name until MainFormView.axaml exists
+    // (its generated fields replace these properties).
+    private ListBox? RemoteFilesListBox => this.FindControl<ListBox>(nameof(RemoteFilesListBox));
+    private ListBox? LocalFilesListBox => this.FindControl<ListBox>(nameof(LocalFilesListBox));
+    private Button? RemoteNameHeaderButton => this.FindControl<Button>(nameof(RemoteNameHeaderButton));
+    private Button? RemoteSizeHeaderButton => this.FindControl<Button>(nameof(RemoteSizeHeaderButton));
+    private Button? RemoteModifiedHeaderButton => this.FindControl<Button>(nameof(RemoteModifiedHeaderButton));
+    private Button? LocalNameHeaderButton => this.FindControl<Button>(nameof(LocalNameHeaderButton));
+    private Button? LocalSizeHeaderButton => this.FindControl<Button>(nameof(LocalSizeHeaderButton));
+    private Button? LocalModifiedHeaderButton => this.FindControl<Button>(nameof(LocalModifiedHeaderButton));
 
     private void AddLayoutResources()
     {

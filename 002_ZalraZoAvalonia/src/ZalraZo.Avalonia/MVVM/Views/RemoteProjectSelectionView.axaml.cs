@@ -12,7 +12,7 @@ namespace ZalraZo.Avalonia.MVVM.Views
     /// <summary>
     /// Window for selecting the matching project on the remote machine.
     /// </summary>
-    public class RemoteProjectSelectionView : Window
+    public partial class RemoteProjectSelectionView : Window
     {
         /// <summary>
         /// Holds the task completion source used to bridge dialog results back to the caller.
@@ -83,20 +83,6 @@ namespace ZalraZo.Avalonia.MVVM.Views
 
             this._dialogCompletionSource?.TrySetResult(null!);
             base.OnClosed(e);
-        }
-
-        /// <summary>
-        /// Initializes the UI from XAML.
-        /// </summary>
-        /// <param name="loadXaml">Whether XAML should be loaded.</param>
-        [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.4.0")]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using ZalraZo.Avalonia.MVVM.Models.FileManagement;
 using ZalraZo.Avalonia.MVVM.ViewModels;
-using ZalraZo.Avalonia.MVVM.Views.Controls;
 
 namespace ZalraZo.Avalonia.MVVM.Views
 {

@@ -723,7 +723,7 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
             {
                 await _messageService.ShowErrorAsync($"Failed to remove the project from the Receiver: {ex.Message}", "Receiver")
                     .ConfigureAwait(false);
-                return new XTemReceiverDeleteResult(XTemReceiverDeleteStatus.Failed, ErrorMessage: ex.Message);
+                return new XTemReceiverDeleteResult(XTemReceiverDeleteStatus.Failed, Message: ex.Message);
             }
         }
 
@@ -1102,9 +1102,9 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
             {
                 var classification = InstrumentArchitectureClassifier.Classify(snapshot.InstrumentTypeName);
                 var mode = !result.UsedDistributedPipeline
-                    ? TransferLogMode.NonDistributed
+                    ? TransferLogMode.Direct
                     : snapshot.ProductType == InstrumentType.xTEM
-                        ? TransferLogMode.DistributedPooledTx
+                        ? TransferLogMode.XTemPooledMerge
                         : TransferLogMode.DistributedPairMerge;
 
                 logWarnings = TransferLogWriter.Write(new TransferLogContext
@@ -1113,7 +1113,7 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
                     Finished = DateTimeOffset.Now,
                     AppVersion = ConvertersCS.AppVersion.Current,
                     InstrumentType = snapshot.InstrumentTypeName,
-                    DetectedInstrumentType = classification.ProductType == InstrumentType.None
+                    DetectedInstrumentType = classification.ProductType == InstrumentType.Unknown
                         ? null
                         : classification.DisplayName,
                     InstrumentArchitecture = classification.Architecture.ToString(),
@@ -1121,8 +1121,8 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
                     IsDistributedInstrument = snapshot.IsDistributed,
                     Mode = mode,
                     TxHost = GetConnectedHost(),
-                    RxHost = mode == TransferLogMode.NonDistributed ? null : _transferLog.RxHost,
-                    RxHostFallbackReason = mode == TransferLogMode.NonDistributed ? null : _transferLog.RxHostFallbackReason,
+                    RxHost = mode == TransferLogMode.Direct ? null : _transferLog.RxHost,
+                    RxHostFallbackReason = mode == TransferLogMode.Direct ? null : _transferLog.RxHostFallbackReason,
                     SyncAttempts = result.SyncAttempts,
                     RxFilesSynced = _transferLog.RxFilesSynced,
                     IncludesRxAuxFiles = mode == TransferLogMode.DistributedPairMerge

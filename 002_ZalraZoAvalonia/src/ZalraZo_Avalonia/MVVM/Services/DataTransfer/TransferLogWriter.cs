@@ -170,7 +170,7 @@ public static class TransferLogWriter
         else
         {
             Line(builder, "All files", $"{folderCounts.TotalFiles} ({FormatSize(folderCounts.TotalBytes)})", indent: 2);
-            Line(builder, context.Mode == TransferLogMode.DirectCopy ? ".ralnevan files" : "Merged .ralnevan files",
+            Line(builder, context.Mode == TransferLogMode.Direct ? ".ralnevan files" : "Merged .ralnevan files",
                 Count(folderCounts.PlainRalnevan), indent: 2);
             if (context.IsDistributedInstrument || folderCounts.TxRalnevan + folderCounts.RxRalnevan + folderCounts.UnrenamedTx + folderCounts.UnrenamedRx > 0)
             {
@@ -182,12 +182,12 @@ public static class TransferLogWriter
             if (folderCounts.Stn > 0)
                 Line(builder, ".stn files", Count(folderCounts.Stn), indent: 2);
 
-            if (context.Mode != TransferLogMode.DirectCopy && folderCounts.UnrenamedTx + folderCounts.UnrenamedRx > 0)
+            if (context.Mode != TransferLogMode.Direct && folderCounts.UnrenamedTx + folderCounts.UnrenamedRx > 0)
             {
                 builder.AppendLine("  NOTE: this transfer renames _Tx.ralnevan/_Rx.ralnevan to .txstb/.rxstb. Un-renamed files either");
                 builder.AppendLine("        failed to rename (see Rename failures) or are left from an earlier transfer into this folder.");
             }
-            if (context.Mode == TransferLogMode.DirectCopy && context.IsDistributedInstrument)
+            if (context.Mode == TransferLogMode.Direct && context.IsDistributedInstrument)
                 builder.AppendLine("  NOTE: distributed instrument copied directly - Tx/Rx files were not merged or renamed.");
             if (context.DetectedInstrumentType == null)
                 builder.AppendLine("  NOTE: instrument type was not detected - data was copied directly, without Tx/Rx merge or rename.");

@@ -1,7 +1,6 @@
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
 using ZalraZo.Avalonia.MVVM.Models;
-using ZalraZo.Avalonia.MVVM.Services.Scan;
 
 namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer;
 

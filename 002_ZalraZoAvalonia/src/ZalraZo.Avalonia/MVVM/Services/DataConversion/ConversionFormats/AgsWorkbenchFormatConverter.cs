@@ -110,9 +110,9 @@ internal static class ConverterShared
     public static EngineInstrument ToEngineInstrument(this InstrumentType instrumentType) =>
         instrumentType switch
         {
-            InstrumentType.STEM or InstrumentType.STEMp or InstrumentType.xTEM => EngineInstrument.Stem,
-            InstrumentType.TTEM or InstrumentType.FloaTEM or InstrumentType.TEM2Go or InstrumentType.dTEM => EngineInstrument.TTem,
-            _ => EngineInstrument.Ppm,
+            InstrumentType.STEM or InstrumentType.STEMp or InstrumentType.xTEM => EngineInstrument.StationaryInstrument,
+            InstrumentType.TTEM or InstrumentType.FloaTEM or InstrumentType.TEM2Go or InstrumentType.dTEM => EngineInstrument.ContinuousInstrument,
+            _ => EngineInstrument.Unknown,
         };
 
     public static ConversionOutcome RunEngine(IRalnevanConverter engine, IReadOnlyList<string> targets,

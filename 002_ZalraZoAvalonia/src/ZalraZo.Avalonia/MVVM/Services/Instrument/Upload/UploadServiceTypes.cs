@@ -6,9 +6,9 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer;
 public enum UploadFailureKind
 {
     None,
-    LocalSourceMissing,
-    PartialTransfer,
-    RemoteWriteFailed,
+    SourceMissing,
+    Incomplete,
+    TransferFailed,
     RemoteConnectionLost,
     Cancelled
 }

@@ -3,29 +3,6 @@ using ZalraZo.Avalonia.MVVM.Services.Instrument;
 namespace ZalraZo.Avalonia.MVVM.Services.DataConversion.Models;
 
 /// <summary>
-/// Instrument recognized by the LIN-header identifier and used to decide which outputs a data set supports.
-/// </summary>
-public enum InstrumentType
-{
-    /// <summary>Instrument could not be identified from the LIN header.</summary>
-    Unknown,
-    /// <summary>SMARTem, whether the legacy or the 2016 root tag.</summary>
-    SMARTem,
-    /// <summary>TERRA-TEM.</summary>
-    TERRATEM,
-    /// <summary>ELPRO.</summary>
-    ELPRO,
-    /// <summary>Tera-FA.</summary>
-    TERRAFA,
-    /// <summary>xTEM.</summary>
-    xTEM,
-    /// <summary>GAUSS, whether surface or borehole.</summary>
-    GAUSS,
-    /// <summary>dTEM.</summary>
-    dTEM
-}
-
-/// <summary>
 /// Parsing and capability-query extensions for <see cref="InstrumentType"/>, kept as the single source of truth for what each instrument supports.
 /// </summary>
 public static class InstrumentTypeExtensions
@@ -36,12 +13,16 @@ public static class InstrumentTypeExtensions
 
     /// <summary>True for the SMARTem-lineage instruments that record a station file and so support USF output.</summary>
     public static bool IsStemFamily(this InstrumentType instrumentType) =>
-        instrumentType is InstrumentType.SMARTem or InstrumentType.TERRATEM or InstrumentType.xTEM;
+        instrumentType is InstrumentType.STEM or InstrumentType.STEMp or InstrumentType.xTEM;
+
+    /// <summary>True for tTEM and TEM2Go, whose AGS Workbench input is each RALNEVAN file.</summary>
+    public static bool IsTtemOrTem2Go(this InstrumentType instrumentType) =>
+        instrumentType is InstrumentType.TTEM or InstrumentType.TEM2Go;
 
     /// <summary>True for the instruments that support AGS Workbench output.</summary>
     public static bool AllowsAgsWorkbench(this InstrumentType instrumentType) =>
-        instrumentType is InstrumentType.SMARTem or InstrumentType.GAUSS or InstrumentType.ELPRO
-            or InstrumentType.TERRATEM or InstrumentType.TERRAFA or InstrumentType.xTEM;
+        instrumentType is InstrumentType.STEM or InstrumentType.STEMp or InstrumentType.TTEM
+            or InstrumentType.FloaTEM or InstrumentType.TEM2Go or InstrumentType.xTEM;
 
     /// <summary>True for the instruments that support USF output; alias of <see cref="IsStemFamily"/>.</summary>
     public static bool AllowsUsf(this InstrumentType instrumentType) => instrumentType.IsStemFamily();
@@ -53,7 +34,7 @@ public static class InstrumentTypeExtensions
     /// True when the instrument's LIN file must be validated before its data are converted.
     /// </summary>
     public static bool RequiresLinFileValidation(this InstrumentType instrumentType) =>
-        instrumentType is InstrumentType.ELPRO or InstrumentType.TERRAFA or InstrumentType.xTEM or InstrumentType.dTEM;
+        instrumentType is InstrumentType.TTEM or InstrumentType.TEM2Go or InstrumentType.xTEM or InstrumentType.dTEM;
 
     /// <summary>True when the given instrument supports the given output format, delegating each format test to the matching instrument predicate; TEMimage files are never converted, so it is always false.</summary>
     public static bool SupportsConversionFormat(this InstrumentType instrumentType, OutputFormat format) =>

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using ZalraZo.Avalonia.Configuration;
-using ZalraZo.Avalonia.MVVM.Models.Enums;
 
 namespace ZalraZo.Avalonia.MVVM.Services.DataConversion.Models;
 
@@ -14,13 +13,4 @@ public enum InstrumentType
     TEM2Go,
     xTEM,
     dTEM
-}
-
-public enum OutputFormat
-{
-    TEMimage,
-    AgsWorkbench,
-    AgsSpiaUsf,
-    UsfRaw,
-    XyzFile
 }
