@@ -21,9 +21,6 @@ public class Protocol : ViewModelBase
     public string CalibrationID { get; }
     public string Description { get; }
 
-    /// <summary>Display name bound by UploadProtocolView.</summary>
-    public string Name => FileName;
-
     /// <summary>True when the protocol was read from the instrument.</summary>
     public bool IsFromInstrument
     {
@@ -35,13 +32,6 @@ public class Protocol : ViewModelBase
     public bool IsNewlyUploaded
     {
         get => _isNewlyUploaded;
-        set
-        {
-            if (SetProperty(ref _isNewlyUploaded, value))
-                OnPropertyChanged(nameof(IsNew));
-        }
+        set => SetProperty(ref _isNewlyUploaded, value);
     }
-
-    /// <summary>Highlight flag bound by UploadProtocolView.</summary>
-    public bool IsNew => IsNewlyUploaded;
 }

@@ -21,19 +21,8 @@ public partial class MainFormView : Window
     private void InitializeComponent()
     {
       AddLayoutResources();
-      AvaloniaXamlLoader.Load(this);
+      InitializeComponent(loadXaml: true);
     }
-
-    // Named controls of the layout, looked up by name until MainFormView.axaml exists
-    // (its generated fields replace these properties).
-    private ListBox? RemoteFilesListBox => this.FindControl<ListBox>(nameof(RemoteFilesListBox));
-    private ListBox? LocalFilesListBox => this.FindControl<ListBox>(nameof(LocalFilesListBox));
-    private Button? RemoteNameHeaderButton => this.FindControl<Button>(nameof(RemoteNameHeaderButton));
-    private Button? RemoteSizeHeaderButton => this.FindControl<Button>(nameof(RemoteSizeHeaderButton));
-    private Button? RemoteModifiedHeaderButton => this.FindControl<Button>(nameof(RemoteModifiedHeaderButton));
-    private Button? LocalNameHeaderButton => this.FindControl<Button>(nameof(LocalNameHeaderButton));
-    private Button? LocalSizeHeaderButton => this.FindControl<Button>(nameof(LocalSizeHeaderButton));
-    private Button? LocalModifiedHeaderButton => this.FindControl<Button>(nameof(LocalModifiedHeaderButton));
 
     private void AddLayoutResources()
     {
