@@ -31,6 +31,7 @@ uid=1500; while getent passwd $uid > /dev/null || getent group $uid > /dev/null;
 rm -rf "$R"; mkdir -p "$RUN/keys"
 [ -f "$RUN/keys/ssh_host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N '' -C instrument-standin -f "$RUN/keys/ssh_host_ed25519_key"
 cp -r "$HERE/tree" "$R"
+for p in "$R"/media/tem/temdata/projects/*/; do mkdir -p "$p/Logs"; done   # an instrument project has a Logs folder (transfer.log goes there on the PC)
 S=$R/run/standin
 mkdir -p "$R/tmp" "$R/root" "$R/run/sshd" "$R/media/tem/temdata/maps" "$S/state" "$S/log" "$S/keys"
 cp -r "$HERE/commands" "$HERE/lib.sh" "$HERE/sapi_responder.py" "$S/"

@@ -598,41 +598,24 @@ namespace ZalraZo.Avalonia.MVVM.Services
 
         public void OpenInSystemExplorer(string path)
         {
-            try
+            // The drives root has no real directory behind it - just open the computer/file manager.
+            // Errors are left to the caller, which reports them (MainFormViewModel.ExecuteOpenSystemFolder).
+            var target = IsLocalDrivesRoot(path) ? string.Empty : path;
+            if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
             {
-                // The drives root has no real directory behind it - just open the computer/file manager
-                var target = IsLocalDrivesRoot(path) ? string.Empty : path;
-                if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                    {
-                        FileName = "explorer.exe",
-                        Arguments = string.IsNullOrEmpty(target) ? string.Empty : $"\"{target}\"",
-                        UseShellExecute = true
-                    });
-                }
-                else if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX))
-                {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                    {
-                        FileName = "open",
-                        Arguments = $"\"{target}\"",
-                        UseShellExecute = true
-                    });
-                }
-                else if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux))
-                {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                    {
-                        FileName = "xdg-open",
-                        Arguments = $"\"{target}\"",
-                        UseShellExecute = true
-                    });
-                }
+                    FileName = "explorer.exe",
+                    Arguments = string.IsNullOrEmpty(target) ? string.Empty : $"\"{target}\"",
+                    UseShellExecute = true
+                });
             }
-            catch
+            else
             {
-                // Ignore errors when opening file explorer - not critical
+                // "open" (macOS) or "xdg-open" run as programs with the folder as their argument: with UseShellExecute
+                // .NET would hand the bare tool name itself to the desktop opener and drop the folder.
+                var opener = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX) ? "open" : "xdg-open";
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(opener) { ArgumentList = { target }, UseShellExecute = false });
             }
         }
 

@@ -28,4 +28,11 @@ public class FileItem : ViewModelBase
 
     /// <summary>True for the ".." entry that navigates to the parent folder.</summary>
     public bool IsParentLink => IsDirectory && Name == "..";
+
+    /// <summary>Size column of the file lists (MainFormView's item templates): "12.3 KB"; empty for folders.</summary>
+    public string SizeText => IsDirectory ? string.Empty
+        : new global::ZalraZo.FileSizeConverter().Convert(Size, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture) as string ?? string.Empty;
+
+    /// <summary>Modified column of the file lists; empty for the ".." link and unknown dates.</summary>
+    public string ModifiedText => IsParentLink || DateModified == default ? string.Empty : DateModified.ToString("yyyy-MM-dd HH:mm");
 }

@@ -58,7 +58,7 @@ namespace ZalraZo.Avalonia.MVVM.Views
                 if (confirmed)
                 {
                     vm.ConfirmCancellation();
-                    _dialogCompletionSource?.SetResult(false);
+                    _dialogCompletionSource?.TrySetResult(false);
                     Close();
                 }
                 else
@@ -70,7 +70,7 @@ namespace ZalraZo.Avalonia.MVVM.Views
 
         private void OnCompleted(object? sender, EventArgs e)
         {
-            _dialogCompletionSource?.SetResult(true);
+            _dialogCompletionSource?.TrySetResult(true);
             Close();
         }
 

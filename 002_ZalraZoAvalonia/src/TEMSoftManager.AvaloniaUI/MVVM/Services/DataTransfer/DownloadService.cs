@@ -1816,13 +1816,9 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
         internal static string DeriveRxPath(string txPath)
         {
             var candidate = txPath;
-            if (candidate.EndsWith("_Tx.ralnevan", StringComparison.Ordinal))
+            if (candidate.EndsWith("_Tx.ralnevan", StringComparison.OrdinalIgnoreCase))
             {
-                candidate = candidate[..^7] + "_Rx.ralnevan";
-            }
-            else if (candidate.EndsWith("_Tx.ralnevan", StringComparison.OrdinalIgnoreCase))
-            {
-                candidate = candidate[..^7] + "_Rx.ralnevan";
+                candidate = candidate[..^"_Tx.ralnevan".Length] + "_Rx.ralnevan";
             }
 
             return MapToRxRemotePath(candidate);
