@@ -4,7 +4,7 @@
 # 127.0.0.1:22 (the instrument: admin/admin) and 127.0.0.2:22 (its peer node: root with the password
 # of DistributedLinuxSessionFactory.cs), SFTP on, and the SAPI responder on the hosts and ports
 # that Sapi.ini names, all in private mount and host name namespaces that see the stand-in's own
-# /etc/{passwd,shadow,group}, /etc/systemd/system, /home, /media, /root, /run and /tmp, laid fresh
+# /etc/{passwd,shadow,group}, /etc/systemd/system, /home, /media, /root, /run and /tmp (and a /dev of its own for its serial devices), laid fresh
 # from tree/ into run/ at each start; the rest of the machine is read-only in there. Its fake
 # commands (commands/) come first on the sessions' PATH. Run as root; returns once all listen.
 # Stop it with stop.sh.
@@ -80,6 +80,11 @@ for m in $(awk "{print \$5}" /proc/self/mountinfo); do
   case $m in /proc|/proc/*|/sys|/sys/*|/dev|/dev/pts|/etc/passwd|/etc/shadow|/etc/group|/etc/systemd/system|/home|/media|/root|/run|/tmp) ;;
     *) mount -o remount,bind,ro "$m" 2> /dev/null || true ;; esac
 done
+# A /dev of its own holding the basic nodes of the real one; admin adds the serial devices to it (lib.sh, sapi).
+mkdir -p /run/standin/hostdev; mount --rbind /dev /run/standin/hostdev; mount -t tmpfs -o mode=755,uid="$2",gid="$2" standin-dev /dev
+for n in null zero full random urandom tty; do touch /dev/$n; mount --bind /run/standin/hostdev/$n /dev/$n; done
+mkdir /dev/pts /dev/shm; mount --rbind /run/standin/hostdev/pts /dev/pts; mount --rbind /run/standin/hostdev/shm /dev/shm
+ln -s pts/ptmx /dev/ptmx; ln -s /proc/self/fd /dev/fd; ln -s fd/0 /dev/stdin; ln -s fd/1 /dev/stdout; ln -s fd/2 /dev/stderr
 setpriv --reuid="$2" --regid="$2" --init-groups env -i PATH=/run/standin/commands:/usr/bin:/bin HOME=/home/admin \
   /run/standin/commands/systemctl start sapi
 exec /usr/sbin/sshd -D -f /run/standin/sshd_config -E /run/standin/log/sshd.log'

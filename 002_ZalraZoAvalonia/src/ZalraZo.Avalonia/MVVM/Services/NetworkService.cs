@@ -575,7 +575,11 @@ namespace ZalraZo.Avalonia.MVVM.Services
                         progress.Report(("Verifying connection...", 1, 2, 50));
                         await Task.Delay(3000);
                         string statusCommand = $"nmcli device status | grep {usbWifiInterface}";
-                        await Task.Run(() => ExecuteCommand(_connectionService.SshClient, statusCommand, statusCommand));
+                        string status = await Task.Run(() => ExecuteCommand(_connectionService.SshClient, statusCommand, statusCommand));
+                        if (!status.Contains(networkSSID))
+                        {
+                            throw new Exception($"{usbWifiInterface} did not join {networkSSID}.");
+                        }
 
                         // Check whether the network actually forwards internet. Joining the
                         // network above is not the same as having a route out of it.
