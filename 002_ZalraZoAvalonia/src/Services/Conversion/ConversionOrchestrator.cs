@@ -69,7 +69,7 @@ public sealed class ConversionOrchestrator : IConversionOrchestrator
                 operationCount = items
                     .Select(item => Path.GetDirectoryName(item.Path))
                     .Where(dir => dir != null)
-                    .Select(dir => Directory.GetParent(dir!))
+                    .Select(dir => Directory.GetParent(dir!)?.Parent)
                     .Where(parent => parent != null)
                     .Select(parent => parent!.FullName)
                     .Distinct()
