@@ -5,13 +5,6 @@ namespace Program.Tests.App;
 /// <summary>ConnectionService.DetermineHostAsync: "Automatic" and missing credentials.</summary>
 public class ConnectionHostTests : SettingsFolder
 {
-    private static async Task<ConfigurationService> LoadedConfigurationAsync()
-    {
-        var configuration = new ConfigurationService(new SecurityService());
-        await configuration.LoadConfigurationAsync();
-        return configuration;
-    }
-
     [Fact]
     public async Task AutomaticTakesTheWifiGatewayOrElseTheAddressTheUserGave()
     {

@@ -5,13 +5,6 @@ namespace Program.Tests.App;
 
 public class SettingsTests : SettingsFolder
 {
-    private static async Task<ConfigurationService> LoadedConfigurationAsync()
-    {
-        var configuration = new ConfigurationService(new SecurityService());
-        await configuration.LoadConfigurationAsync();
-        return configuration;
-    }
-
     private static async Task SaveAsync(bool manual, string ip, string user, string password)
     {
         var configuration = await LoadedConfigurationAsync();

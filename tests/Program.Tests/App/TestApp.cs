@@ -22,6 +22,14 @@ public class SettingsFolder : IDisposable
     public SettingsFolder() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
 
     public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
+
+    /// <summary>The program's settings, loaded from that folder as the app loads them at start.</summary>
+    protected static async Task<ConfigurationService> LoadedConfigurationAsync()
+    {
+        var configuration = new ConfigurationService(new SecurityService());
+        await configuration.LoadConfigurationAsync();
+        return configuration;
+    }
 }
 
 /// <summary>Answers every dialog as a user who closes it.</summary>
