@@ -5,10 +5,12 @@
 # stand-in's files as they were when it started (systemctl restart sapi re-reads them): instrument
 # type and ID from InstConfig.ini, SAPI version from the Sapi binary's SAPI_VERSION= mark, firmware
 # version from the boot partition's image.ub FW_VERSION= mark, licence expiry as written in Sapi.lic
-# (never made or validated here; nothing found -> 0001-01-01).
+# (never made or validated here; nothing found -> 0001-01-01); the peer node's from its own Sapi.lic
+# (rx-shell).
 import base64, datetime, json, os, re, socketserver, sys, threading
 
 SAPI = "/media/tem/teminstrument/Sapi"
+RX_SAPI = "/run/standin/rx/media/tem/teminstrument/Sapi"
 PROTOCOLS = "/media/tem/teminstrument/Protocols"
 PROJECTS = "/media/tem/temdata/projects"
 READY = "/run/standin/state/sapi.ready"
@@ -65,6 +67,7 @@ STATIC = {
     "FirmwareVersion": mark("/run/media/mmcblk0p1/image.ub", "FW_VERSION"),
     "LicenseExpiration": licence_expiry(read(SAPI + "/Sapi.lic")),
 }
+RX_LICENCE = licence_expiry(read(RX_SAPI + "/Sapi.lic"))
 state = {"ProjectName": "", "LoadedScript": ""}
 
 def projects():
@@ -73,7 +76,7 @@ def projects():
 def status(node):
     names = projects()
     latest = max(names, key=lambda n: os.path.getmtime(os.path.join(PROJECTS, n)), default="")
-    s = dict(STATIC, TxRx=node or STATIC["TxRx"], ProjectName=state["ProjectName"] or latest, LoadedScript=state["LoadedScript"],
+    s = dict(STATIC, TxRx=node or STATIC["TxRx"], LicenseExpiration=RX_LICENCE if node else STATIC["LicenseExpiration"], ProjectName=state["ProjectName"] or latest, LoadedScript=state["LoadedScript"],
              RxBatteryVolt=12.4, RxBatteryCharge=87.0, TxBatteryCharge=91.0, InversionAllowed=False,
              GPSLockStart=True, GPSLockStop=True, GPSNumSat=12, GPSQuality=4, GPSModeStart=1, GPSModeStop=1,
              GPSLatitudeStart=56.15, GPSLongitudeStart=10.2, GPSLatitudeStop=56.15, GPSLongitudeStop=10.2,

@@ -2,7 +2,7 @@
 # start.sh of the instrument stand-in (stubs/instrument): a plain stand-in for the TEM instrument,
 # the small Linux box that the program reaches over SSH/SFTP. It runs Debian's sshd on
 # 127.0.0.1:22 (the instrument: admin/admin) and 127.0.0.2:22 (its peer node: root with the password
-# of DistributedLinuxSessionFactory.cs), SFTP on, and the SAPI responder on the hosts and ports
+# of DistributedLinuxSessionFactory.cs; its own /media, see rx-shell), SFTP on, and the SAPI responder on the hosts and ports
 # that Sapi.ini names, all in private mount and host name namespaces that see the stand-in's own
 # /etc/{passwd,shadow,group}, /etc/systemd/system, /home, /media, /root, /run and /tmp (and a /dev of its own for its serial devices), laid fresh
 # from tree/ into run/ at each start; the rest of the machine is read-only in there. Its fake
@@ -34,16 +34,17 @@ cp -r "$HERE/tree" "$R"
 for p in "$R"/media/tem/temdata/projects/*/; do mkdir -p "$p/Logs"; done   # an instrument project has a Logs folder (transfer.log goes there on the PC)
 S=$R/run/standin
 mkdir -p "$R/tmp" "$R/root" "$R/run/sshd" "$R/media/tem/temdata/maps" "$S/state" "$S/log" "$S/keys"
-cp -r "$HERE/commands" "$HERE/lib.sh" "$HERE/sapi_responder.py" "$S/"
+cp -r "$HERE/commands" "$HERE/lib.sh" "$HERE/sapi_responder.py" "$HERE/rx-shell" "$S/"
+mkdir -p "$S/rx/media/tem/temdata/projects"; cp -r "$HERE/tree/media/tem/teminstrument" "$S/rx/media/tem/"   # the peer node's own /media (rx-shell)
 for n in poweroff shutdown halt; do ln -s reboot "$S/commands/$n"; done
 cp "$RUN/keys/ssh_host_ed25519_key" "$S/keys/"
 crypt() { perl -e 'print crypt($ARGV[0], "\$6\$" . join("", map { ("a".."z")[rand 26] } 1..16) . "\$")' "$1"; }
-grep -v '^admin:' /etc/passwd > "$R/etc/passwd"; echo "admin:x:$uid:$uid:Instrument stand-in:/home/admin:/bin/bash" >> "$R/etc/passwd"
+grep -v '^\(admin\|root\):' /etc/passwd > "$R/etc/passwd"; echo "root:x:0:0:root:/root:/run/standin/rx-shell" >> "$R/etc/passwd"; echo "admin:x:$uid:$uid:Instrument stand-in:/home/admin:/bin/bash" >> "$R/etc/passwd"
 grep -v '^admin:' /etc/group > "$R/etc/group"; echo "admin:x:$uid:" >> "$R/etc/group"
 { grep -v '^\(admin\|root\):' /etc/shadow; echo "root:$(crypt YOUR_PASSWORD):19000:0:99999:7:::"
   echo "admin:$(crypt admin):19000:0:99999:7:::"; } > "$R/etc/shadow"
 chmod 600 "$R/etc/shadow"; chmod 700 "$R/root"; chmod 1777 "$R/tmp"
-chown -R "$uid:$uid" "$R/home/admin" "$R/media" "$R/run/media" "$R/etc/systemd/system" "$S/state" "$S/log"
+chown -R "$uid:$uid" "$R/home/admin" "$R/media" "$S/rx" "$R/run/media" "$R/etc/systemd/system" "$S/state" "$S/log"
 cat > "$S/sshd_config" <<CONF
 ListenAddress 127.0.0.1:22
 ListenAddress 127.0.0.2:22

@@ -20,7 +20,7 @@ public class MaintenanceTests : StandIn
     private readonly string _temp = Directory.CreateTempSubdirectory("maintenance").FullName;
 
     /// <summary>Runs the operation as the progress dialog would, without a window; false when it throws.</summary>
-    private sealed class RunningProgress : IProgressService
+    internal sealed class RunningProgress : IProgressService
     {
         public string ServiceName => "Test progress";
         public async Task<bool> ShowProgressDialogAsync<T>(string title, Func<IProgress<T>, CancellationToken, Task> operation, bool canCancel = true, bool autoClose = true)
@@ -41,7 +41,7 @@ public class MaintenanceTests : StandIn
     }
 
     /// <summary>A file picker that picks the test's file.</summary>
-    private sealed class PickedFile(string path) : IFileDialogService
+    internal sealed class PickedFile(string path) : IFileDialogService
     {
         public string ServiceName => "Test file picker";
         public Task<IReadOnlyList<string>> OpenFileDialogAsync(string title, IReadOnlyList<FileTypeFilter> fileTypeFilters, bool allowMultiple = false)
