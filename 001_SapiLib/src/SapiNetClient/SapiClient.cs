@@ -265,7 +265,7 @@ namespace SAPI_Lib.Network
             {
                 try
                 {
-                    while (!_Socket.ReceiveAsync(args))
+                    while (_Socket.Connected && !_Socket.ReceiveAsync(args))
                     {
                         switch (args.LastOperation)
                         {

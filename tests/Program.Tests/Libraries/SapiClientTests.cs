@@ -39,4 +39,29 @@ public class SapiClientTests
         Assert.Equal(new DateTime(2027, 3, 1), status.LicenseExpiration);
         listener.Stop();
     }
+
+    [Fact]
+    public async Task AServerThatClosesGivesOneDisconnectAndNoSocketStorm()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var client = new SapiClient();
+        var disconnected = new TaskCompletionSource();
+        client.Disconnected += (_, _) => disconnected.TrySetResult();
+
+        client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using (var server = await listener.AcceptTcpClientAsync())
+        {
+            for (int i = 0; i < 50 && !client.IsConnected; i++) await Task.Delay(20);
+            var status = Encoding.UTF8.GetBytes("{\"Status\":{\"SAPIVersion\":\"1\"}}[EOJO]");
+            for (int i = 0; i < 20; i++) await server.GetStream().WriteAsync(status);
+        }
+        await disconnected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        int handles = Directory.GetFiles("/proc/self/fd").Length;
+        await Task.Delay(500);
+
+        Assert.False(client.IsConnected);
+        Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, handles + 20);
+        listener.Stop();
+    }
 }
