@@ -44,3 +44,17 @@ public sealed class SilentMessages : IMessageService
     public Task<string?> ShowInputDialogAsync(string prompt, string title = "Input", string defaultValue = "") => Task.FromResult<string?>(null);
     public Task<string?> ShowSelectionDialogAsync(string prompt, IReadOnlyList<string> options, string title = "Select") => Task.FromResult<string?>(null);
 }
+
+/// <summary>A user who answers yes to every question.</summary>
+public sealed class Confirming : IMessageService
+{
+    private readonly SilentMessages _silent = new();
+    public string ServiceName => "Test messages";
+    public Task ShowInformationAsync(string message, string title = "Information") => Task.CompletedTask;
+    public Task ShowErrorAsync(string message, string title = "Error") => throw new Xunit.Sdk.XunitException(message);
+    public Task ShowWarningAsync(string message, string title = "Warning") => throw new Xunit.Sdk.XunitException(message);
+    public Task<bool> ShowConfirmationAsync(string message, string title = "Confirmation") => Task.FromResult(true);
+    public Task ShowMessageWithCopyAsync(string message, string title = "Information", bool compact = false, string? copyText = null) => Task.CompletedTask;
+    public Task<string?> ShowInputDialogAsync(string prompt, string title = "Input", string defaultValue = "") => _silent.ShowInputDialogAsync(prompt, title, defaultValue);
+    public Task<string?> ShowSelectionDialogAsync(string prompt, IReadOnlyList<string> options, string title = "Select") => _silent.ShowSelectionDialogAsync(prompt, options, title);
+}

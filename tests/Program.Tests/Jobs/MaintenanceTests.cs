@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
+using Program.Tests.App;
 using ZalraZo.Avalonia.MVVM.Models;
 using ZalraZo.Avalonia.MVVM.Services;
 using ZalraZo.Avalonia.MVVM.Services.DataTransfer;
@@ -20,12 +21,13 @@ public class MaintenanceTests : StandIn
     private readonly string _temp = Directory.CreateTempSubdirectory("maintenance").FullName;
 
     /// <summary>Runs the operation as the progress dialog would, without a window; false when it throws.</summary>
-    internal sealed class RunningProgress : IProgressService
+    /// <summary>Runs each job at once; the user presses Cancel on the dialog titled <paramref name="cancelled"/>.</summary>
+    internal sealed class RunningProgress(string? cancelled = null) : IProgressService
     {
         public string ServiceName => "Test progress";
         public async Task<bool> ShowProgressDialogAsync<T>(string title, Func<IProgress<T>, CancellationToken, Task> operation, bool canCancel = true, bool autoClose = true)
         {
-            try { await operation(new Progress<T>(), CancellationToken.None); return true; }
+            try { await operation(new Progress<T>(), new CancellationToken(title == cancelled)); return true; }
             catch (Exception) { return false; }
         }
         public Task<bool> ShowProgressDialogAsync(string title, Func<IProgress<(string status, int step, int totalSteps, double percent)>, CancellationToken, Task> operation, bool canCancel = true, bool autoClose = true)
@@ -105,6 +107,42 @@ public class MaintenanceTests : StandIn
         finally
         {
             PutBack(Sapi + "/Sapi", original);
+        }
+    }
+
+    [AvaloniaFact] // the package is picked and the reboot countdown shown on the UI thread
+    public async Task FirmwareUpdateCopiesTheBootFilesVerifiesThemAndRequestsAReboot()
+    {
+        const string boot = "/run/media/mmcblk0p1/";
+        var names = new[] { "image.ub", "BOOT.BIN", "boot.scr" };
+        var original = names.ToDictionary(n => n, n => Read(boot + n));
+        var zip = Path.Combine(_temp, "firmware.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            foreach (var name in names)
+            {
+                using var entry = new StreamWriter(archive.CreateEntry(name).Open());
+                entry.Write(name == "image.ub" ? "FW_VERSION=2.0.0-test\n" : $"{name} of the test\n");
+            }
+        Connection.SshClient!.RunCommand("rm -f /run/standin/state/reboot-requested");
+        try
+        {
+            var updates = new UpdateInstrumentService(Connection, "/media/tem/teminstrument/", "/C:/sTEM/",
+                new RunningProgress(cancelled: "Rebooting Instrument"), new Confirming(), new PickedFile(zip),
+                new DialogService(new ServiceCollection().BuildServiceProvider()));
+
+            Assert.True(await updates.UpdateFirmwareAsync());
+            Assert.Equal("BOOT.BIN of the test\n", System.Text.Encoding.ASCII.GetString(Read(boot + "BOOT.BIN")));
+            // the instrument reboots two seconds after the request; SAPI then reports the new firmware
+            for (int i = 0; i < 50 && Connection.SshClient!.RunCommand("cat /run/standin/state/reboot-requested").Result == ""; i++) await Task.Delay(200);
+            Assert.NotEmpty(Connection.SshClient!.RunCommand("cat /run/standin/state/reboot-requested").Result);
+            Connection.SshClient.RunCommand("systemctl is-active sapi"); // answers once the reboot's SAPI restart is done
+            await Connection.GetAllApiVersionInfoAsync();
+            Assert.Equal("2.0.0-test", Connection.FpgaVersion);
+        }
+        finally
+        {
+            foreach (var (name, content) in original) Connection.SftpClient!.WriteAllBytes(boot + name, content);
+            Connection.SshClient!.RunCommand("rm -f /run/standin/state/reboot-requested; systemctl restart sapi");
         }
     }
 
