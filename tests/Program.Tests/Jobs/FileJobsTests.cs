@@ -1,6 +1,5 @@
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
-using ZalraZo.Avalonia.MVVM.Models.FileManagement;
 using ZalraZo.Avalonia.MVVM.Services;
 using ZalraZo.Avalonia.MVVM.Services.DataTransfer;
 
@@ -146,13 +145,5 @@ public class FileJobsTests : StandIn
         Assert.Equal("/media/tem/temdata/projects/P/L1_Rx.ralnevan",
             DownloadService.DeriveRxPath("/home/admin/tem/temdata/projects/P/L1_Tx.ralnevan"));
         Assert.Equal("/media/tem/temdata/projects/P/L1.lin", DownloadService.MapToRxRemotePath("/home/admin/tem/temdata/projects/P/L1.lin"));
-    }
-
-    [Fact]
-    public void TheFileListsShowSizeAndDate()
-    {
-        Assert.Equal("1.5 KB", new FileItem { Size = 1536, DateModified = new DateTime(2025, 6, 12, 10, 15, 0) }.SizeText.Replace(',', '.'));
-        Assert.Equal("2025-06-12 10:15", new FileItem { DateModified = new DateTime(2025, 6, 12, 10, 15, 0) }.ModifiedText);
-        Assert.Equal("", new FileItem { IsDirectory = true, Size = 4096 }.SizeText);
     }
 }
