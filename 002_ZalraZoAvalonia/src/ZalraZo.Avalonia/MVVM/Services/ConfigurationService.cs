@@ -124,10 +124,6 @@ public class ConfigurationService : IConfigurationService
 
     private readonly ISecurityService _securityService;
     private readonly SemaphoreSlim _fileLock = new(1, 1);
-    private readonly object _documentLock = new();
-
-    // The settings file as last read; keeps the entries AppConfiguration has no property for.
-    private JsonObject _document = new();
     private bool _isLoaded;
     private bool _settingsFileExisted;
 
@@ -181,11 +177,6 @@ public class ConfigurationService : IConfigurationService
                     .ConfigureAwait(false);
             }
 
-            lock (_documentLock)
-            {
-                _document = document;
-            }
-
             Configuration = configuration;
             _isLoaded = true;
         }
@@ -218,13 +209,7 @@ public class ConfigurationService : IConfigurationService
         await _fileLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            JsonObject document;
-            lock (_documentLock)
-            {
-                document = (JsonObject)_document.DeepClone();
-            }
-
-            Merge(document, JsonSerializer.SerializeToNode(Configuration, JsonOptions)!.AsObject());
+            var document = JsonSerializer.SerializeToNode(Configuration, JsonOptions)!.AsObject();
 
             if (Configuration.Security.EncryptPasswords && document["Connection"] is JsonObject connection)
             {
@@ -253,11 +238,6 @@ public class ConfigurationService : IConfigurationService
 
     public async Task ResetToDefaultsAsync()
     {
-        lock (_documentLock)
-        {
-            _document = new JsonObject();
-        }
-
         Configuration = new AppConfiguration();
         _isLoaded = true;
         ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs(string.Empty, Configuration));
@@ -278,10 +258,7 @@ public class ConfigurationService : IConfigurationService
 
         if (!TrySetValue(Configuration, path, value))
         {
-            lock (_documentLock)
-            {
-                SetNode(_document, path, JsonSerializer.SerializeToNode(value, JsonOptions));
-            }
+            throw new ArgumentException($"'{path}' names no setting.", nameof(path));
         }
 
         ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs(path, value));
@@ -297,18 +274,9 @@ public class ConfigurationService : IConfigurationService
 
         try
         {
-            if (TryGetValue(Configuration, path, out var value))
-            {
-                return value is null ? defaultValue : (T)ConvertValue(value, typeof(T))!;
-            }
-
-            JsonNode? node;
-            lock (_documentLock)
-            {
-                node = FindNode(_document, path)?.DeepClone();
-            }
-
-            return node is null ? defaultValue : node.Deserialize<T>(JsonOptions) ?? defaultValue;
+            return TryGetValue(Configuration, path, out var value) && value is not null
+                ? (T)ConvertValue(value, typeof(T))!
+                : defaultValue;
         }
         catch (Exception ex) when (ex is InvalidCastException or FormatException or JsonException or OverflowException or ArgumentException)
         {
@@ -530,56 +498,5 @@ public class ConfigurationService : IConfigurationService
         }
 
         return JsonSerializer.SerializeToNode(value, JsonOptions).Deserialize(type, JsonOptions);
-    }
-
-    private static JsonNode? FindNode(JsonObject root, string path)
-    {
-        JsonNode? node = root;
-        foreach (var segment in path.Split('.'))
-        {
-            var key = (node as JsonObject)?.Select(p => p.Key)
-                .FirstOrDefault(k => string.Equals(k, segment, StringComparison.OrdinalIgnoreCase));
-            node = key is null ? null : node![key];
-            if (node is null)
-            {
-                return null;
-            }
-        }
-
-        return node;
-    }
-
-    private static void SetNode(JsonObject root, string path, JsonNode? value)
-    {
-        var segments = path.Split('.');
-        var owner = root;
-        foreach (var segment in segments.Take(segments.Length - 1))
-        {
-            if (owner[segment] is not JsonObject child)
-            {
-                child = new JsonObject();
-                owner[segment] = child;
-            }
-
-            owner = child;
-        }
-
-        owner[segments[^1]] = value;
-    }
-
-    /// <summary>Copies <paramref name="source"/> into <paramref name="target"/>; nested objects are merged, other values replaced.</summary>
-    private static void Merge(JsonObject target, JsonObject source)
-    {
-        foreach (var (key, value) in source.ToList())
-        {
-            if (value is JsonObject sourceChild && target[key] is JsonObject targetChild)
-            {
-                Merge(targetChild, sourceChild);
-            }
-            else
-            {
-                target[key] = value?.DeepClone();
-            }
-        }
     }
 }
