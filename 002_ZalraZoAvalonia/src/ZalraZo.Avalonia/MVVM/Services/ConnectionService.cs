@@ -980,10 +980,8 @@ public class ConnectionService : IConnectionService
         }
         catch (JsonException)
         {
-            var fields = (message.MsgObject as StatusMsg)?.Status;
-            return new SapiStatus(fields != null, fields?.InstrumentType ?? string.Empty, fields?.BoxID.ToString() ?? string.Empty,
-                fields?.SAPIVersion ?? string.Empty, fields?.FirmwareVersion ?? string.Empty,
-                fields?.LicenseExpiration.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? string.Empty);
+            // 001's decoder could not read it either (its MsgObject is null then).
+            return new SapiStatus(false, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
         }
     }
 }
