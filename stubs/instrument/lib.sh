@@ -13,11 +13,10 @@ internet() {
   local ssid; ssid=$(cat "$S/state/wifi" 2>/dev/null) || { echo offline; return; }
   printf '%s\n' "$NETWORKS" | awk -v s="$ssid" '$1 == s { print $3; found = 1 } END { if (!found) print "offline" }'
 }
-# Hosts of the instrument's own network (itself, its peer node, its FPGA board) answer unless listed
-# in state/offline-hosts; any other host is on the internet.
+# The stand-in's own hosts (itself, its peer node, its FPGA board: 127.x) answer; private-range addresses
+# (no host of the stand-in) never; any other host is on the internet.
 reachable() {
-  grep -qxF -- "$1" "$S/state/offline-hosts" 2>/dev/null && return 1
-  case $1 in 127.*|localhost|10.*|192.168.*|172.1[6-9].*|172.2[0-9].*|172.3[01].*) return 0;; esac
+  case $1 in 127.*|localhost) return 0;; 10.*|192.168.*|172.1[6-9].*|172.2[0-9].*|172.3[01].*) return 1;; esac
   [ "$(internet)" = online ]
 }
 # The USB serial devices plugged into the stand-in (node vid pid vendor model serial): fifos in its own

@@ -35,8 +35,8 @@ for p in "$R"/media/tem/temdata/projects/*/; do mkdir -p "$p/Logs"; done   # an 
 S=$R/run/standin
 mkdir -p "$R/tmp" "$R/root" "$R/run/sshd" "$R/media/tem/temdata/maps" "$S/state" "$S/log" "$S/keys"
 cp -r "$HERE/commands" "$HERE/lib.sh" "$HERE/sapi_responder.py" "$HERE/rx-shell" "$S/"
-mkdir -p "$S/rx/media/tem/temdata/projects"; cp -r "$HERE/tree/media/tem/teminstrument" "$S/rx/media/tem/"   # the peer node's own /media (rx-shell)
-for n in poweroff shutdown halt; do ln -s reboot "$S/commands/$n"; done
+mkdir -p "$S/rx/media/tem/temdata/projects"; cp -r "$HERE/tree/media/tem/teminstrument" "$S/rx/media/tem/"; cp -r "$HERE/tree/run" "$S/rx/"   # the peer node's own /media and boot partition (rx-shell)
+ln -s reboot "$S/commands/poweroff"
 cp "$RUN/keys/ssh_host_ed25519_key" "$S/keys/"
 crypt() { perl -e 'print crypt($ARGV[0], "\$6\$" . join("", map { ("a".."z")[rand 26] } 1..16) . "\$")' "$1"; }
 grep -v '^\(admin\|root\):' /etc/passwd > "$R/etc/passwd"; echo "root:x:0:0:root:/root:/run/standin/rx-shell" >> "$R/etc/passwd"; echo "admin:x:$uid:$uid:Instrument stand-in:/home/admin:/bin/bash" >> "$R/etc/passwd"

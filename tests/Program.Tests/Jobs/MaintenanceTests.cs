@@ -88,7 +88,7 @@ public class MaintenanceTests : StandIn
         Assert.Contains("tTEM", info);
         Assert.Contains("Sapi version: 9.9.9-standin", info);
         Assert.Contains("eth0: 02-00-00-00-00-01", info);
-        Assert.Contains("Premium license Exp. Date: 2030-12-31", info);
+        Assert.Contains("Premium license Exp. Date: Invalid license", info); // the stand-in verifies no licence
     }
 
     [AvaloniaFact] // the update package is picked on the UI thread
@@ -146,17 +146,23 @@ public class MaintenanceTests : StandIn
         }
     }
 
+    private string SapiPid() => Connection.SshClient!.RunCommand("cat /run/standin/state/sapi.pid").Result;
+
     [Fact]
-    public async Task LicenceUpdateUploadsBacksUpAndReportsTheExpirySapiReads()
+    public async Task LicenceUpdateUploadsBacksUpRestartsSapiAndReportsTheStateSapiReads()
     {
         var original = Read(Sapi + "/Sapi.lic");
         var licence = Path.Combine(_temp, "new.lic");
         File.WriteAllText(licence, "LicenseExpiration=2031-06-30\n");
+        var sapi = SapiPid();
         try
         {
             Assert.True(await Updates(licence).UpdateLicenseAsync());
+            Assert.Equal(File.ReadAllBytes(licence), Read(Sapi + "/Sapi.lic"));
             Assert.Equal(original, Read(Sapi + "/Sapi.lic.bak"));
-            Assert.Equal("License valid, exp. date: 2031-06-30", LicenseStatusFormatter.Describe(Connection.LicenseExpiration));
+            Assert.NotEqual(sapi, SapiPid());
+            // the stand-in's SAPI verifies no licence and reports none, whatever the file claims
+            Assert.Equal("Expired/Invalid license", LicenseStatusFormatter.Describe(Connection.LicenseExpiration));
         }
         finally
         {

@@ -73,10 +73,23 @@ public class NetworkTests : StandIn
         Assert.Equal($"Connected to StandIn-Lab.{Environment.NewLine}{Environment.NewLine}Internet: available.", Assert.Single(_messages.Shown));
     }
 
+    [Fact]
+    public async Task WiFiWithoutThePasswordOfASecuredNetworkIsNotJoined()
+    {
+        await KeepingAsync(WiFiState, async () =>
+        {
+            var network = new NetworkService(Connection, new Choose("StandIn-Lab", ""), new MaintenanceTests.RunningProgress(), _messages);
+            Assert.False(await network.ConnectToInternetAsync());
+            Assert.DoesNotContain("StandIn-Lab", Connection.SshClient!.RunCommand("nmcli device status").Result);
+        });
+        Assert.Equal("Failed to connect to StandIn-Lab.", Assert.Single(_messages.Shown));
+    }
+
     [AvaloniaFact]
     public async Task TeamViewerIdIsReadFromTheInstrument()
     {
-        Assert.Equal("1234567890", await Network(new Choose("", "")).GetTeamviewerIDAsync());
+        var id = Connection.SftpClient!.ReadAllText("/run/standin/teamviewer.conf").Split(" = ")[^1].Trim();
+        Assert.Equal(id, await Network(new Choose("", "")).GetTeamviewerIDAsync());
     }
 
     [Fact]

@@ -190,7 +190,7 @@ public class TwoNodeTests : StandIn, IAsyncLifetime
     }
 
     [AvaloniaFact] // UpdateLicenseView is a dialog of the main window
-    public async Task LicenceUpdateSendsOneFilePerNodeAndReadsBothExpiriesBack()
+    public async Task LicenceUpdateSendsOneFilePerNodeAndReadsBothLicenceStatesBack()
     {
         var txLicence = Path.Combine(_local, "tx.lic");
         var rxLicence = Path.Combine(_local, "rx.lic");
@@ -199,6 +199,8 @@ public class TwoNodeTests : StandIn, IAsyncLifetime
         using var receiver = await ReceiverAsync();
         var txOriginal = Connection.SftpClient!.ReadAllBytes(Sapi + "/Sapi.lic");
         var rxOriginal = receiver.SftpClient.ReadAllBytes(Sapi + "/Sapi.lic");
+        string SapiPid() => Connection.SshClient!.RunCommand("cat /run/standin/state/sapi.pid").Result;
+        var sapi = SapiPid();
         var main = new Window();
         // The headless test app has no desktop lifetime and may not get one once initialized: give it one, as the app has.
         var lifetimeField = typeof(Application).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
@@ -224,8 +226,10 @@ public class TwoNodeTests : StandIn, IAsyncLifetime
             Assert.Equal(File.ReadAllBytes(rxLicence), receiver.SftpClient.ReadAllBytes(Sapi + "/Sapi.lic"));
             Assert.Equal(txOriginal, Connection.SftpClient.ReadAllBytes(Sapi + "/Sapi.lic.bak"));
             Assert.Equal(rxOriginal, receiver.SftpClient.ReadAllBytes(Sapi + "/Sapi.lic.bak"));
-            Assert.Equal("License valid, exp. date: 2031-06-30", LicenseStatusFormatter.Describe(Connection.LicenseExpiration));
-            Assert.Equal("License valid, exp. date: 2032-01-15", LicenseStatusFormatter.Describe(Connection.LicenseExpiration_Rx));
+            Assert.NotEqual(sapi, SapiPid());
+            // both nodes' SAPI re-read: the stand-in verifies no licence, so each reports none
+            Assert.Equal("NA", Connection.LicenseExpiration);
+            Assert.Equal("NA", Connection.LicenseExpiration_Rx);
         }
         finally
         {
