@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ZalraZo.Avalonia.MVVM.ViewModels;
 using ZalraZo.Avalonia.MVVM.Views;
@@ -26,5 +27,19 @@ public class MainWindowTests
         Assert.NotNull(window.FindControl<ListBox>("RemoteFilesListBox"));
         Assert.Equal("Name", window.FindControl<Button>("LocalNameHeaderButton")!.Content);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void CopyInfoShowsWhetherTheCopyWorked()
+    {
+        var model = new CustomMessageBoxViewModel("Instrument Info", "Info: Connected instrument type: tTEM");
+        var box = new CustomMessageBoxView(model);
+        box.Show();
+        model.CopyCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        // the headless test app has no main window, so no clipboard; the line has room to show it
+        Assert.Contains(box.GetLogicalDescendants().OfType<TextBlock>(), t => t.IsVisible && t.Bounds.Height > 0 && t.Text == "Clipboard not available");
+        box.Close();
     }
 }

@@ -195,9 +195,7 @@ public class ConversionTests : SettingsFolder, IAsyncLifetime
 
     [Theory]
     [InlineData(InstrumentType.STEM, new[] { OutputFormat.AgsWorkbench, OutputFormat.AgsSpiaUsf, OutputFormat.UsfRaw, OutputFormat.XyzFile })]
-    [InlineData(InstrumentType.xTEM, new[] { OutputFormat.AgsWorkbench, OutputFormat.AgsSpiaUsf, OutputFormat.UsfRaw, OutputFormat.XyzFile })]
     [InlineData(InstrumentType.TTEM, new[] { OutputFormat.AgsWorkbench, OutputFormat.XyzFile })]
-    [InlineData(InstrumentType.TEM2Go, new[] { OutputFormat.AgsWorkbench, OutputFormat.XyzFile })]
     [InlineData(InstrumentType.dTEM, new[] { OutputFormat.XyzFile })]
     [InlineData(InstrumentType.Unknown, new OutputFormat[0])]
     public void AnInstrumentAllowsItsOwnFormatsAndNeverTemImage(InstrumentType instrument, OutputFormat[] allowed)

@@ -95,12 +95,14 @@ public class MaintenanceTests : StandIn
     public async Task SapiUpdateReplacesTheBinaryAndRefusesAPackageForAnotherArchitecture()
     {
         var original = Read(Sapi + "/Sapi");
+        // the stand-in's machine: a package for it is accepted, one for the other architecture refused
+        var arm = Connection.SshClient!.RunCommand("uname -m").Result.Trim() is "aarch64" or "arm64";
         try
         {
-            Assert.False(await Updates(SapiPackage(0xB7, "1.0-arm")).UpdateSapiAsync());
+            Assert.False(await Updates(SapiPackage(arm ? (ushort)0x3E : (ushort)0xB7, "1.0-other")).UpdateSapiAsync());
             Assert.Equal(original, Read(Sapi + "/Sapi"));
 
-            Assert.True(await Updates(SapiPackage(0x3E, "9.9.10-test")).UpdateSapiAsync());
+            Assert.True(await Updates(SapiPackage(arm ? (ushort)0xB7 : (ushort)0x3E, "9.9.10-test")).UpdateSapiAsync());
             await Connection.GetAllApiVersionInfoAsync();
             Assert.Equal("9.9.10-test", Connection.SapiVersion);
         }
