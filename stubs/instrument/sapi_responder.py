@@ -50,9 +50,9 @@ RX_STATUS = dict(STATUS, TxRx="R", SAPIVersion=mark(RX + SAPI + "/Sapi", "SAPI_V
 def error(message, code=1):
     return {"Error": {"Message": message, "Code": code, "SubCode": 0}}
 
-def answer(kind, node):
+def answer(kind, status):
     if kind == "StatusRequest":
-        return {"Status": RX_STATUS if node else STATUS}
+        return {"Status": status}
     return error("%s is not supported by the instrument stand-in" % kind)
 
 class Handler(socketserver.BaseRequestHandler):
@@ -68,7 +68,7 @@ class Handler(socketserver.BaseRequestHandler):
                 try:
                     message = json.loads(raw.decode("utf-8"))
                     kind, _ = next(iter(message.items()))
-                    reply = answer(kind, self.server.node)
+                    reply = answer(kind, self.server.status)
                 except (ValueError, StopIteration, AttributeError):
                     reply = error("Malformed JSON object")
                 self.request.sendall(json.dumps(reply).encode("utf-8") + b"[EOJO]")
@@ -79,16 +79,15 @@ class Server(socketserver.ThreadingTCPServer):
 
 ini_text = read(SAPI + "/Sapi.ini")
 servers = []
-for section, node in (("Instrument", None), ("Remote", "R")):
+for section, status in (("Instrument", STATUS), ("Remote", RX_STATUS)):
     host, port = ini(ini_text, section, "IP"), ini(ini_text, section, "Port") or "5000"
     if not host:
         continue
     if not host.startswith("127."):
         sys.exit("sapi_responder: Sapi.ini names %s; the stand-in listens only on loopback addresses" % host)
     server = Server((host, int(port)), Handler)
-    server.node = node
+    server.status = status
     servers.append(server)
-    status = RX_STATUS if node else STATUS
     print("sapi_responder: %s box %s, SAPI %s, firmware %s, no licence; listening on %s:%s as [%s]"
           % (TYPE, status["BoxID"], status["SAPIVersion"], status["FirmwareVersion"], host, port, section), flush=True)
 for server in servers[1:]:

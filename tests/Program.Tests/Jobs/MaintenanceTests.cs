@@ -148,8 +148,6 @@ public class MaintenanceTests : StandIn
         }
     }
 
-    private string SapiPid() => Connection.SshClient!.RunCommand("cat /run/standin/state/sapi.pid").Result;
-
     [Fact]
     public async Task LicenceUpdateUploadsBacksUpRestartsSapiAndReportsTheStateSapiReads()
     {

@@ -22,4 +22,7 @@ public class StandIn : SettingsFolder, IAsyncLifetime
     }
 
     public async Task DisposeAsync() => await Connection.DisconnectAsync();
+
+    /// <summary>The process id of the stand-in's SAPI; a restart changes it.</summary>
+    protected string SapiPid() => Connection.SshClient!.RunCommand("cat /run/standin/state/sapi.pid").Result;
 }

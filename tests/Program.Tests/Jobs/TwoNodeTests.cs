@@ -199,7 +199,6 @@ public class TwoNodeTests : StandIn, IAsyncLifetime
         using var receiver = await ReceiverAsync();
         var txOriginal = Connection.SftpClient!.ReadAllBytes(Sapi + "/Sapi.lic");
         var rxOriginal = receiver.SftpClient.ReadAllBytes(Sapi + "/Sapi.lic");
-        string SapiPid() => Connection.SshClient!.RunCommand("cat /run/standin/state/sapi.pid").Result;
         var sapi = SapiPid();
         var main = new Window();
         // The headless test app has no desktop lifetime and may not get one once initialized: give it one, as the app has.
