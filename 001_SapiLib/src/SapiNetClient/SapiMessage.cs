@@ -51,12 +51,18 @@ namespace SAPI_Lib.Message
                 var leftValue = field.GetValue(this);
                 var rightValue = field.GetValue(other);
 
+                if (leftValue is null && rightValue is null)
+                {
+                    continue;
+                }
+
                 if (rightValue is null)
                 {
                     return false;
                 }
 
-                if (leftValue is null || leftValue.Equals(rightValue) == false)
+                if (leftValue is null || (leftValue.Equals(rightValue) == false
+                    && JsonConvert.SerializeObject(leftValue) != JsonConvert.SerializeObject(rightValue)))
                 {
                     return false;
                 }
