@@ -555,6 +555,12 @@ namespace ZalraZo.Avalonia.MVVM.Services
 
             try
             {
+                // Same as DeleteRemoteFileAsync: refuse to delete known top-level remote data roots.
+                if (IsProtectedRemotePath(path))
+                {
+                    return false;
+                }
+
                 var sftpClient = _connectionService.SftpClient;
                 await Task.Run(() => DeleteDirectoryRecursively(sftpClient, path));
 
