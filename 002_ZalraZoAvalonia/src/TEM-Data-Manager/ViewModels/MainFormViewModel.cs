@@ -718,7 +718,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
 
                 if (downloadResult is not null && downloadResult.FilesLanded)
                 {
-                    await ValidateDownloadedLinFilesAsync(downloadItems, instrumentTypeAtStart).ConfigureAwait(false);
+                    await ValidateDownloadedLinFilesAsync(downloadItems, instrumentTypeAtStart);
 
                     await RefreshLocalFilesAsync();
 
@@ -729,8 +729,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
                     if (!string.IsNullOrWhiteSpace(pathToPersist))
                     {
                         await _configurationService
-                            .UpdateSettingAsync("Directories.LastLocalDataConversionDirectory", pathToPersist)
-                            .ConfigureAwait(false);
+                            .UpdateSettingAsync("Directories.LastLocalDataConversionDirectory", pathToPersist);
                     }
 
                     var projectFolderForConversion = string.IsNullOrWhiteSpace(pathToPersist)
