@@ -39,8 +39,8 @@ public static class OutputFormatExtensions
         switch (title)
         {
             case "TEMimage": format = OutputFormat.TEMimage; return true;
-            case "AGS Workbench": format = OutputFormat.AgsWorkbench; return true;
-            case "AGS SPIA, USF": format = OutputFormat.AgsSpiaUsf; return true;
+            case "AGS Workbench": case "AGS Workbench format": format = OutputFormat.AgsWorkbench; return true;
+            case "AGS SPIA, USF": case "AGS SPIA, USF format": format = OutputFormat.AgsSpiaUsf; return true;
             case "USF-raw": format = OutputFormat.UsfRaw; return true;
             case "xyz-file": format = OutputFormat.XyzFile; return true;
             default: format = OutputFormat.TEMimage; return false;
