@@ -2767,7 +2767,7 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
 
         internal static string NormalizeProjectName(string? value)
         {
-            return new string(value!
+            return new string((value ?? string.Empty)
                 .Where(char.IsLetterOrDigit)
                 .Select(char.ToLowerInvariant)
                 .ToArray());
