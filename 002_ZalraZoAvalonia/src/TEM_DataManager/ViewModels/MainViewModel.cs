@@ -81,10 +81,11 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
 
             // Simulate data refresh
             System.Threading.Tasks.Task.Delay(1000).ContinueWith(_ =>
-            {
-                IsBusy = false;
-                StatusMessage = "Refresh completed";
-            });
+                global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                {
+                    IsBusy = false;
+                    StatusMessage = "Refresh completed";
+                }));
         }
 
         private bool CanExecuteRefresh(object parameter)
