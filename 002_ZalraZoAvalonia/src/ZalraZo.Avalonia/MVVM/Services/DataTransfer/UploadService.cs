@@ -317,7 +317,6 @@ public class UploadService : IUploadService, IService
         {
             ReportProgress("Error: " + ex.Message, fileName, fileIndex, totalFiles, 0, CalculateOverallPercent(fileIndex, totalFiles, 0));
             _itemFailures.Add(new TransferItemFailure(localPath, FirstLine(ex.Message), TransferItemFailureKind.TransferFailed));
-            throw;
         }
     }
 
@@ -402,7 +401,11 @@ public class UploadService : IUploadService, IService
                 while (!pendingResult.IsCompleted)
                 {
                     if (cancellationToken.IsCancellationRequested)
+                    {
+                        if (pendingResult is Renci.SshNet.Sftp.SftpUploadAsyncResult uploadAsyncResult)
+                            uploadAsyncResult.IsUploadCanceled = true;
                         break;
+                    }
                     System.Threading.Thread.Sleep(50);
                 }
             }, CancellationToken.None).ConfigureAwait(false);
@@ -416,9 +419,9 @@ public class UploadService : IUploadService, IService
                 {
                     sftpClient.EndUploadFile(asyncResult);
                 }
-                catch (Exception)
+                catch (Exception) when (cancellationToken.IsCancellationRequested)
                 {
-                    // Ignore errors during cleanup
+                    // Ignore errors during cleanup after cancellation
                 }
             }
 
