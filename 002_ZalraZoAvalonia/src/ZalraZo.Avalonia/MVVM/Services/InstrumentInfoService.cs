@@ -334,7 +334,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
                 }
 
                 SshClient sshClient = _connectionService.SshClient;
-                string relayCommand = $"ssh -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -o ConnectTimeout=5 root@{peerHost} ip -o link show";
+                string relayCommand = $"ssh -o StrictHostKeyChecking=accept-new -o ConnectTimeout=5 root@{peerHost} ip -o link show";
                 string output = await Task.Run(() =>
                 {
                     SshCommand command = sshClient.CreateCommand(relayCommand);
