@@ -150,6 +150,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
 
@@ -220,6 +221,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
                 return calibrations;
