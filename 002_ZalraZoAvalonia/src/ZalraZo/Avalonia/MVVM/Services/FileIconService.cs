@@ -96,7 +96,8 @@ namespace ZalraZo.Avalonia.MVVM.Services
             // Cache the result
             lock (_cacheLock)
             {
-                _iconCache[extension] = icon!;
+                if (icon != null)
+                    _iconCache[extension] = icon;
             }
 
             return icon ?? GetDefaultIcon(false);
