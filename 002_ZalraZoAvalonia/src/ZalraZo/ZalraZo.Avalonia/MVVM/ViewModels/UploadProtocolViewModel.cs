@@ -51,7 +51,7 @@ public class UploadProtocolViewModel : ViewModelBase
         RemoveProtocolCommand = new AsyncRelayCommand(ExecuteRemoveProtocolAsync, CanExecuteRemoveProtocol);
         RefreshProtocolsCommand = new AsyncRelayCommand(ExecuteRefreshProtocolsAsync);
 
-        _ = Task.Run(async () =>
+        _ = Dispatcher.UIThread.InvokeAsync(async () =>
         {
             await InitializeAsync();
         });
