@@ -83,6 +83,7 @@ internal static class StagedWrite
             throw new IOException($"'{finalRemotePath}' already exists on the instrument.");
 
         var partialPath = GetRemotePartialPath(finalRemotePath);
+        var destinationRemoved = false;
 
         try
         {
@@ -92,7 +93,10 @@ internal static class StagedWrite
             await uploadToPath(partialPath, cancellationToken).ConfigureAwait(false);
 
             if (remoteExists(finalRemotePath))
+            {
                 remoteDelete(finalRemotePath);
+                destinationRemoved = true;
+            }
 
             remoteRename(partialPath, finalRemotePath);
         }
@@ -100,7 +104,7 @@ internal static class StagedWrite
         {
             try
             {
-                if (remoteExists(partialPath))
+                if (!destinationRemoved && remoteExists(partialPath))
                     remoteDelete(partialPath);
             }
             catch
