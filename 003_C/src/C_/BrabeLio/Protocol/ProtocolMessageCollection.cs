@@ -55,7 +55,7 @@ namespace BrabeLio.Protocol
         public static bool operator false(ProtocolMessage m) => !m.IsSuccess();
         public static implicit operator bool(ProtocolMessage m) => m.IsSuccess();
         public bool IsWarning() => MessageType == Type.ValidationWarning;
-        public bool IsError() => MessageType == Type.OptionError;
+        public bool IsError() => MessageType == Type.OptionError || MessageType == Type.SectionError;
         public bool IsSuccess() => MessageType == Type.Success;
         public static ProtocolMessage Empty() => new ProtocolMessage();
 
