@@ -78,7 +78,7 @@ namespace BrabeLio.RALNEVAN
         public char Read16BitChar()
         {
 
-            return Convert.ToChar(ReadInt16());
+            return (char)ReadUInt16();
         }
     }
 }
