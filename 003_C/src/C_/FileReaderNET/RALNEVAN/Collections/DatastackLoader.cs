@@ -29,8 +29,16 @@ namespace FileReaderNET.RALNEVAN.Collections
 
         private IEnumerable<Datastack> ReadDatastacks()
         {
-            while(!_loaded)
+            int i = 0;
+            while(true)
             {
+                if (i < _loadedList.Count)
+                {
+                    yield return _loadedList[i++];
+                    continue;
+                }
+                if (_loaded)
+                    yield break;
                 Datastack d;
                 try
                 {
@@ -42,7 +50,7 @@ namespace FileReaderNET.RALNEVAN.Collections
                     yield break;
                 }
                 _loadedList.Add(d);
-                yield return _loadedList.Last();
+                yield return _loadedList[i++];
             }
         }
     }
