@@ -91,8 +91,16 @@ namespace FileReaderNET.RALNEVAN
             writer.Write(this.COG);
             writer.Write(this.Lock);
             writer.Write(this.Mode);
-            writer.Write(this.Latitude);
-            writer.Write(this.Longitude);
+            if (major_file_version == 4 && minor_file_version < 1)
+            {
+                writer.Write((float)this.Latitude);
+                writer.Write((float)this.Longitude);
+            }
+            else
+            {
+                writer.Write(this.Latitude);
+                writer.Write(this.Longitude);
+            }
             writer.Write(this.Altitude);
 
             if (major_file_version < 4 || (major_file_version == 4 && minor_file_version < 3))
