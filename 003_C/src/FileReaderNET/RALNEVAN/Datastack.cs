@@ -43,7 +43,7 @@ namespace BrabeLio.RALNEVAN
                 NS = reader.Read16BitChar();
                 EW = reader.Read16BitChar();
             }
-            else if (major_file_version < 4 || major_file_version == 4 && minor_file_version < 1)
+            if (major_file_version < 4 || major_file_version == 4 && minor_file_version < 1)
             {
                 this.Latitude = reader.ReadSingle();
                 this.Longitude = reader.ReadSingle();
@@ -89,8 +89,16 @@ namespace BrabeLio.RALNEVAN
             writer.Write(this.COG);
             writer.Write(this.Lock);
             writer.Write(this.Mode);
-            writer.Write(this.Latitude);
-            writer.Write(this.Longitude);
+            if (major_file_version == 4 && minor_file_version < 1)
+            {
+                writer.Write((float)this.Latitude);
+                writer.Write((float)this.Longitude);
+            }
+            else
+            {
+                writer.Write(this.Latitude);
+                writer.Write(this.Longitude);
+            }
             writer.Write(this.Altitude);
             if (major_file_version < 4 || (major_file_version == 4 && minor_file_version < 3))
             {
