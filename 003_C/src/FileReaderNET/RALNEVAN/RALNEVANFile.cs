@@ -213,8 +213,15 @@ namespace BrabeLio.RALNEVAN
 
             private IEnumerable<Datastack> ReadDatastacks()
             {
-                while (!_Loaded)
+                int index = 0;
+                while (true)
                 {
+                    if (index < _LoadedList.Count)
+                    {
+                        yield return _LoadedList[index++];
+                        continue;
+                    }
+                    if (_Loaded) yield break;
                     Datastack datastack = null;
                     try
                     {
@@ -231,7 +238,6 @@ namespace BrabeLio.RALNEVAN
                     if (datastack != null)
                     {
                         _LoadedList.Add(datastack);
-                        yield return datastack;
                     }
                 }
             }
