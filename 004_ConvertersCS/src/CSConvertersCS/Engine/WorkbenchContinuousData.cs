@@ -265,6 +265,13 @@ internal static class WorkbenchContinuousData
                 P.WaterDepthRxTxCen = lag.WaterDepth;
                 P.Inuse = lag.Inuse;
             }
+            else
+            {
+                P.TopoRxTxCen = P.GpsAlt.Select(a => a - gpsXyz.Z).ToArray();
+                P.WaterDepthRxTxCen = P.WaterDepth.ToArray();
+                P.Inuse = new bool[P.GpsAlt.Count];
+                Array.Fill(P.Inuse, true);
+            }
         }
 
         if (P.Inuse.Length == 0 || !P.Inuse.Any(b => b))
