@@ -106,7 +106,7 @@ public static class Lag
                     dist += utmDist[k - nposdist];
                 }
 
-                if (k - nposdist < 0)
+                if (k - nposdist < 0 || k - nposdist + 1 >= n)
                     continue;
 
                 var xA = utmXin[k - nposdist];
@@ -121,8 +121,8 @@ public static class Lag
                 topoOut[k] = tA + frac * (tB - tA);
                 if (floatEm)
                 {
-                    double wA = waterDepth[k - nposdist];
-                    double wB = waterDepth[k - nposdist + 1];
+                    double wA = waterDepth[forward ? n - 1 - (k - nposdist) : k - nposdist];
+                    double wB = waterDepth[forward ? n - 2 - (k - nposdist) : k - nposdist + 1];
                     waterDepthOut[k] = wA + frac * (wB - wA);
                 }
 
