@@ -49,7 +49,9 @@ public sealed class XyzWriter
         }
 
         _maxGates = Math.Max(_nLm, _nHm);
-        _maxGates_ST1 = Math.Max(header.Gate.LM_ChA_GateNum, header.Gate.HM_ChA_GateNum);
+        _maxGates_ST1 = channel == 'B'
+            ? Math.Max(header.Gate.LM_ChB_GateNum, header.Gate.HM_ChB_GateNum)
+            : Math.Max(header.Gate.LM_ChA_GateNum, header.Gate.HM_ChA_GateNum);
     }
 
     private static double[] ToDouble(float[] values)
@@ -147,12 +149,13 @@ public sealed class XyzWriter
         w.Write("\n\n");
 
         var gt = _header.ProcessedGateTimes;
-        double[] lmOpen = Scale(gt.LM_ChA_OpenTime, 1e-6);
-        double[] lmCenter = Scale(gt.LM_ChA_CenterTime, 1e-6);
-        double[] lmClose = Scale(gt.LM_ChA_CloseTime, 1e-6);
-        double[] hmOpen = Scale(gt.HM_ChA_OpenTime, 1e-6);
-        double[] hmCenter = Scale(gt.HM_ChA_CenterTime, 1e-6);
-        double[] hmClose = Scale(gt.HM_ChA_CloseTime, 1e-6);
+        bool chB = _channel == 'B';
+        double[] lmOpen = Scale(chB ? gt.LM_ChB_OpenTime : gt.LM_ChA_OpenTime, 1e-6);
+        double[] lmCenter = Scale(chB ? gt.LM_ChB_CenterTime : gt.LM_ChA_CenterTime, 1e-6);
+        double[] lmClose = Scale(chB ? gt.LM_ChB_CloseTime : gt.LM_ChA_CloseTime, 1e-6);
+        double[] hmOpen = Scale(chB ? gt.HM_ChB_OpenTime : gt.HM_ChA_OpenTime, 1e-6);
+        double[] hmCenter = Scale(chB ? gt.HM_ChB_CenterTime : gt.HM_ChA_CenterTime, 1e-6);
+        double[] hmClose = Scale(chB ? gt.HM_ChB_CloseTime : gt.HM_ChA_CloseTime, 1e-6);
 
         if (_saveType_file == 1)
         {
