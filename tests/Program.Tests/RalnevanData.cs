@@ -4,7 +4,7 @@ using FileReaderNET.RALNEVAN;
 
 namespace Program.Tests;
 
-/// <summary>Writes small version 4.4 .ralnevan files (save type 2) with 003's RALNEVANWriter, field by field in the order the reader reads them.</summary>
+/// <summary>Writes small version 4.4 (or 4.0) .ralnevan files (save type 2) with 003's RALNEVANWriter, field by field in the order the reader reads them.</summary>
 public static class RalnevanData
 {
     public record Stack(bool HighMoment, char Channel, DateTime Time, float[] Data, bool GpsLock = true, double Latitude = 56.1, double Longitude = 10.2);
@@ -35,12 +35,12 @@ public static class RalnevanData
         "[InstrumentInfo]", "InstrumentID=T042", "InstrumentType=" + instrumentType, "SampleRateInMHz=4", "SAPIVersion=1.2.3",
         "LM_GateTimeShift=0", "LM_DataFactor=1", "HM_GateTimeShift=0", "HM_DataFactor=1", "ADC2Volt=1e-06", "LateTimeGateAmpFactor=1", "ControllerVersion=1.0", "");
 
-    public static void Write(string path, string protocol, char txRx, IEnumerable<Stack> stacks)
+    public static void Write(string path, string protocol, char txRx, IEnumerable<Stack> stacks, byte minorVersion = 4)
     {
         using var writer = new RALNEVANWriter(File.Create(path));
         writer.Write((byte)4);
-        writer.Write((byte)4);
-        writer.WriteString("VERSION 4.4");
+        writer.Write(minorVersion);
+        writer.WriteString($"VERSION 4.{minorVersion}");
         writer.WriteString(protocol);
         writer.Write(2u);
         writer.Write((byte)1);
@@ -56,14 +56,16 @@ public static class RalnevanData
             writer.Write(10u);
             writer.Write(true);
             writer.Write(12.5f);
-            for (int g = 0; g < 4; g++)
+            for (int g = 0; g < (minorVersion < 3 ? 2 : 4); g++)
             {
                 writer.Write((ulong)(s.Time - DateTime.UnixEpoch).TotalMicroseconds);
                 writer.Write(1f); writer.Write(90f); writer.Write(s.GpsLock); writer.Write((byte)1);
-                writer.Write(s.Latitude); writer.Write(s.Longitude); writer.Write(30f);
-                writer.Write((byte)9); writer.Write((byte)1);
+                if (minorVersion < 1) { writer.Write((float)s.Latitude); writer.Write((float)s.Longitude); }
+                else { writer.Write(s.Latitude); writer.Write(s.Longitude); }
+                writer.Write(30f);
+                if (minorVersion >= 3 || g == 1) { writer.Write((byte)9); writer.Write((byte)1); }
             }
-            for (int a = 0; a < 4; a++) writer.Write(0d);
+            for (int a = 0; a < (minorVersion < 3 ? 0 : 4); a++) writer.Write(0d);
             writer.Write(7u);
             writer.Write(new byte[4]);
             writer.Write(24f); writer.Write(24f); writer.Write(24f); writer.Write(s.HighMoment ? 20f : 2f);

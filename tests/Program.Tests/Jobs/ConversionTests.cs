@@ -56,13 +56,13 @@ public class ConversionTests : SettingsFolder, IAsyncLifetime
         return project;
     }
 
-    /// <summary>A tTEM project: one continuous file along a line, receiver 9.3 m behind the transmitter.</summary>
-    private string TtemProject(string instrumentType = "tTEM")
+    /// <summary>A tTEM project: one continuous file along a line, transmitter at txPos, by default 9.3 m ahead of the receiver.</summary>
+    private string TtemProject(string instrumentType = "tTEM", string txPos = "9.3,0,0.5")
     {
         string project = Path.Combine(Folder, "data", "Line");
         string date = Path.Combine(project, "20260504");
         Directory.CreateDirectory(date);
-        RalnevanData.Write(Path.Combine(date, "Line_0001.ralnevan"), RalnevanData.Protocol(instrumentType, txPos: "9.3,0,0.5"), 'R', Enumerable.Range(0, 8).Select(i =>
+        RalnevanData.Write(Path.Combine(date, "Line_0001.ralnevan"), RalnevanData.Protocol(instrumentType, txPos: txPos), 'R', Enumerable.Range(0, 8).Select(i =>
             new RalnevanData.Stack(i % 2 == 1, 'A', T0.AddSeconds(i), new[] { 0.5f, 0.25f, 0.125f }, Latitude: 56.1 + i * 1e-4)));
         return project;
     }
@@ -97,10 +97,12 @@ public class ConversionTests : SettingsFolder, IAsyncLifetime
         Assert.Equal((1, 1, 100.0), (last.Current, last.Total, last.Percentage));
     }
 
-    [Fact]
-    public async Task AgsWorkbenchOfAContinuousFileWritesItsImportBesideIt()
+    [Theory]
+    [InlineData("9.3,0,0.5")]
+    [InlineData("0,0,0.5")]   // the loop centred under the GPS antenna: no lag to correct
+    public async Task AgsWorkbenchOfAContinuousFileWritesItsImportBesideIt(string txPos)
     {
-        string project = TtemProject();
+        string project = TtemProject(txPos: txPos);
 
         var summary = await Convert(project, OutputFormat.AgsWorkbench);
 

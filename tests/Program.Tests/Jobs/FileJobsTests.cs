@@ -81,6 +81,18 @@ public class FileJobsTests : StandIn
             var refused = await upload.UploadAsync(new Queue<Tuple<string, string, bool>>(new[] { Tuple.Create(Path.Combine(_local, "a.txt"), $"{project}/Maps/a.txt", false) }));
             Assert.False(refused.Succeeded);
             Assert.False(Connection.SftpClient.Exists($"{project}/Maps/a.txt"));
+
+            // a file the instrument refuses to take is reported with the instrument's reason; the rest of the batch goes on
+            Connection.SftpClient.CreateDirectory($"{project}/ReadOnly");
+            Connection.SftpClient.ChangePermissions($"{project}/ReadOnly", 555);
+            var batch = await upload.UploadAsync(new Queue<Tuple<string, string, bool>>(new[]
+            {
+                Tuple.Create(Path.Combine(_local, "a.txt"), $"{project}/ReadOnly/a.txt", false),
+                Tuple.Create(Path.Combine(_local, "b.txt"), $"{project}/c.txt", false),
+            }));
+            Assert.Equal((UploadFailureKind.Incomplete, 1), (batch.FailureKind, batch.FilesUploaded));
+            Assert.Contains("Permission denied", Assert.Single(batch.ItemFailures).Reason);
+            Assert.Equal("second", Connection.SftpClient.ReadAllText($"{project}/c.txt"));
         });
     }
 

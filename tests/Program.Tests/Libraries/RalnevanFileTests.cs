@@ -6,8 +6,10 @@ public class RalnevanFileTests
 {
     static readonly DateTime T0 = new(2026, 5, 4, 10, 0, 0, DateTimeKind.Utc);
 
-    [Fact]
-    public void SavedFileReadsBackWithTheSameHeaderAndDatastacks()
+    [Theory]
+    [InlineData(4)]
+    [InlineData(0)]   // version 4.0 keeps its coordinates in single precision
+    public void SavedFileReadsBackWithTheSameHeaderAndDatastacks(byte minorVersion)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         string first = Path.Combine(dir, "a.ralnevan"), second = Path.Combine(dir, "b.ralnevan");
@@ -15,7 +17,7 @@ public class RalnevanFileTests
         {
             new RalnevanData.Stack(false, 'A', T0, new[] { 3f, 2f, 1f }),
             new RalnevanData.Stack(true, 'A', T0.AddSeconds(1), new[] { 30f, 20f, 10f }),
-        });
+        }, minorVersion);
 
         RALNEVANFile.Read(first).Save(second);
         var file = RALNEVANFile.Read(second);
@@ -27,6 +29,7 @@ public class RalnevanFileTests
         Assert.Equal(new[] { 30f, 20f, 10f }, file.AllDatastacks[1].Non_TaperedData);
         Assert.True(file.AllDatastacks[1].HighMoment);
         Assert.Equal(T0.AddSeconds(1), file.AllDatastacks[1].GPSStart.Time);
+        Assert.Equal(56.1, file.AllDatastacks[1].GPSStop.Latitude, 1e-5);
     }
 
     [Fact]

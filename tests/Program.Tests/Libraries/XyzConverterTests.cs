@@ -11,7 +11,7 @@ public class XyzConverterTests
         var dir = Directory.CreateTempSubdirectory().FullName;
         string input = Path.Combine(dir, "line1.ralnevan");
         var t0 = new DateTime(2026, 5, 4, 10, 0, 0, DateTimeKind.Utc);
-        RalnevanData.Write(input, RalnevanData.Protocol("tTEM", "AB"), 'R', new[]
+        RalnevanData.Write(input, RalnevanData.Protocol("tTEM", "AB").Replace("LM_ChB_CenterTime=3.75,7.5,15", "LM_ChB_CenterTime=4,8,16"), 'R', new[]
         {
             new RalnevanData.Stack(false, 'A', t0, new[] { 0.125f, 0.0625f, 0.03125f }),
             new RalnevanData.Stack(false, 'B', t0, new[] { 0.5f, 0.25f, 0.75f }),
@@ -26,6 +26,10 @@ public class XyzConverterTests
         Assert.EndsWith("1.25000e-01  6.25000e-02  3.12500e-02  1.25000e-02  6.25000e-03  3.12500e-03", chA.TrimEnd());
         string chB = File.ReadLines(Path.Combine(dir, "line1_ChB.xyz")).Last();
         Assert.EndsWith("5.00000e-01  2.50000e-01  7.50000e-01  5.00000e-02  2.50000e-02  7.50000e-02", chB.TrimEnd());
+        // each channel's file lists that channel's gate times
+        string CenterTimes(string file) => File.ReadLines(Path.Combine(dir, file)).First(l => l.StartsWith("LM_CenterTime="));
+        Assert.Contains("3.75000e-06", CenterTimes("line1_ChA.xyz"));
+        Assert.Contains("4.00000e-06", CenterTimes("line1_ChB.xyz"));
     }
 
     [Fact]
