@@ -1,128 +1,18 @@
-using FileReaderNET.RALNEVAN;
+using BrabeLio.RALNEVAN;
 using System;
 using System.Collections.Generic;
-using System.Linq;
+using System.IO;
+using System.Numerics;
 
-namespace BrabeLio.RALNEVAN
+namespace FileReaderNET.RALNEVAN
 {
-    public class GPS
-    {
-        public DateTime Time;
-        public float Speed;
-        public float COG;
-        public bool Lock;
-        public byte Mode;
-
-        public double Latitude;
-        public double Longitude;
-
-        public float Altitude;
-
-        public byte Satelites;
-        public byte Quality;
-
-        char? NS;
-        char? EW;
-
-        public GPS(RALNEVANReader reader, int major_file_version, int minor_file_version, bool is_start = true)
-        {
-            if (major_file_version < 4)
-            {
-                this.Time = new System.DateTime(1899, 12, 30, 0, 0, 0, DateTimeKind.Utc).AddDays(reader.ReadDouble());
-            }
-            else
-            {
-                this.Time = System.DateTime.UnixEpoch.AddMicroseconds(reader.ReadUInt64());
-            }
-            this.Speed = reader.ReadSingle();
-            this.COG = reader.ReadSingle();
-            this.Lock = reader.ReadBoolean();
-            this.Mode = reader.ReadByte();
-            if (major_file_version < 4) // We no longer need to include hemisphere since they lat and long now have sign.
-            {
-                NS = reader.Read16BitChar();
-                EW = reader.Read16BitChar();
-            }
-            if (major_file_version < 4 || major_file_version == 4 && minor_file_version < 1)
-            {
-                this.Latitude = reader.ReadSingle();
-                this.Longitude = reader.ReadSingle();
-            }
-            else
-            {
-                this.Latitude = reader.ReadDouble();
-                this.Longitude = reader.ReadDouble();
-            }
-            this.Altitude = reader.ReadSingle();
-            if (major_file_version < 4 || (major_file_version == 4 && minor_file_version < 3))
-            {
-                if (is_start == false)
-                {
-                    this.Satelites = reader.ReadByte();
-                    this.Quality = reader.ReadByte();
-                }
-            }
-            else
-            {
-                this.Satelites = reader.ReadByte();
-                this.Quality = reader.ReadByte();
-            }
-        }
-
-        /// <summary>
-        ///  Write GPS object to a RALNEVANWriter.
-        /// </summary>
-        /// <param name="is_start">
-        /// This shouldn't matter for when writing to file format version 4.3 or newer because after that
-        /// satelites and quality were added to both trailing GPS strings.
-        /// </param>
-        /// <exception cref="UnsupportedVersionException"></exception>
-        public void Write(RALNEVANWriter writer, int major_file_version, int minor_file_version, bool is_start = true)
-        {
-            if(major_file_version < 4)
-            {
-                throw new UnsupportedVersionException($"Unsupported version: {major_file_version}, requires atleast 4.0 or higher");
-            }
-            TimeSpan unixtimeoffset = this.Time - DateTime.UnixEpoch;
-            writer.Write((ulong)unixtimeoffset.TotalMicroseconds);
-            writer.Write(this.Speed);
-            writer.Write(this.COG);
-            writer.Write(this.Lock);
-            writer.Write(this.Mode);
-            if (major_file_version == 4 && minor_file_version < 1)
-            {
-                writer.Write((float)this.Latitude);
-                writer.Write((float)this.Longitude);
-            }
-            else
-            {
-                writer.Write(this.Latitude);
-                writer.Write(this.Longitude);
-            }
-            writer.Write(this.Altitude);
-            if (major_file_version < 4 || (major_file_version == 4 && minor_file_version < 3))
-            {
-                // Satelites and Quality were only ever recorded on GPS.Stop prior to version 4.3
-                if (is_start == false)
-                {
-                    writer.Write(this.Satelites);
-                    writer.Write(this.Quality);
-                }
-            } 
-            else
-            {
-                writer.Write(this.Satelites);
-                writer.Write(this.Quality);
-            }
-        }
-    }
-
     public class Datastack
     {
-        private const int SAVESTACK_RAW = 1;
-        private const int SAVESTACK_MOVINGAVERAGE = 2;
-        private const int SAVESTACK_TAPERED = 3;
-
+        public enum ChannelID : byte
+        {
+            A = 0,
+            B = 1
+        }
         public bool HighMoment;
         public ChannelID Channel;
         public uint NGates;
@@ -132,19 +22,14 @@ namespace BrabeLio.RALNEVAN
         public float RxBatteryVoltage;
         public GPS GPSStart;
         public GPS GPSStop;
-
-        // added in 4.3
         public GPS GPSDevice1;
         public GPS GPSDevice2;
         public double AuxDevice1_Value1;
         public double AuxDevice1_Value2;
         public double AuxDevice2_Value1;
         public double AuxDevice2_Value2;
-
-        // added in 4.5
-        public Dictionary<string, double> AuxDevice1Values = new Dictionary<string, double>(); // replaces Value1, Value2
-        public Dictionary<string, double> AuxDevice2Values = new Dictionary<string, double>(); // replaces Value1, Value2
-
+        public Dictionary<string, double> AuxDevice1Values = new();
+        public Dictionary<string, double> AuxDevice2Values = new();
         public uint SampleCounter;
         public byte[] TxTemp;
         public float TxRegOutVolt;
@@ -152,73 +37,65 @@ namespace BrabeLio.RALNEVAN
         public float TxLPInVolt;
         public float TxCurrent;
         public uint TransientCount;
-
         public float[] TaperedData;
         public float[] TaperedSTD;
         public float[] Non_TaperedData;
         public float[] Non_TaperedSTD;
-
-        public enum ChannelID : byte
-        {
-            A, B
-        }
+        public float[][] RawTransientData;
 
         public Datastack(RALNEVANReader reader, int major_file_version, int minor_file_version, uint save_stack_type)
         {
-            HighMoment = reader.ReadBoolean();
-            Channel = reader.ReadChannelID();
-
-            if (UIntContains(save_stack_type, SAVESTACK_RAW)
-                || UIntContains(save_stack_type, SAVESTACK_MOVINGAVERAGE))
+            
+            this.HighMoment = reader.ReadBoolean();
+            this.Channel = reader.ReadChannelID();
+            if (UIntContains(save_stack_type, 1) || UIntContains(save_stack_type, 2))
             {
                 this.NGates = reader.ReadUInt32();
             }
-            if (UIntContains(save_stack_type, SAVESTACK_TAPERED))
+            if (UIntContains(save_stack_type, 3))
             {
                 this.NTaperedGates = reader.ReadUInt32();
             }
             this.NTransients = reader.ReadUInt32();
-
-            if (!CheckVersion(major_file_version, 4))
+            if (!CheckVersion(major_file_version, 4) && UIntContains(save_stack_type, 1))
             {
-                if (UIntContains(save_stack_type, SAVESTACK_RAW) && (UIntContains(save_stack_type, SAVESTACK_MOVINGAVERAGE) || UIntContains(save_stack_type, SAVESTACK_TAPERED)))
+                if (UIntContains(save_stack_type, 2) || UIntContains(save_stack_type, 3))
                 {
-                    reader.ReadUInt32(); // ngates again
+                    reader.ReadUInt32();
                 }
             }
-
-
             this.TxOn = reader.ReadBoolean();
-            this.RxBatteryVoltage = reader.ReadSingle(); // battery voltage
+            this.RxBatteryVoltage = reader.ReadSingle();
             if (!CheckVersion(major_file_version, 4))
             {
-                reader.ReadBytes(4); // erm, this is probably system status or something in TS4?
+                reader.ReadBytes(4);
             }
-            this.GPSStart = new GPS(reader, major_file_version, minor_file_version);
-            this.GPSStop = new GPS(reader, major_file_version, minor_file_version, false);
 
+            this.GPSStart = new GPS(reader, major_file_version, minor_file_version, is_start: true);
+            this.GPSStop = new GPS(reader, major_file_version, minor_file_version, is_start: false);
             if (CheckVersion(major_file_version, minor_file_version, 4, 3))
             {
-                this.GPSDevice1 = new GPS(reader, major_file_version, minor_file_version);
-                this.GPSDevice2 = new GPS(reader, major_file_version, minor_file_version);
+                this.GPSDevice1 = new GPS(reader, major_file_version, minor_file_version, is_start: true);
+                this.GPSDevice2 = new GPS(reader, major_file_version, minor_file_version, is_start: true);
+
                 if (CheckVersion(major_file_version, minor_file_version, 4, 5))
                 {
-                    ulong num_aux_values = reader.ReadUInt64();
-                    UInt64 reserved1 = reader.ReadUInt64();
-                    for (ulong i = 0; i < num_aux_values; i++)
+                    ulong count = reader.ReadUInt64();
+                    reader.ReadUInt64();
+                    for (ulong i = 0; i < count; i++)
                     {
                         string key = reader.ReadString();
-                        Double value = reader.ReadDouble();
-                        this.AuxDevice1Values[key] = value;
+                        double value = reader.ReadDouble();
+                        AuxDevice1Values[key] = value;
                     }
-                    num_aux_values = reader.ReadUInt64();
-                    reserved1 = reader.ReadUInt64();
-                    for (ulong i = 0; i < num_aux_values; i++)
+
+                    count = reader.ReadUInt64();
+                    reader.ReadUInt64();
+                    for (ulong i = 0; i < count; i++)
                     {
                         string key = reader.ReadString();
-                        Double value = reader.ReadDouble();
-                        this.AuxDevice2Values ??= new Dictionary<string, double>();
-                        this.AuxDevice2Values[key] = value;
+                        double value = reader.ReadDouble();
+                        AuxDevice2Values[key] = value;
                     }
                 }
                 else
@@ -228,89 +105,97 @@ namespace BrabeLio.RALNEVAN
                     this.AuxDevice2_Value1 = reader.ReadDouble();
                     this.AuxDevice2_Value2 = reader.ReadDouble();
                 }
+
+            }
+            else
+            {
+                this.GPSDevice1 = new GPS();
+                this.GPSDevice2 = new GPS();
             }
             this.SampleCounter = reader.ReadUInt32();
             this.TxTemp = reader.ReadBytes(4);
-            this.TxRegOutVolt = reader.ReadSingle(); // don't think these I included in a previous file version...
+            this.TxRegOutVolt = reader.ReadSingle();
             this.TxHPInVolt = reader.ReadSingle();
             this.TxLPInVolt = reader.ReadSingle();
             this.TxCurrent = reader.ReadSingle();
             this.TransientCount = reader.ReadUInt32();
-
-            if (UIntContains(save_stack_type, SAVESTACK_RAW))
+            this.TaperedData = Array.Empty<float>();
+            this.TaperedSTD = Array.Empty<float>();
+            this.Non_TaperedData = Array.Empty<float>();
+            this.Non_TaperedSTD = Array.Empty<float>();
+            this.RawTransientData = Array.Empty<float[]>();
+            if (UIntContains(save_stack_type, 1))
             {
-                //gate timings (this is where I have to make a decision for skipping the metadata.)
-                throw new NotImplementedException();
+                List<float[]> transients = new List<float[]>();
+                for (uint i = 0; i < this.NTransients; i++)
+                {
+                    transients.Add(ReadGateValues(reader, this.NGates));
+                }
+                this.RawTransientData = transients.ToArray();
             }
-
-            if (UIntContains(save_stack_type, SAVESTACK_MOVINGAVERAGE))
+            if (UIntContains(save_stack_type, 2))
             {
-                // non-tapered (whatever that means)
-                this.Non_TaperedData = reader.ReadSingles((int)this.NGates);
-                this.Non_TaperedSTD = reader.ReadSingles((int)this.NGates);
+                this.Non_TaperedData = ReadGateValues(reader, this.NGates);
+                this.Non_TaperedSTD = ReadGateValues(reader, this.NGates);
             }
-
-            if (UIntContains(save_stack_type, SAVESTACK_TAPERED))
+            if (UIntContains(save_stack_type, 3))
             {
-                this.TaperedData = reader.ReadSingles((int)this.NTaperedGates);
-                this.TaperedSTD = reader.ReadSingles((int)this.NTaperedGates);
+                this.TaperedData = ReadGateValues(reader, this.NTaperedGates);
+                this.TaperedSTD = ReadGateValues(reader, this.NTaperedGates);
             }
-
-            char[] endtag = reader.ReadChars(8);
-            if (new string(endtag) != "$$$$$$$$")
+            char[] endTag = reader.ReadChars(8);
+            if (new string(endTag) != "$$$$$$$$")
             {
-                throw new RALNEVANEndTagException($"Expected end tag: '$$$$$$$$' but got '{new string(endtag)}'");
+                throw new RALNEVANEndTagException("Expected end tag: '$$$$$$$$' but got '" + new string(endTag) + "'");
             }
         }
-
         public void Write(RALNEVANWriter writer, uint save_stack_type, int major_file_version, int minor_file_version)
         {
-            writer.Write(HighMoment);
-            writer.WriteChannelID(Channel);
-            if (UIntContains(save_stack_type, SAVESTACK_RAW)
-                || UIntContains(save_stack_type, SAVESTACK_MOVINGAVERAGE))
+            writer.Write(this.HighMoment);
+            writer.WriteChannelID(this.Channel);
+            if (UIntContains(save_stack_type, 1) || UIntContains(save_stack_type, 2))
             {
-                writer.Write(NGates);
+                writer.Write(this.NGates);
             }
-            if (UIntContains(save_stack_type, SAVESTACK_TAPERED))
+            if (UIntContains(save_stack_type, 3))
             {
-                writer.Write(NTaperedGates);
+                writer.Write(this.NTaperedGates);
             }
-            writer.Write(NTransients);
-
-            if (!CheckVersion(major_file_version, 4))
+            writer.Write(this.NTransients);
+            if (!CheckVersion(major_file_version, 4) && UIntContains(save_stack_type, 1))
             {
-                if (UIntContains(save_stack_type, SAVESTACK_RAW) && (UIntContains(save_stack_type, SAVESTACK_MOVINGAVERAGE) || UIntContains(save_stack_type, SAVESTACK_TAPERED)))
+                if (UIntContains(save_stack_type, 2) || UIntContains(save_stack_type, 3))
                 {
-                    writer.Write(NTransients);
+                    writer.Write(this.NTransients);
                 }
             }
-
-
-            writer.Write(TxOn);
-            writer.Write(RxBatteryVoltage);
+            writer.Write(this.TxOn);
+            writer.Write(this.RxBatteryVoltage);
             if (!CheckVersion(major_file_version, 4))
             {
-                writer.WriteInt(0); // erm, this is probably system status or something in TS4?
+                writer.WriteInt(0);
             }
-            GPSStart.Write(writer, major_file_version, minor_file_version);
-            GPSStop.Write(writer, major_file_version, minor_file_version, false);
+
+            this.GPSStart.Write(writer, major_file_version, minor_file_version, is_start: true);
+            this.GPSStop.Write(writer, major_file_version, minor_file_version, is_start: false);
             if (CheckVersion(major_file_version, minor_file_version, 4, 3))
             {
-                GPSDevice1.Write(writer, major_file_version, minor_file_version);
-                GPSDevice2.Write(writer, major_file_version, minor_file_version);
+                this.GPSDevice1.Write(writer, major_file_version, minor_file_version, is_start: true);
+                this.GPSDevice2.Write(writer, major_file_version, minor_file_version, is_start: true);
+
                 if (CheckVersion(major_file_version, minor_file_version, 4, 5))
                 {
-                    writer.Write((ulong)this.AuxDevice1Values.Count);
-                    writer.Write(0ul); // probably reserved for how many values come after (like a header)
-                    foreach (var kvp in AuxDevice1Values)
+                    writer.Write((ulong)AuxDevice1Values.Count);
+                    writer.Write(0UL);
+                    foreach (KeyValuePair<string, double> kvp in AuxDevice1Values)
                     {
                         writer.WriteString(kvp.Key);
                         writer.Write(kvp.Value);
                     }
-                    writer.Write((ulong)this.AuxDevice2Values.Count);
-                    writer.Write(0ul); // again probably reserved for how many values come after
-                    foreach (var kvp in AuxDevice2Values)
+
+                    writer.Write((ulong)AuxDevice2Values.Count);
+                    writer.Write(0UL);
+                    foreach (KeyValuePair<string, double> kvp in AuxDevice2Values)
                     {
                         writer.WriteString(kvp.Key);
                         writer.Write(kvp.Value);
@@ -318,51 +203,84 @@ namespace BrabeLio.RALNEVAN
                 }
                 else
                 {
-                    writer.Write(AuxDevice1_Value1);
-                    writer.Write(AuxDevice1_Value2);
-                    writer.Write(AuxDevice2_Value1);
-                    writer.Write(AuxDevice2_Value2);
+                    writer.Write(this.AuxDevice1_Value1);
+                    writer.Write(this.AuxDevice1_Value2);
+                    writer.Write(this.AuxDevice2_Value1);
+                    writer.Write(this.AuxDevice2_Value2);
                 }
+                
             }
+
             writer.Write(this.SampleCounter);
             writer.Write(this.TxTemp);
-            writer.Write(this.TxRegOutVolt); // don't think these I included in a previous file version...
+            writer.Write(this.TxRegOutVolt);
             writer.Write(this.TxHPInVolt);
             writer.Write(this.TxLPInVolt);
             writer.Write(this.TxCurrent);
             writer.Write(this.TransientCount);
 
-            if (UIntContains(save_stack_type, SAVESTACK_RAW))
+            if (UIntContains(save_stack_type, 1))
             {
-                throw new NotImplementedException();
+                if (this.RawTransientData.Length != this.NTransients)
+                {
+                    throw new InvalidDataException($"Save type {save_stack_type} requires {this.NTransients} raw transients, but the datastack contains {this.RawTransientData.Length}.");
+                }
+                foreach (float[] transient in this.RawTransientData)
+                {
+                    if (transient.Length != this.NGates)
+                    {
+                        throw new InvalidDataException($"Save type {save_stack_type} requires {this.NGates} samples per raw transient, but one transient contains {transient.Length}.");
+                    }
+                    writer.WriteFloats(transient);
+                }
             }
-
-            if (UIntContains(save_stack_type, SAVESTACK_MOVINGAVERAGE))
+            if (UIntContains(save_stack_type, 2))
             {
-                throw new NotImplementedException();
+                WriteGateBlock(writer, this.Non_TaperedData, this.Non_TaperedSTD, this.NGates, save_stack_type, "non-tapered part 2");
             }
-
-            if (UIntContains(save_stack_type, SAVESTACK_TAPERED))
+            if (UIntContains(save_stack_type, 3))
             {
-                writer.WriteFloats(this.TaperedData);
-                writer.WriteFloats(this.TaperedSTD);
+                WriteGateBlock(writer, this.TaperedData, this.TaperedSTD, this.NTaperedGates, save_stack_type, "tapered part 3");
             }
 
             writer.WriteEndTag();
             writer.Flush();
         }
 
-        /// <summary>
-        /// Merges waveform sets: Assigns the TX values onto the RX datastack.
-        /// </summary>
+        private static float[] ReadGateValues(RALNEVANReader reader, uint count)
+        {
+            const int chunkSize = 4096;
+            if (count <= chunkSize)
+            {
+                return reader.ReadSingles((int)count);
+            }
+            // Read in chunks so the buffer only grows with data actually present in the file.
+            List<float> values = new List<float>(chunkSize);
+            uint remaining = count;
+            while (remaining > 0)
+            {
+                int n = (int)Math.Min(remaining, (uint)chunkSize);
+                values.AddRange(reader.ReadSingles(n));
+                remaining -= (uint)n;
+            }
+            return values.ToArray();
+        }
+
+        private static void WriteGateBlock(RALNEVANWriter writer, float[] values, float[] standardDeviations, uint expectedCount, uint saveStackType, string blockName)
+        {
+            if (values.Length != expectedCount || standardDeviations.Length != expectedCount)
+            {
+                throw new InvalidDataException($"Save type {saveStackType} requires {expectedCount} {blockName} values and standard deviations, " +                    $"but the datastack contains {values.Length} values and {standardDeviations.Length} standard deviations.");
+            }
+            writer.WriteFloats(values);
+            writer.WriteFloats(standardDeviations);
+        }
+
         public void MergeWithTx(Datastack tx, bool merge_gps = true)
         {
             Merge(this, tx, merge_gps);
         }
 
-        /// <summary>
-        /// Merge the TX values onto the RX datastack.
-        /// </summary>
         public static Datastack Merge(Datastack rx, Datastack tx, bool merge_gps)
         {
             rx.TxCurrent = tx.TxCurrent;
@@ -374,7 +292,9 @@ namespace BrabeLio.RALNEVAN
             rx.AuxDevice1Values = tx.AuxDevice1Values;
             rx.AuxDevice2Values = tx.AuxDevice2Values;
             if (merge_gps)
+            {
                 rx.GPSDevice1 = tx.GPSStart;
+            }
             return rx;
         }
 
@@ -383,23 +303,37 @@ namespace BrabeLio.RALNEVAN
             return CheckVersion(major_file_version, 0, major_check, 0);
         }
 
-        private static bool CheckVersion(int major_file_version, int minor_file_version, int major_check, int minor_check = 0)
+        private static bool CheckVersion(int major_file_version, int minor_file_version, int major_check, int minor_check=0)
         {
-            if (major_file_version < major_check) return false;
-            if (major_file_version == major_check && minor_file_version < minor_check) return false;
+            if (major_file_version < major_check)
+            {
+                return false;
+            }
+            if (major_file_version == major_check && minor_file_version < minor_check)
+            {
+                return false;
+            }
             return true;
         }
+
 
         private static bool UIntContains(uint input, int contains)
         {
             if (contains > 9)
+            {
                 throw new ArgumentOutOfRangeException();
+            }
+
             while (input > 0)
             {
-                if (input % 10 == contains) return true;
+                if (input % 10 == contains)
+                    return true;
+
                 input /= 10;
             }
+
             return false;
         }
+
     }
 }

@@ -1,70 +1,60 @@
-using FileReaderNET.RALNEVAN;
 using BrabeLio.Protocol;
+using BrabeLio.RALNEVAN;
 using System;
-using System.Linq;
+using System.Collections.Generic;
+using System.IO;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
-namespace BrabeLio.RALNEVAN
+namespace FileReaderNET.RALNEVAN
 {
     public class Header
     {
         public string ProtocolString;
-
-        public ProtocolMeta Meta { get { return _ProtocolReader.Meta; } }
-
-        public ProtocolTiming Timing { get { return _ProtocolReader.Timing; } }
-
-        public ProtocolAux Aux { get { return _ProtocolReader.Aux; } }
-
-        public ProtocolGate Gate { get { return _ProtocolReader.Gate; } }
-
-        public ProtocolProcessing Processing { get { return _ProtocolReader.Processing; } }
-
-        public ProtocolTapering Tapering { get { return _ProtocolReader.Tapering; } }
-
-        public ProtocolRxTxSpecs RxTxSpecs { get { return _ProtocolReader.RxTxSpecs; } }
-
-        public ProtocolProcessedGateTimes ProcessedGateTimes { get { return _ProtocolReader.ProcessedGateTimes; } }
-
-        public ProtocolInstrumentInfo InstrumentInfo { get { return _ProtocolReader.InstrumentInfo; } }
-
         public byte FileVersionMajor;
         public byte FileVersionMinor;
-
         public uint SaveStackType;
-
         public byte BoxId;
-
         public char TxRx;
-
         public byte[] SerialNumber;
         public float FirmwareVersion;
         public byte[] PickupAmpSN;
 
         private ProtocolReader _ProtocolReader;
+        public ProtocolMeta Meta { get { return _ProtocolReader.Meta; } }
+        public ProtocolTiming Timing { get { return _ProtocolReader.Timing; } }
+        public ProtocolAux Aux { get { return _ProtocolReader.Aux; } }
+        public ProtocolGate Gate { get { return _ProtocolReader.Gate; } }
+        public ProtocolProcessing Processing { get { return _ProtocolReader.Processing; } }
+
+        public ProtocolTapering Tapering { get { return _ProtocolReader.Tapering; } }
+        public ProtocolRxTxSpecs RxTxSpecs { get { return _ProtocolReader.RxTxSpecs; } }
+        public ProtocolProcessedGateTimes ProcessedGateTimes { get { return _ProtocolReader.ProcessedGateTimes; } }
+        public ProtocolInstrumentInfo InstrumentInfo { get { return _ProtocolReader.InstrumentInfo; } }
 
         public Header(RALNEVANReader reader)
         {
-            FileVersionMajor = reader.ReadByte();
-            FileVersionMinor = reader.ReadByte();
-            // This is wrong, but because its not used, 
-            // its not worth correcting the bytes to char conversion
-            reader.ReadString();
-
-            ProtocolString = reader.ReadString();
-            _ProtocolReader = new ProtocolReader(FileVersionMajor, FileVersionMinor, reader.ProtocolMessages);
-            _ProtocolReader.Loads(ProtocolString);
-
+            this.FileVersionMajor = reader.ReadByte();
+            this.FileVersionMinor = reader.ReadByte();
+            _ = reader.ReadString();
+            this.ProtocolString = reader.ReadString();
+            _ProtocolReader = new ProtocolReader(this.FileVersionMajor, this.FileVersionMinor, reader.ProtocolMessages);
+            _ProtocolReader.Loads(this.ProtocolString);
             this.SaveStackType = reader.ReadUInt32();
             this.BoxId = reader.ReadByte();
-            if (FileVersionMajor < 4)
+
+            if (this.FileVersionMajor < 4)
             {
                 this.TxRx = reader.Read16BitChar();
-            } else
+            }
+            else
             {
                 this.TxRx = reader.ReadChar();
             }
+            
             this.SerialNumber = reader.ReadBytes(8);
             this.FirmwareVersion = reader.ReadSingle();
             this.PickupAmpSN = reader.ReadBytes(4);
@@ -72,48 +62,81 @@ namespace BrabeLio.RALNEVAN
 
         public void Write(RALNEVANWriter writer)
         {
-            writer.Write(FileVersionMajor);
-            writer.Write(FileVersionMinor);
-            // Annoying but this is broken and cannot be fixed because it's always been broken.
-            // It doesn't ever need to be corrected because it's not used, but if it comes to it,
-            // it will need to be done on all files ever made...
-            writer.WriteString($"VERSION {FileVersionMajor}.{FileVersionMinor}");
-            writer.WriteString(ProtocolString);
-            writer.Write(SaveStackType);
-            writer.Write(BoxId);
-            if(FileVersionMajor < 4)
+            writer.Write(this.FileVersionMajor);
+            writer.Write(this.FileVersionMinor);
+            writer.WriteString($"VERSION {this.FileVersionMajor}.{this.FileVersionMinor}");
+            writer.WriteString(this.ProtocolString);
+            writer.Write(this.SaveStackType);
+            writer.Write(this.BoxId);
+
+            if (this.FileVersionMajor < 4)
             {
-                writer.Write16BitChar(TxRx);
-            } else {
-                writer.Write(TxRx);
+                writer.Write16BitChar(this.TxRx);
             }
-            writer.Write(SerialNumber);
-            writer.Write(FirmwareVersion);
-            writer.Write(PickupAmpSN);
+            else
+            {
+                writer.Write(this.TxRx);
+            }
+
+            writer.Write(this.SerialNumber);
+            writer.Write(this.FirmwareVersion);
+            writer.Write(this.PickupAmpSN);
 
             writer.Flush();
         }
 
-        public string ComputeHash()
+        public async Task<string> ComputeHashAsync()
         {
-            string[] lines = ProtocolString.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
-            for (int i = 0; i < lines.Length; i++)
+            string[] lines = this.ProtocolString.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+            string currentSection = string.Empty;
+            List<string> filteredLines = new List<string>();
+
+            foreach (string line in lines)
             {
-                if (lines[i].StartsWith("RxCoil_XYZPos"))
+                string trimmedLine = line.TrimStart();
+                if (trimmedLine.StartsWith(';'))
+                    continue;
+
+                Match sectionMatch = Regex.Match(line, @"^\[(?<section>\w+)\]$");
+                if (sectionMatch.Success)
                 {
-                    lines[i] = "";
+                    currentSection = sectionMatch.Groups["section"].Value;
+                    continue;
                 }
-                else if (lines[i].StartsWith("TxLoop_XYZPos"))
+
+                if (currentSection == string.Empty)
+                    continue;
+
+                switch (currentSection.ToLower())
                 {
-                    lines[i] = "";
+                    case "rxtxspecs":
+                        if (line.Contains("RxCoil_XYZPos") || line.Contains("TxLoop_XYZPos"))
+                            continue;
+                        else
+                            filteredLines.Add(line);
+                        break;
+                    case "processedgatetimes":
+                        filteredLines.Add(line);
+                        break;
+                    default:
+                        continue;
                 }
             }
+
             using (SHA256 sha256 = SHA256.Create())
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(string.Join("\r\n", lines));
-                byte[] hash = sha256.ComputeHash(bytes);
-                return BitConverter.ToString(hash).Replace("-", "");
+                using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(string.Join("\r\n", filteredLines))))
+                {
+                    return BitConverter.ToString(await sha256.ComputeHashAsync(ms)).Replace("-", "");
+                }
             }
+        }
+
+        public string ComputeHash()
+        {
+            Task<string> task = ComputeHashAsync();
+            task.Wait();
+            return task.Result;
         }
     }
 }

@@ -1,70 +1,74 @@
-using FileReaderNET.RALNEVAN;
 using BrabeLio.Protocol;
+using BrabeLio.RALNEVAN;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Numerics;
+using FileReaderNET.RALNEVAN.Collections;
 
-namespace BrabeLio.RALNEVAN
+namespace FileReaderNET.RALNEVAN
 {
     public class RALNEVANFile
     {
         public const int LATEST_SUPPORTED_MAJOR_VERSION = 4;
-
         public const int LATEST_SUPPORTED_MINOR_VERSION = 4;
 
-        public IEnumerable<Datastack> Datastacks { get { return _DatastackCollection.Datastacks; } }
-
-        public List<Datastack> AllDatastacks { get { return _DatastackCollection.Datastacks.ToList(); } }
-
-        public Header Header { get { return _Header; } }
-
         private Header _Header;
-
-        private DatastackCollection _DatastackCollection;
+        private readonly IDatastackCollection _datastackCollection;
+        public IEnumerable<Datastack> Datastacks => _datastackCollection.Datastacks;
+        public List<Datastack> AllDatastacks => _datastackCollection.Datastacks.ToList();
+        public Header Header => _Header;
 
         public RALNEVANFile(RALNEVANReader reader)
         {
             _Header = new Header(reader);
-            _DatastackCollection = new DatastackLoader(reader, _Header.FileVersionMajor, _Header.FileVersionMinor, _Header.SaveStackType);
+            _datastackCollection = new FileReaderNET.RALNEVAN.Collections.DatastackLoader(
+                reader,
+                _Header.FileVersionMajor,
+                _Header.FileVersionMinor,
+                _Header.SaveStackType);
         }
-
         public RALNEVANFile(Header header, IEnumerable<Datastack> datastacks)
         {
             _Header = header;
-            _DatastackCollection = new DatastackEnumerable(datastacks);
+            _datastackCollection = new FileReaderNET.RALNEVAN.Collections.DatastackCollection(datastacks);
         }
 
         public static RALNEVANFile Read(string file_path, out ProtocolMessageCollection messages)
         {
-            using var reader = new RALNEVANReader(file_path);
-            messages = reader.ProtocolMessages;
-            var header = new Header(reader);
-            var loader = new DatastackLoader(reader, header.FileVersionMajor, header.FileVersionMinor, header.SaveStackType);
-            List<Datastack> datastacks = new List<Datastack>();
-            foreach(Datastack datastack in loader.Datastacks)
+            using (RALNEVANReader reader = new(file_path))
             {
-                datastacks.Add(datastack);
+                messages = reader.ProtocolMessages;
+                Header header = new Header(reader);
+                List<Datastack> datastacks = new List<Datastack>();
+                foreach (var datastack in new FileReaderNET.RALNEVAN.Collections.DatastackLoader(
+                    reader,
+                    header.FileVersionMajor,
+                    header.FileVersionMinor,
+                    header.SaveStackType).Datastacks)
+                {
+                    datastacks.Add(datastack);
+                }
+                return new RALNEVANFile(header, datastacks);
             }
-            return new RALNEVANFile(header, datastacks);
         }
 
         public static RALNEVANFile Read(string file_path)
         {
-            return Read(file_path, out var _);
+            return Read(file_path, out _);
         }
 
         public static RALNEVANFile Read(Stream stream, out ProtocolMessageCollection messages)
         {
-            var reader = new RALNEVANReader(stream);
+            RALNEVANReader reader = new RALNEVANReader(stream);
             messages = reader.ProtocolMessages;
-
             return new RALNEVANFile(reader);
         }
 
         public static RALNEVANFile Read(Stream stream)
         {
-            return Read(stream, out var _);
+            return Read(stream, out _);
         }
 
         public static void Write(string file_path, Header header, IEnumerable<Datastack> datastacks)
@@ -77,176 +81,171 @@ namespace BrabeLio.RALNEVAN
             RALNEVANWriter.ToFile(file_path, this.Header, this.Datastacks);
         }
 
-        /// <summary>
-        /// Gets the file as if it were a BiStatic
-        /// </summary>
         public static RALNEVANFile Merge(string tx_file_path, string rx_file_path, bool throw_errors = true)
         {
-            var rx = Read(rx_file_path);
-            var tx = Read(tx_file_path);
+            RALNEVANFile rx = RALNEVANFile.Read(rx_file_path);
+            RALNEVANFile tx = RALNEVANFile.Read(tx_file_path);
 
             rx.Header.TxRx = 'B';
             tx.Header.TxRx = 'B';
 
+            // Prepare TX list and maximum timestamp for early exit
             var txList = tx.Datastacks.ToList();
-            DateTime maxTxTime = txList.Count > 0 ? txList.Max(tx => TruncateToMilliseconds(tx.GPSStart.Time)) : DateTime.MinValue;
-            IEnumerable<Datastack> commonRxDatastacks = rx.Datastacks
-            .Where(rx => TruncateToMilliseconds(rx.GPSStart.Time) <= maxTxTime)
-            .Select(rx =>
-            {
-                var rxTime = TruncateToMilliseconds(rx.GPSStart.Time);
-                // find the matching TX datastack
-                var matchingTx = txList.FirstOrDefault(tx =>
-                    tx.HighMoment == rx.HighMoment &&
-                    Math.Abs((TruncateToMilliseconds(tx.GPSStart.Time) - rxTime).TotalMilliseconds) <= 1000);
-                return Datastack.Merge(rx, matchingTx ?? rx, true);
-            });
+            DateTime maxTxTime = txList.Count > 0
+                ? txList.Max(tx => TruncateToMilliseconds(tx.GPSStart.Time))
+                : DateTime.MinValue;
 
-            var rx_coilvec = tx.Header.RxTxSpecs.RxCoil_XYZPos;
-            var tx_coilvec = tx.Header.RxTxSpecs.TxLoop_XYZPos;
-            string rx_protocol_string = rx.Header.ProtocolString;
-            string tx_protocol_string = tx.Header.ProtocolString;
+            // Process RX datastacks merging with the first TX within 1000 ms
+            var merged = rx.Datastacks
+                .Where(rx => TruncateToMilliseconds(rx.GPSStart.Time) <= maxTxTime)
+                .Select(rx =>
+                {
+                    var rxTime = TruncateToMilliseconds(rx.GPSStart.Time);
+                    var matchingTx = txList.FirstOrDefault(tx =>
+                        tx.HighMoment == rx.HighMoment &&   // Only match TX with the same moment type
+                        Math.Abs((TruncateToMilliseconds(tx.GPSStart.Time) - rxTime).TotalMilliseconds) <= 1000);
 
-            int rx_start_index = rx_protocol_string.IndexOf("RxCoil_XYZPos");
-            int rx_line_end = rx_protocol_string.IndexOf('\n', rx_start_index);
+                    return Datastack.Merge(rx, matchingTx ?? rx, merge_gps: true);
+                });
 
-            rx_protocol_string = rx_protocol_string.Replace(rx_protocol_string.Substring(rx_start_index, rx_line_end - rx_start_index), $"RxCoil_XYZPos = {rx_coilvec.X:F2}, {rx_coilvec.Y:F2}, {rx_coilvec.Z:F2} ");
-            rx_start_index = rx_protocol_string.IndexOf("TxLoop_XYZPos");
-            rx_line_end = rx_protocol_string.IndexOf('\n', rx_start_index);
-            rx_protocol_string = rx_protocol_string.Replace(rx_protocol_string.Substring(rx_start_index, rx_line_end - rx_start_index), $"TxLoop_XYZPos = {tx_coilvec.X:F2}, {tx_coilvec.Y:F2}, {tx_coilvec.Z:F2}");
+            ApplyTxHeaderToRx(rx.Header, tx.Header);
 
-            int rx_inst_info_start_index = rx_protocol_string.IndexOf("[InstrumentInfo]");
-            int tx_inst_info_start_index = tx_protocol_string.IndexOf("[InstrumentInfo]");
-
-            rx_protocol_string = rx_protocol_string.Replace(rx_protocol_string.Substring(rx_inst_info_start_index), tx_protocol_string.Substring(tx_inst_info_start_index));
-            rx.Header.ProtocolString = rx_protocol_string;
-
-            return new RALNEVANFile(rx.Header, commonRxDatastacks);
+            return new RALNEVANFile(rx.Header, merged);
         }
 
         private static DateTime TruncateToMilliseconds(DateTime dt)
         {
-            long msInTicks = TimeSpan.TicksPerMillisecond;
-            return new DateTime(dt.Ticks / msInTicks * msInTicks, dt.Kind);
+            long ticksPerMillisecond = 10000;
+            return new DateTime(dt.Ticks / ticksPerMillisecond * ticksPerMillisecond, dt.Kind);
+        }
+
+        public static void Merge(string tx_file_path, string rx_file_path, string out_path, bool throw_errors = true)
+        {
+            RALNEVANFile rx = RALNEVANFile.Read(rx_file_path);
+            RALNEVANFile tx = RALNEVANFile.Read(tx_file_path);
+            if (throw_errors && rx.Header.ProtocolString != tx.Header.ProtocolString)
+            {
+                throw new InvalidOperationException("Protocol strings do not match");
+            }
+
+            var newDatastacks = rx.Datastacks.Zip(tx.Datastacks).Select(pair => Datastack.Merge(pair.First, pair.Second, merge_gps: true));
+            RALNEVANWriter.ToFile(out_path, rx.Header, newDatastacks);
         }
 
         /// <summary>
-        /// Merges TX waveform sets into RX waveform sets.
+        /// Merges an RX .ralnevan file against a pooled pre-parsed TX datastack list.
         /// </summary>
-        public static void Merge(string tx_file_path, string rx_file_path, string out_path, bool throw_errors = true)
+        public static RALNEVANFile MergePooledTx(
+            IReadOnlyList<Datastack> txPool,
+            string rx_file_path,
+            double toleranceMs)
         {
             var rx = Read(rx_file_path);
-            var tx = Read(tx_file_path);
+            rx.Header.TxRx = 'B';
 
-            if (throw_errors && rx.Header.ProtocolString != tx.Header.ProtocolString)
-                throw new InvalidOperationException("Protocol strings do not match");
-
-            RALNEVANWriter.ToFile(out_path, rx.Header, rx.Datastacks.Zip(tx.Datastacks)
-                                                            .Select(pair => Datastack.Merge(pair.First, pair.Second, true)));
+            var merged = MergeRecordsPooledTx(rx.Datastacks, txPool, toleranceMs);
+            return new RALNEVANFile(rx.Header, merged);
         }
 
-        #region RALNEVANFile
-
-        public class DatastackEnumerable : DatastackCollection
+        /// <summary>
+        /// Runs the pooled-TX timestamp match loop for an arbitrary RX enumerable.
+        /// </summary>
+        public static List<Datastack> MergeRecordsPooledTx(
+            IEnumerable<Datastack> rxRecords,
+            IReadOnlyList<Datastack> txPool,
+            double toleranceMs)
         {
-            private List<Datastack> _LoadedDatastacks;
-            private IEnumerable<Datastack> _Datastacks;
-            private bool _Loaded;
+            var lowPool = BuildSortedTxByMoment(txPool, highMoment: false);
+            var highPool = BuildSortedTxByMoment(txPool, highMoment: true);
+            var maxTxTime = txPool.Count > 0
+                ? txPool.Max(tx => TruncateToMilliseconds(tx.GPSStart.Time))
+                : DateTime.MinValue;
 
-            public DatastackEnumerable(IEnumerable<Datastack> datastacks)
+            var matched = new List<Datastack>();
+            foreach (var rx in rxRecords)
             {
-                _LoadedDatastacks = new List<Datastack>();
-                _Datastacks = datastacks;
-            }
+                var rxTime = TruncateToMilliseconds(rx.GPSStart.Time);
+                if (rxTime > maxTxTime) continue;
 
-            public IEnumerable<Datastack> Datastacks
-            {
-                get
-                {
-                    if (_Loaded) return _LoadedDatastacks;
-                    return ReadDatastacks();
-                }
+                var pool = rx.HighMoment ? highPool : lowPool;
+                var matchingTx = FindClosestTx(pool, rxTime, toleranceMs);
+                matched.Add(Datastack.Merge(rx, matchingTx ?? rx, merge_gps: true));
             }
-
-            private IEnumerable<Datastack> ReadDatastacks()
-            {
-                foreach (Datastack datastack in _Datastacks)
-                {
-                    if (datastack == null) break;
-                    _LoadedDatastacks.Add(datastack);
-                    yield return datastack;
-                }
-                _Loaded = true;
-            }
+            return matched;
         }
 
-        public class DatastackLoader : DatastackCollection
+        private static (long[] Ticks, Datastack[] Items) BuildSortedTxByMoment(IReadOnlyList<Datastack> pool, bool highMoment)
         {
-            private List<Datastack> _LoadedList;
-
-            private RALNEVANReader _Reader;
-            private bool _Loaded = false;
-            private int _MajorVersion;
-            private int _MinorVersion;
-            private uint _SaveStackType;
-
-            public IEnumerable<Datastack> Datastacks
+            var items = pool.Where(tx => tx.HighMoment == highMoment)
+                            .OrderBy(tx => TruncateToMilliseconds(tx.GPSStart.Time).Ticks)
+                            .ToArray();
+            var ticks = new long[items.Length];
+            for (int i = 0; i < items.Length; i++)
             {
-                get
-                {
-                    if (_Loaded) return _LoadedList;
-
-                    return ReadDatastacks();
-                }
+                ticks[i] = TruncateToMilliseconds(items[i].GPSStart.Time).Ticks;
             }
-
-            private int _Position = -1;
-
-            public DatastackLoader(RALNEVANReader reader, int major_file_version, int minor_file_version, uint save_stack_type)
-            {
-                _Reader = reader;
-                _LoadedList = new List<Datastack>();
-                _MajorVersion = major_file_version;
-                _MinorVersion = minor_file_version;
-                _SaveStackType = save_stack_type;
-            }
-
-            private IEnumerable<Datastack> ReadDatastacks()
-            {
-                int index = 0;
-                while (true)
-                {
-                    if (index < _LoadedList.Count)
-                    {
-                        yield return _LoadedList[index++];
-                        continue;
-                    }
-                    if (_Loaded) yield break;
-                    Datastack datastack = null;
-                    try
-                    {
-                        datastack = _Reader.ReadDatastack(_MajorVersion, _MinorVersion, _SaveStackType);
-                    }
-                    catch (Exception)
-                    {
-                        _Loaded = true;
-                        // assume we've hit the end of the file
-                        yield break;
-                    }
-
-
-                    if (datastack != null)
-                    {
-                        _LoadedList.Add(datastack);
-                    }
-                }
-            }
+            return (ticks, items);
         }
-        public interface DatastackCollection
+
+        private static Datastack FindClosestTx((long[] Ticks, Datastack[] Items) pool, DateTime rxTime, double toleranceMs)
         {
-            public IEnumerable<Datastack> Datastacks { get; }
+            if (pool.Items.Length == 0) return null;
+
+            var target = rxTime.Ticks;
+            var idx = Array.BinarySearch(pool.Ticks, target);
+            if (idx < 0) idx = ~idx;
+
+            Datastack best = null;
+            long bestDiff = long.MaxValue;
+            for (int i = idx - 1; i <= idx; i++)
+            {
+                if (i < 0 || i >= pool.Ticks.Length) continue;
+                var diff = Math.Abs(pool.Ticks[i] - target);
+                if (diff < bestDiff)
+                {
+                    bestDiff = diff;
+                    best = pool.Items[i];
+                }
+            }
+
+            var diffMs = bestDiff / (double)TimeSpan.TicksPerMillisecond;
+            return diffMs <= toleranceMs ? best : null;
         }
 
-        #endregion RALNEVANFile
+        private static void ApplyTxHeaderToRx(Header rxHeader, Header txHeader)
+        {
+            Vector3 rxCoilPos = txHeader.RxTxSpecs.RxCoil_XYZPos;
+            Vector3 txLoopPos = txHeader.RxTxSpecs.TxLoop_XYZPos;
+
+            string rxText = rxHeader.ProtocolString;
+            string txText = txHeader.ProtocolString;
+
+            // Replace RxCoil_XYZPos
+            int rxIdx = rxText.IndexOf("RxCoil_XYZPos");
+            int rxEnd = rxText.IndexOf('\n', rxIdx);
+            rxText = rxText.Replace(
+                rxText.Substring(rxIdx, rxEnd - rxIdx),
+                $"RxCoil_XYZPos = {rxCoilPos.X:F2}, {rxCoilPos.Y:F2}, {rxCoilPos.Z:F2} " // trailing space intentional
+            );
+
+            // Replace TxLoop_XYZPos
+            int txIdx = rxText.IndexOf("TxLoop_XYZPos");
+            int txEnd = rxText.IndexOf('\n', txIdx);
+            rxText = rxText.Replace(
+                rxText.Substring(txIdx, txEnd - txIdx),
+                $"TxLoop_XYZPos = {txLoopPos.X:F2}, {txLoopPos.Y:F2}, {txLoopPos.Z:F2}"
+            );
+
+            // Replace section: start from “[InstrumentInfo]” to end of string
+            int instrStart = rxText.IndexOf("[InstrumentInfo]");
+            int instrStartTx = txText.IndexOf("[InstrumentInfo]");
+            rxText = rxText.Replace(
+                rxText.Substring(instrStart),
+                txText.Substring(instrStartTx)
+            );
+
+            // Finally apply back to RX header
+            rxHeader.ProtocolString = rxText;
+        }
     }
 }
