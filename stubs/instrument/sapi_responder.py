@@ -1,5 +1,5 @@
 #!/usr/bin/python3
-# SAPI responder of the instrument stand-in (stubs/instrument): answers the StatusRequest of 001_SapiLib's
+# SAPI responder of the instrument stand-in (stubs/instrument): answers the StatusRequest of SapiLib's
 # [EOJO]-framed JSON on the hosts and ports named by Sapi.ini [Instrument] and, for a dual-box instrument,
 # [Remote] (the peer node, which reports TxRx "R"). Its Status is built from each node's files as they were when it
 # started (systemctl restart sapi re-reads them): instrument type and box ID from InstConfig.ini, SAPI version

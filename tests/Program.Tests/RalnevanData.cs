@@ -4,7 +4,7 @@ using FileReaderNET.RALNEVAN;
 
 namespace Program.Tests;
 
-/// <summary>Writes small version 4.4 (or 4.0) .ralnevan files (save type 2) with 003's RALNEVANWriter, field by field in the order the reader reads them.</summary>
+/// <summary>Writes small version 4.4 (or 4.0) .ralnevan files (save type 2) with RALNEVAN's RALNEVANWriter, field by field in the order the reader reads them.</summary>
 public static class RalnevanData
 {
     public record Stack(bool HighMoment, char Channel, DateTime Time, float[] Data, bool GpsLock = true, double Latitude = 56.1, double Longitude = 10.2);

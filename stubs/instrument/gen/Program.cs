@@ -1,5 +1,5 @@
 // Makes the .ralnevan data of the instrument stand-in (stubs/instrument) with the project's own
-// writer (003_C RALNEVANWriter), from the protocols (.sts) of the stand-in's tree.
+// writer (RALNEVAN RALNEVANWriter), from the protocols (.sts) of the stand-in's tree.
 // Usage: dotnet run --project stubs/instrument/gen -- stubs/instrument/tree
 using System.Runtime.CompilerServices;
 using BrabeLio.RALNEVAN;

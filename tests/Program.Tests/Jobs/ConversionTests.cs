@@ -9,7 +9,7 @@ namespace Program.Tests.Jobs;
 
 /// <summary>
 /// The conversion services joined as App.ConfigureServices joins them (the four registered IConverter formats over
-/// 004's engines), run on project folders written with 003's writer.
+/// ConvertersCS's engines), run on project folders written with RALNEVAN's writer.
 /// </summary>
 public class ConversionTests : SettingsFolder, IAsyncLifetime
 {

@@ -980,7 +980,7 @@ public class ConnectionService : IConnectionService
         }
         catch (JsonException)
         {
-            // 001's decoder could not read it either (its MsgObject is null then).
+            // SapiLib's decoder could not read it either (its MsgObject is null then).
             return new SapiStatus(false, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
         }
     }
