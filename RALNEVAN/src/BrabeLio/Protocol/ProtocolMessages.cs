@@ -309,9 +309,9 @@ namespace BrabeLio.Protocol
             messages.Message = reader.TryGetDouble(section, "RxCoil_AreaChB", out RxCoil_AreaChB);
             messages.Message = reader.TryGetVector3(section, "TxLoop_XYZPos", out TxLoop_XYZPos);
             
-            var sa = reader.TryGetVector2(section, "TxLoop_XYLength", out TxLoop_XYLength);
-            if (sa.IsError() && !reader.TryGetVector2(section, "TxLoop_XYlength", out TxLoop_XYLength)) //addresses possible naming issue (l" instead of "L")
-                messages.Add(sa);
+            var xyLengthMessage = reader.TryGetVector2(section, "TxLoop_XYLength", out TxLoop_XYLength);
+            if (xyLengthMessage.IsError() && !reader.TryGetVector2(section, "TxLoop_XYlength", out TxLoop_XYLength)) //addresses possible naming issue (l" instead of "L")
+                messages.Add(xyLengthMessage);
 
             messages.Message = reader.TryGetInteger(section, "TxLoop_NTurns", out TxLoop_NTurns);
 

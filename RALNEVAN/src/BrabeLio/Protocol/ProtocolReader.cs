@@ -103,8 +103,7 @@ namespace BrabeLio.Protocol
 
             using (SHA256 sha256 = SHA256.Create())
             {
-                string ret = BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(string.Join("\r\n",protocol_lines)))).Replace("-", "");
-                return ret;
+                return BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(string.Join("\r\n",protocol_lines)))).Replace("-", "");
             }
         }
         private void LoadAsDict()
@@ -140,8 +139,8 @@ namespace BrabeLio.Protocol
                     if (option_match.Success)
                     {
                         var option = option_match.Groups["option"].Value;
-                        var t = option_match.Groups["value"].Value;
-                        _ProtocolDict[header].Add(option, t);
+                        var value = option_match.Groups["value"].Value;
+                        _ProtocolDict[header].Add(option, value);
                     }
                 }
             }

@@ -115,8 +115,7 @@ namespace FileReaderNET.RALNEVAN
 
         private static DateTime TruncateToMilliseconds(DateTime dt)
         {
-            long ticksPerMillisecond = 10000;
-            return new DateTime(dt.Ticks / ticksPerMillisecond * ticksPerMillisecond, dt.Kind);
+            return new DateTime(dt.Ticks / TimeSpan.TicksPerMillisecond * TimeSpan.TicksPerMillisecond, dt.Kind);
         }
 
         public static void Merge(string tx_file_path, string rx_file_path, string out_path, bool throw_errors = true)

@@ -140,9 +140,8 @@ namespace SAPI_Lib.Message
         {
             // Decode the incoming bytes; incomplete multi-byte characters
             // are kept by the decoder until the next call.
-            var decoder = Utf8Decoder;
             var buffer = new char[System.Text.Encoding.UTF8.GetMaxCharCount(numberOfBytes)];
-            var charCount = decoder.GetChars(bytes, 0, numberOfBytes, buffer, 0, flush: false);
+            var charCount = Utf8Decoder.GetChars(bytes, 0, numberOfBytes, buffer, 0, flush: false);
             this.Buffer += new string(buffer, 0, charCount);
         }
         public void AddString(string msg)
