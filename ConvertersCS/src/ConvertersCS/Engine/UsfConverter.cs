@@ -98,8 +98,7 @@ public sealed class UsfConverter : IRalnevanConverter
                 }
 
                 var softSel = SoftChannelRouter.Route(ds.Channel, ds.HighMoment, ds.TxOn);
-                var idx = (int)softSel;
-                var s = soft[idx];
+                var s = soft[(int)softSel];
                 s.Nrec++;
                 s.Current.Add(ds.TxCurrent);
                 s.Dbdt.Add(RalnevanHelpers.StackData(ds, saveStackType));
@@ -237,13 +236,13 @@ public sealed class UsfConverter : IRalnevanConverter
                 }
             }
 
-            var epsilon = System.Math.Max(s.Geo.FrontGate + 1.9e-6, tMax) + 5.0e-7;
-            int numGate1 = 0;
+            var tBeginEarliest = System.Math.Max(s.Geo.FrontGate + 1.9e-6, tMax) + 5.0e-7;
+            int nSkip = 0;
             for (int i2 = 0; i2 < s.Geo.GateCenTime.Length; i2++)
             {
-                if (epsilon > s.Geo.GateCenTime[i2] + s.Geo.TimeShift)
+                if (tBeginEarliest > s.Geo.GateCenTime[i2] + s.Geo.TimeShift)
                 {
-                    numGate1++;
+                    nSkip++;
                 }
             }
 
@@ -252,10 +251,10 @@ public sealed class UsfConverter : IRalnevanConverter
                 for (int i1 = 0; i1 < s.Nrec; i1++)
                 {
                     n++;
-                    UsfWriter.WriteSweepHeader(w, header, s, n, System.Math.Round(s.Current[i1], 2, MidpointRounding.ToEven), numGate1);
+                    UsfWriter.WriteSweepHeader(w, header, s, n, System.Math.Round(s.Current[i1], 2, MidpointRounding.ToEven), nSkip);
                     var rawDb = s.Dbdt[i1];
                     var dbdt = new double[rawDb.Length];
-                    var curSelector = s.ChNum switch
+                    var curMean = s.ChNum switch
                     {
                         3 => soft[1].CurMean,
                         4 => soft[2].CurMean,
@@ -263,8 +262,6 @@ public sealed class UsfConverter : IRalnevanConverter
                         8 => soft[6].CurMean,
                         _ => s.Current[i1],
                     };
-
-                    var curMean = curSelector;
                     for (int j = 0; j < rawDb.Length; j++)
                     {
                         dbdt[j] = rawDb[j] / numTurns / curMean;
@@ -277,7 +274,7 @@ public sealed class UsfConverter : IRalnevanConverter
                         std[j] = rawStd[j] * 100f;
                     }
 
-                    UsfWriter.WriteSweepData(w, dbdt, std, s.Geo.GateCenTime, numGate1, false, s.Geo.GateOpenTime, s.Geo.GateCloseTime);
+                    UsfWriter.WriteSweepData(w, dbdt, std, s.Geo.GateCenTime, nSkip, false, s.Geo.GateOpenTime, s.Geo.GateCloseTime);
                 }
             }
             else
@@ -302,8 +299,7 @@ public sealed class UsfConverter : IRalnevanConverter
                             8 => soft[6].CurMean,
                             _ => s.Current[rec],
                         };
-                        var cCol = c;
-                        series[rec] = (float)(raw / cCol);
+                        series[rec] = (float)(raw / c);
                     }
 
                     var keep = NumPyCompat.ModifiedZScoreFilter(series, SpikeThreshold);
@@ -330,8 +326,8 @@ public sealed class UsfConverter : IRalnevanConverter
                 }
 
                 var meanCur = NumPyCompat.Mean(s.Current);
-                UsfWriter.WriteSweepHeader(w, header, s, n, meanCur, numGate1);
-                UsfWriter.WriteSweepData(w, dbdt, std, s.Geo.GateCenTime, numGate1, true, s.Geo.GateOpenTime, s.Geo.GateCloseTime);
+                UsfWriter.WriteSweepHeader(w, header, s, n, meanCur, nSkip);
+                UsfWriter.WriteSweepData(w, dbdt, std, s.Geo.GateCenTime, nSkip, true, s.Geo.GateOpenTime, s.Geo.GateCloseTime);
             }
         }
     }

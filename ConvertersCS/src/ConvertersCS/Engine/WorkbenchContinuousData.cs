@@ -72,7 +72,7 @@ internal static class WorkbenchContinuousData
         ConversionWaveform.ApplyAlternatingWaveform(header);
 
         List<int> softCh = SoftChFromHeader(header);
-        int gpsInUse = (int)header.Aux.GPS_InUse;
+        int gpsInUse = header.Aux.GPS_InUse;
         bool tem2go = instrumentInfo.InstrumentType.Trim().Equals("tem2go", StringComparison.OrdinalIgnoreCase);
         int nRemoveLm = 0;
         int nRemoveHm = 0;
@@ -278,9 +278,9 @@ internal static class WorkbenchContinuousData
             return Fail("No valid GPS-records in file, no xyz-file output generated.");
 
         StringBuilder sb = new();
-        var (headLmCol, headHmCol, nHeadRemoved) = WorkbenchContinuousDataWriter.WriteHeader(
+        var (start, end, ncol) = WorkbenchContinuousDataWriter.WriteHeader(
             sb, header, softCh, ExeVer);
-        WorkbenchContinuousDataWriter.WriteData(sb, P, softCh, headLmCol, headHmCol, nHeadRemoved);
+        WorkbenchContinuousDataWriter.WriteData(sb, P, softCh, start, end, ncol);
 
         string xyzPath = Path.ChangeExtension(target, ".xyz");
         WriteFile(xyzPath, sb);
@@ -294,7 +294,7 @@ internal static class WorkbenchContinuousData
         WriteFile(gexPath, sbgex);
 
         StringBuilder sbTtp = new();
-        WorkbenchContinuousDataWriter.WriteTtp(sbTtp, header, headLmCol, headHmCol, softCh, ExeVer);
+        WorkbenchContinuousDataWriter.WriteTtp(sbTtp, header, start, end, softCh, ExeVer);
         string ttpPath = Path.ChangeExtension(target, ".ttp");
         WriteFile(ttpPath, sbTtp);
 

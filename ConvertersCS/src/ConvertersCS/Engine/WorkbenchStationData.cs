@@ -193,11 +193,11 @@ internal static class WorkbenchStationData
 
         string fName = "sTEM" ;
         string xyzPath = WorkbenchStationDataWriter.WriteXyz(
-            outDir, fName, ExeVer, softChPresent, stations, order, out List<int> keptOrder, out List<double> timeStamps);
+            outDir, fName, ExeVer, softChPresent, stations, order, out List<int> activeChNgates, out List<double> activeChCurrent);
         string ttpPath = WorkbenchStationDataWriter.WriteTtp(
-            outDir, fName, softChPresent, keptOrder, ExeVer, firstHeader.InstrumentInfo.InstrumentType);
+            outDir, fName, softChPresent, activeChNgates, ExeVer, firstHeader.InstrumentInfo.InstrumentType);
         string gexPath = WorkbenchStationDataWriter.WriteGex(
-            firstHeader, softChPresent, outDir, fName, stations[0].RalnevanName, timeStamps, ExeVer);
+            firstHeader, softChPresent, outDir, fName, stations[0].RalnevanName, activeChCurrent, ExeVer);
 
         return EngineResult.Ok(new[] { xyzPath, gexPath, ttpPath });
     }

@@ -53,45 +53,45 @@ public sealed class XyzConverter : IRalnevanConverter
 
             string dir = Path.GetDirectoryName(ralnevanPath) ?? string.Empty;
             string baseName = Path.GetFileNameWithoutExtension(ralnevanPath);
-            int instrId = 0;
+            int saveType = 0;
 
             if (channels.Contains('A') && RalnevanHelpers.HasSaveType2or3DataPart(estype))
             {
-                if (RalnevanHelpers.IntContains(estype, 2)) instrId = 2;
-                else if (RalnevanHelpers.IntContains(estype, 3)) instrId = 3;
+                if (RalnevanHelpers.IntContains(estype, 2)) saveType = 2;
+                else if (RalnevanHelpers.IntContains(estype, 3)) saveType = 3;
 
                 pathA = Path.Combine(dir, baseName + "_ChA.xyz");
                 streamA = new StreamWriter(pathA);
-                writerA = new XyzWriter(header, 'A', instrId, gpsInUse, Ralnevan2XyzVersion);
+                writerA = new XyzWriter(header, 'A', saveType, gpsInUse, Ralnevan2XyzVersion);
                 writerA.WriteHeader(streamA, RalnevanDisplayPath(pathA));
             }
 
             if (channels.Contains('A') && RalnevanHelpers.IntContains(estype, 1))
             {
-                instrId = 1;
+                saveType = 1;
                 pathAsti = Path.Combine(dir, baseName + "_ChA_ST1.xyz");
                 streamAsti = new StreamWriter(pathAsti);
-                writerAsti = new XyzWriter(header, 'A', instrId, gpsInUse, Ralnevan2XyzVersion);
+                writerAsti = new XyzWriter(header, 'A', saveType, gpsInUse, Ralnevan2XyzVersion);
                 writerAsti.WriteHeader(streamAsti, RalnevanDisplayPath(pathAsti));
             }
 
             if (channels.Contains('B') && RalnevanHelpers.HasSaveType2or3DataPart(estype))
             {
-                if (RalnevanHelpers.IntContains(estype, 2)) instrId = 2;
-                else if (RalnevanHelpers.IntContains(estype, 3)) instrId = 3;
+                if (RalnevanHelpers.IntContains(estype, 2)) saveType = 2;
+                else if (RalnevanHelpers.IntContains(estype, 3)) saveType = 3;
 
                 pathB = Path.Combine(dir, baseName + "_ChB.xyz");
                 streamB = new StreamWriter(pathB);
-                writerB = new XyzWriter(header, 'B', instrId, gpsInUse, Ralnevan2XyzVersion);
+                writerB = new XyzWriter(header, 'B', saveType, gpsInUse, Ralnevan2XyzVersion);
                 writerB.WriteHeader(streamB, RalnevanDisplayPath(pathB));
             }
 
             if (channels.Contains('B') && RalnevanHelpers.IntContains(estype, 1))
             {
-                instrId = 1;
+                saveType = 1;
                 pathBsti = Path.Combine(dir, baseName + "_ChB_ST1.xyz");
                 streamBsti = new StreamWriter(pathBsti);
-                writerBsti = new XyzWriter(header, 'B', instrId, gpsInUse, Ralnevan2XyzVersion);
+                writerBsti = new XyzWriter(header, 'B', saveType, gpsInUse, Ralnevan2XyzVersion);
                 writerBsti.WriteHeader(streamBsti, RalnevanDisplayPath(pathBsti));
             }
 

@@ -15,44 +15,44 @@ public static class Geodesic
         double heading = headingDeg * Deg2Rad;
         double sinHeading = System.Math.Sin(heading);
         double cosHeading = System.Math.Cos(heading);
-        double bearingTan = (1.0 - F) * System.Math.Tan(lat1);
-        double cosBearing = 1.0 / System.Math.Sqrt(1.0 + bearingTan * bearingTan);
-        double sinBearing = bearingTan * cosBearing;
-        double bearingArc = System.Math.Atan2(bearingTan, cosHeading);
-        double sinAlpha = cosBearing * sinHeading;
-        double cosTan2Theta = 1.0 - sinAlpha * sinAlpha;
+        double tanU1 = (1.0 - F) * System.Math.Tan(lat1);
+        double cosU1 = 1.0 / System.Math.Sqrt(1.0 + tanU1 * tanU1);
+        double sinU1 = tanU1 * cosU1;
+        double sigma1 = System.Math.Atan2(tanU1, cosHeading);
+        double sinAlpha = cosU1 * sinHeading;
+        double cosSqAlpha = 1.0 - sinAlpha * sinAlpha;
 
-        double cos2 = cosTan2Theta * (A * A - B * B) / (B * B);
-        double factor = 1.0 + cos2 / 16384.0 * (4096.0 + cos2 * (-768.0 + cos2 * (320.0 - 175.0 * cos2)));
-        double cos2correct = cos2 / 1024.0 * (256.0 + cos2 * (-128.0 + cos2 * (74.0 - 47.0 * cos2)));
+        double uSq = cosSqAlpha * (A * A - B * B) / (B * B);
+        double factor = 1.0 + uSq / 16384.0 * (4096.0 + uSq * (-768.0 + uSq * (320.0 - 175.0 * uSq)));
+        double bCoef = uSq / 1024.0 * (256.0 + uSq * (-128.0 + uSq * (74.0 - 47.0 * uSq)));
 
-        double arcUpper = distanceMeters / (B * factor);
-        double sinUp = 0.0, cosUp = 0.0, cosTan2ThetaUp = 0.0;
+        double sigma = distanceMeters / (B * factor);
+        double sinSigma = 0.0, cosSigma = 0.0, cos2SigmaM = 0.0;
         double term = 0.0;
         int iter = 0;
         do
         {
-            cosTan2ThetaUp = System.Math.Cos(2.0 * bearingArc + arcUpper);
-            sinUp = System.Math.Sin(arcUpper);
-            cosUp = System.Math.Cos(arcUpper);
-            term = cos2correct * sinUp * (cosTan2ThetaUp + cos2correct / 4.0 *
-                (cosUp * (-1.0 + 2.0 * cosTan2ThetaUp * cosTan2ThetaUp) -
-                 cos2correct / 6.0 * cosTan2ThetaUp * (-3.0 + 4.0 * sinUp * sinUp) *
-                 (-3.0 + 4.0 * cosTan2ThetaUp * cosTan2ThetaUp)));
-            double arcTemp = arcUpper;
-            arcUpper = distanceMeters / (B * factor) + term;
-            if (!(System.Math.Abs(arcUpper - arcTemp) > 1e-12)) break;
+            cos2SigmaM = System.Math.Cos(2.0 * sigma1 + sigma);
+            sinSigma = System.Math.Sin(sigma);
+            cosSigma = System.Math.Cos(sigma);
+            term = bCoef * sinSigma * (cos2SigmaM + bCoef / 4.0 *
+                (cosSigma * (-1.0 + 2.0 * cos2SigmaM * cos2SigmaM) -
+                 bCoef / 6.0 * cos2SigmaM * (-3.0 + 4.0 * sinSigma * sinSigma) *
+                 (-3.0 + 4.0 * cos2SigmaM * cos2SigmaM)));
+            double arcTemp = sigma;
+            sigma = distanceMeters / (B * factor) + term;
+            if (!(System.Math.Abs(sigma - arcTemp) > 1e-12)) break;
             iter++;
         } while (iter < MaxIter);
 
-        double tmpNr = sinBearing * sinUp - cosBearing * cosUp * cosHeading;
+        double tmpNr = sinU1 * sinSigma - cosU1 * cosSigma * cosHeading;
         double latOut = System.Math.Atan2(
-            sinBearing * cosUp + cosBearing * sinUp * cosHeading,
+            sinU1 * cosSigma + cosU1 * sinSigma * cosHeading,
             (1.0 - F) * System.Math.Sqrt(sinAlpha * sinAlpha + tmpNr * tmpNr));
-        double lambdaNr = System.Math.Atan2(sinUp * sinHeading, cosBearing * cosUp - sinBearing * sinUp * cosHeading);
-        double c = F / 16.0 * cosTan2Theta * (4.0 + F * (4.0 - 3.0 * cosTan2Theta));
-        double lOut = lambdaNr - (1.0 - c) * F * sinAlpha *
-            (arcUpper + c * sinUp * (cosTan2ThetaUp + c * cosUp * (-1.0 + 2.0 * cosTan2ThetaUp * cosTan2ThetaUp)));
+        double lambda = System.Math.Atan2(sinSigma * sinHeading, cosU1 * cosSigma - sinU1 * sinSigma * cosHeading);
+        double c = F / 16.0 * cosSqAlpha * (4.0 + F * (4.0 - 3.0 * cosSqAlpha));
+        double lOut = lambda - (1.0 - c) * F * sinAlpha *
+            (sigma + c * sinSigma * (cos2SigmaM + c * cosSigma * (-1.0 + 2.0 * cos2SigmaM * cos2SigmaM)));
 
         double lonOut = lonDeg + lOut * Rad2Deg;
         return (latOut * Rad2Deg, lonOut);

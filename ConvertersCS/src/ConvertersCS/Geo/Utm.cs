@@ -69,13 +69,13 @@ public sealed class Utm
         double sinLam = Math.Sin(lam);
         double e = Math.Sqrt(0.0066943799901413165);
         double t = Math.Sinh(Atanh(Math.Sin(phi)) - e * Atanh(e * Math.Sin(phi)));
-        double tanLam = Math.Atan2(t, Math.Cos(lam));
-        double asinh = Asinh(sinLam / Math.Sqrt(t * t + Math.Cos(lam) * Math.Cos(lam)));
-        double xp = tanLam, yp = asinh;
+        double xiPrime = Math.Atan2(t, Math.Cos(lam));
+        double etaPrime = Asinh(sinLam / Math.Sqrt(t * t + Math.Cos(lam) * Math.Cos(lam)));
+        double xp = xiPrime, yp = etaPrime;
         for (int j = 1; j <= 5; j++)
         {
-            xp += _alpha[j] * Math.Sin(2 * j * tanLam) * Math.Cosh(2 * j * asinh);
-            yp += _alpha[j] * Math.Cos(2 * j * tanLam) * Math.Sinh(2 * j * asinh);
+            xp += _alpha[j] * Math.Sin(2 * j * xiPrime) * Math.Cosh(2 * j * etaPrime);
+            yp += _alpha[j] * Math.Cos(2 * j * xiPrime) * Math.Sinh(2 * j * etaPrime);
         }
         double x = FalseEasting + K0 * _bigA * yp;
         double y = _falseNorthing + K0 * _bigA * xp;
@@ -92,10 +92,10 @@ public sealed class Utm
             xpp -= _beta[j] * Math.Sin(2 * j * xp) * Math.Cosh(2 * j * yp);
             ypp -= _beta[j] * Math.Cos(2 * j * xp) * Math.Sinh(2 * j * yp);
         }
-        double lam = Math.Asin(Math.Sin(xpp) / Math.Cosh(ypp));
-        double phi = lam;
+        double chi = Math.Asin(Math.Sin(xpp) / Math.Cosh(ypp));
+        double phi = chi;
         for (int j = 1; j <= 5; j++)
-            phi += _delta[j] * Math.Sin(2 * j * lam);
+            phi += _delta[j] * Math.Sin(2 * j * chi);
         double lonDeg = (Math.Atan2(Math.Sinh(ypp), Math.Cos(xpp)) + _lon0) * Rad2Deg;
         double latDeg = phi * Rad2Deg;
         return (lonDeg, latDeg);

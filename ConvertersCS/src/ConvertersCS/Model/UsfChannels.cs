@@ -77,22 +77,22 @@ public sealed class UsfChannels
         var hmWfA = rx.HM_Waveform_Amplitude;
 
         // LM channels A (1, 3 noise)
-        SetGeoLM(result[1], ii.LM_DataFactor, lmShift, lmFrontA, g.LM_ChA_CenterTime, g.LM_ChA_OpenTime, g.LM_ChA_CloseTime, lmRep, lmWfT, lmWfA, 1, noise: false);
-        SetGeoLM(result[3], ii.LM_DataFactor, lmShift, lmFrontA, g.LM_ChA_CenterTime, g.LM_ChA_OpenTime, g.LM_ChA_CloseTime, lmRep, lmWfT, lmWfA, 3, noise: true);
+        SetGeo(result[1], ii.LM_DataFactor, lmShift, lmFrontA, g.LM_ChA_CenterTime, g.LM_ChA_OpenTime, g.LM_ChA_CloseTime, lmRep, lmWfT, lmWfA, 1, noise: false);
+        SetGeo(result[3], ii.LM_DataFactor, lmShift, lmFrontA, g.LM_ChA_CenterTime, g.LM_ChA_OpenTime, g.LM_ChA_CloseTime, lmRep, lmWfT, lmWfA, 3, noise: true);
         // HM channels A (2, 4 noise)
-        SetGeoLM(result[2], ii.HM_DataFactor, hmShift, hmFrontA, g.HM_ChA_CenterTime, g.HM_ChA_OpenTime, g.HM_ChA_CloseTime, hmRep, hmWfT, hmWfA, 2, noise: false);
-        SetGeoLM(result[4], ii.HM_DataFactor, hmShift, hmFrontA, g.HM_ChA_CenterTime, g.HM_ChA_OpenTime, g.HM_ChA_CloseTime, hmRep, hmWfT, hmWfA, 4, noise: true);
+        SetGeo(result[2], ii.HM_DataFactor, hmShift, hmFrontA, g.HM_ChA_CenterTime, g.HM_ChA_OpenTime, g.HM_ChA_CloseTime, hmRep, hmWfT, hmWfA, 2, noise: false);
+        SetGeo(result[4], ii.HM_DataFactor, hmShift, hmFrontA, g.HM_ChA_CenterTime, g.HM_ChA_OpenTime, g.HM_ChA_CloseTime, hmRep, hmWfT, hmWfA, 4, noise: true);
         // LM channels B (5, 7 noise)
-        SetGeoLM(result[5], ii.LM_DataFactor, lmShift, lmFrontB, g.LM_ChB_CenterTime, g.LM_ChB_OpenTime, g.LM_ChB_CloseTime, lmRep, lmWfT, lmWfA, 5, noise: false);
-        SetGeoLM(result[7], ii.LM_DataFactor, lmShift, lmFrontB, g.LM_ChB_CenterTime, g.LM_ChB_OpenTime, g.LM_ChB_CloseTime, lmRep, lmWfT, lmWfA, 7, noise: true);
+        SetGeo(result[5], ii.LM_DataFactor, lmShift, lmFrontB, g.LM_ChB_CenterTime, g.LM_ChB_OpenTime, g.LM_ChB_CloseTime, lmRep, lmWfT, lmWfA, 5, noise: false);
+        SetGeo(result[7], ii.LM_DataFactor, lmShift, lmFrontB, g.LM_ChB_CenterTime, g.LM_ChB_OpenTime, g.LM_ChB_CloseTime, lmRep, lmWfT, lmWfA, 7, noise: true);
         // HM channels B (6, 8 noise)
-        SetGeoLM(result[6], ii.HM_DataFactor, hmShift, hmFrontB, g.HM_ChB_CenterTime, g.HM_ChB_OpenTime, g.HM_ChB_CloseTime, hmRep, hmWfT, hmWfA, 6, noise: false);
-        SetGeoLM(result[8], ii.HM_DataFactor, hmShift, hmFrontB, g.HM_ChB_CenterTime, g.HM_ChB_OpenTime, g.HM_ChB_CloseTime, hmRep, hmWfT, hmWfA, 8, noise: true);
+        SetGeo(result[6], ii.HM_DataFactor, hmShift, hmFrontB, g.HM_ChB_CenterTime, g.HM_ChB_OpenTime, g.HM_ChB_CloseTime, hmRep, hmWfT, hmWfA, 6, noise: false);
+        SetGeo(result[8], ii.HM_DataFactor, hmShift, hmFrontB, g.HM_ChB_CenterTime, g.HM_ChB_OpenTime, g.HM_ChB_CloseTime, hmRep, hmWfT, hmWfA, 8, noise: true);
 
         return result;
     }
 
-    private static void SetGeoLM(UsfSoftChannel ch, double factor, double shift, double front,
+    private static void SetGeo(UsfSoftChannel ch, double factor, double shift, double front,
         double[] cen, double[] open, double[] close, double rep, double[] wfT, double[] wfA,
         int chNum, bool noise)
     {

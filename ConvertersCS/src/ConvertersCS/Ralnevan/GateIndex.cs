@@ -9,7 +9,7 @@ public static class GateIndex
     public static (double[] timeStart, double[] timeEnd, double[] time, double[] gateWidth) GateIdx2GateTime(
         int[] idxBegin, int[] idxEnd, double onTime)
     {
-        const double sampleRate = 250e-9;
+        const double sampleInterval = 250e-9;
         int n = idxBegin.Length;
         var tstart = new double[n];
         var tend = new double[n];
@@ -18,8 +18,8 @@ public static class GateIndex
 
         for (int i = 0; i < n; i++)
         {
-            tstart[i] = (idxBegin[i] - 1) * sampleRate - onTime;
-            tend[i] = (idxEnd[i] - 1) * sampleRate - onTime;
+            tstart[i] = (idxBegin[i] - 1) * sampleInterval - onTime;
+            tend[i] = (idxEnd[i] - 1) * sampleInterval - onTime;
             width[i] = tend[i] - tstart[i];
             time[i] = tstart[i] < 0.0 ? (tstart[i] + tend[i]) * 0.5 : System.Math.Sqrt(tstart[i] * tend[i]);
         }

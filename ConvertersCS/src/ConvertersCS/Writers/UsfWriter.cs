@@ -18,7 +18,7 @@ public sealed class UsfHeaderInfo
     public string FileVersionStr = string.Empty;
     public string DatUnit = "V/AM2";
     public int Epsg = 4326;
-    public int Dummy = 99999;
+    public int Dummy = UsfSoftChannel.Dummy;
     public DateTime TimeStart;
     public int LineNo;
     public int StationNo;
@@ -78,8 +78,8 @@ public static class UsfWriter
         w.Write($"/FIELD_SHIFT_FACTOR:  {PrintfFormatter.F(ch.Geo.FactorShift, 4, 8)}\n");
         w.Write($"/TIME_DELAY:  {PrintfFormatter.E(ch.Geo.TimeShift, 3, 8)}\n");
         w.Write($"/RAMP_TIME:  {PrintfFormatter.E(wfTime[^1], 6, 12)}\n");
-        w.Write($"/TX_TURNONTIME: {99999.ToString(CultureInfo.InvariantCulture)}\n");
-        w.Write($"/RAMP_TIME_ON: {99999.ToString(CultureInfo.InvariantCulture)}\n");
+        w.Write($"/TX_TURNONTIME: {UsfSoftChannel.Dummy.ToString(CultureInfo.InvariantCulture)}\n");
+        w.Write($"/RAMP_TIME_ON: {UsfSoftChannel.Dummy.ToString(CultureInfo.InvariantCulture)}\n");
         w.Write("/TX_RAMP: ");
         for (int i = 0; i < wfTime.Length - 1; i++)
         {
