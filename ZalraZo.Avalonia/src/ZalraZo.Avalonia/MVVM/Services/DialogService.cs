@@ -49,9 +49,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
                 var mainWindow = GetMainWindow();
 
                 // Show the settings dialog as a modal window and wait for result
-                var result = await settingsDialog.ShowDialogAsync(mainWindow);
-
-                return result;
+                return await settingsDialog.ShowDialogAsync(mainWindow);
             }
             catch (Exception)
             {

@@ -12,7 +12,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
 
-using AvaloniaPath = System.IO.Path;
+using IOPath = System.IO.Path;
 
 namespace ZalraZo.Avalonia.MVVM.Services
 {
@@ -250,7 +250,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
 
                 var fileInfo = new SHFILEINFO();
                 var result = SHGetFileInfo(
-                    AvaloniaPath.ChangeExtension("dummy", extension),
+                    IOPath.ChangeExtension("dummy", extension),
                     FILE_ATTRIBUTE_NORMAL,
                     ref fileInfo,
                     (uint)Marshal.SizeOf(fileInfo),

@@ -139,8 +139,8 @@ namespace ZalraZo.Avalonia.MVVM.Services
                 // A working directory under /home or /root means a Linux instrument; otherwise the data
                 // lives on a Windows drive.
                 var currentDir = sftpClient.WorkingDirectory;
-                var isNc15Os = currentDir.Contains("/home") || currentDir.Contains("/root");
-                _remoteRootDirectory = isNc15Os ? "/media/tem/temdata/" : "/C:/Data";
+                var isLinuxOs = currentDir.Contains("/home") || currentDir.Contains("/root");
+                _remoteRootDirectory = isLinuxOs ? "/media/tem/temdata/" : "/C:/Data";
 
                 var root = _remoteRootDirectory;
 
@@ -155,7 +155,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
                 catch
                 {
                     // Try alternative paths
-                    var alternativePaths = isNc15Os
+                    var alternativePaths = isLinuxOs
                         ? new[] { "/media/tem/data/", "/home/tem/data/", "/" }
                         : new[] { "/C:/", "/" };
 
@@ -888,8 +888,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
             {
                 if (File.Exists(path))
                 {
-                    var fileInfo = new FileInfo(path);
-                    return fileInfo.Length;
+                    return new FileInfo(path).Length;
                 }
                 else if (Directory.Exists(path))
                 {

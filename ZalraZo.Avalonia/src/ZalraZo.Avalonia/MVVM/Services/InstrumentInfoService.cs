@@ -44,13 +44,8 @@ namespace ZalraZo.Avalonia.MVVM.Services
                 try
                 {
                     SshClient sshClient = _connectionService.SshClient;
-                    {
-                        // Fetch MAC addresses
-                        Dictionary<string, string> MACs = await FetchMacAddress(sshClient).ConfigureAwait(false);
-                        {
-                            MAC_id = MACs;
-                        }
-                    }
+                    // Fetch MAC addresses
+                    MAC_id = await FetchMacAddress(sshClient).ConfigureAwait(false);
                 }
                 catch (InvalidOperationException)
                 {

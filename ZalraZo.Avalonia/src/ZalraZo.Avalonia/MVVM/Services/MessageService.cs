@@ -600,7 +600,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
         {
             if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktopLifetime)
             {
-                Window? activeWindow = null;
+                Window? fallback = null;
                 foreach (var window in desktopLifetime.Windows)
                 {
                     if (!window.IsVisible)
@@ -613,7 +613,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
                         return window;
                     }
 
-                    activeWindow = window;
+                    fallback = window;
                 }
 
                 if (desktopLifetime.MainWindow?.IsVisible == true)
@@ -621,7 +621,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
                     return desktopLifetime.MainWindow;
                 }
 
-                return activeWindow;
+                return fallback;
             }
 
             return null;

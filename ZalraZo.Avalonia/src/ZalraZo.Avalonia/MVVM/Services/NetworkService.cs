@@ -259,8 +259,8 @@ namespace ZalraZo.Avalonia.MVVM.Services
 
                 if (success)
                 {
-                    string teamViewerID = await Task.Run(() => ExecuteCommand(_connectionService.SshClient, "teamviewer info"));
-                    return ParseTeamViewerID(teamViewerID);
+                    string teamViewerInfo = await Task.Run(() => ExecuteCommand(_connectionService.SshClient, "teamviewer info"));
+                    return ParseTeamViewerID(teamViewerInfo);
                 }
                 return "";
             }

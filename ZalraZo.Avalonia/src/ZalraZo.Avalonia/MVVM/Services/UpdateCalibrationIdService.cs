@@ -98,7 +98,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
 
             try
             {
-                bool inHeader = false;
+                bool inCalibrations = false;
                 bool pastCalibrations = false;
                 Calibration? currentProfile = null;
 
@@ -108,7 +108,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
                 {
                     string line = rawLine.Trim();
 
-                    if (!inHeader && !line.StartsWith("[Calibration_", StringComparison.Ordinal))
+                    if (!inCalibrations && !line.StartsWith("[Calibration_", StringComparison.Ordinal))
                     {
                         // Before the first Calibration block – accumulate header.
                         header += rawLine + "\n";
@@ -118,7 +118,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
                         // After the last Calibration block – accumulate trailer.
                         trailer += rawLine + "\n";
                     }
-                    else if (inHeader && line.StartsWith("[", StringComparison.Ordinal) &&
+                    else if (inCalibrations && line.StartsWith("[", StringComparison.Ordinal) &&
                              !line.StartsWith("[Calibration_", StringComparison.Ordinal))
                     {
                         // Hit a non-Calibration section header → start trailer.
@@ -130,14 +130,14 @@ namespace ZalraZo.Avalonia.MVVM.Services
                         if (currentProfile != null)
                             calibrations.Add(currentProfile);
 
-                        inHeader = true;
+                        inCalibrations = true;
 
                         if (int.TryParse(line.Substring(13, line.Length - 14), out int calId))
                         {
                             currentProfile = new Calibration { CalibrationID = calId };
                         }
                     }
-                    else if (currentProfile != null && inHeader)
+                    else if (currentProfile != null && inCalibrations)
                     {
                         if (line.StartsWith("LM_GateTimeShift", StringComparison.Ordinal))
                         {

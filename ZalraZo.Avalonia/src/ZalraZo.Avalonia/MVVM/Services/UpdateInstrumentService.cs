@@ -1792,8 +1792,8 @@ namespace ZalraZo.Avalonia.MVVM.Services
             DistributedRemoteNodeInfo remoteNode;
             try
             {
-                var firmwareTopology = await ReadSapiIniTopologyAsync(_connectionService.SftpClient);
-                remoteNode = GetDistributedRemoteNodeInfo(firmwareTopology);
+                var sapiIniTopology = await ReadSapiIniTopologyAsync(_connectionService.SftpClient);
+                remoteNode = GetDistributedRemoteNodeInfo(sapiIniTopology);
             }
             catch (Exception ex)
             {

@@ -201,15 +201,15 @@ internal static class WindowsWifi
         var authentication = ResolveAuthentication(network, password);
         var open = authentication == "open";
 
-        var security = new XElement(ns + "authEncryption",
+        var authEncryption = new XElement(ns + "authEncryption",
             new XElement(ns + "authentication", authentication),
             new XElement(ns + "encryption", open ? "none" : "AES"),
             new XElement(ns + "useOneX", "false"));
 
-        var msm = new XElement(ns + "security", security);
+        var security = new XElement(ns + "security", authEncryption);
         if (!open)
         {
-            msm.Add(new XElement(ns + "sharedKey",
+            security.Add(new XElement(ns + "sharedKey",
                 new XElement(ns + "keyType", "passPhrase"),
                 new XElement(ns + "protected", "false"),
                 new XElement(ns + "keyMaterial", password)));
@@ -223,7 +223,7 @@ internal static class WindowsWifi
                     new XElement(ns + "name", network.Ssid))),
             new XElement(ns + "connectionType", "ESS"),
             new XElement(ns + "connectionMode", "auto"),
-            new XElement(ns + "MSM", msm));
+            new XElement(ns + "MSM", security));
 
         return new XDocument(new XDeclaration("1.0", "utf-8", null), profile).Declaration + Environment.NewLine + profile;
     }

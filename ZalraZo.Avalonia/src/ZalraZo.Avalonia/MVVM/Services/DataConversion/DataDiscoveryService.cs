@@ -178,7 +178,6 @@ public sealed class DataDiscoveryService : IDataDiscoveryService
   }
   private void NotifySystemFolderWarning(string folderName)
   {
-    string message = BuildSystemFolderWarning(folderName);
-    _messageService.ShowInformationAsync(message, "Folder Selection");
+    _messageService.ShowInformationAsync(BuildSystemFolderWarning(folderName), "Folder Selection");
   }
 }

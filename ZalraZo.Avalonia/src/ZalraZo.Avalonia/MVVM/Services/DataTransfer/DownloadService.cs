@@ -2324,9 +2324,8 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
 
             return await Task.Run(() =>
             {
-                var command = sshClient.CreateCommand($"ping -c 1 -W 2 {QuoteShellArgument(host)}");
-                using var commandScope = command;
-                var commandResult = commandScope.Execute();
+                using var command = sshClient.CreateCommand($"ping -c 1 -W 2 {QuoteShellArgument(host)}");
+                var commandResult = command.Execute();
                 return commandResult.Contains("1 received", StringComparison.OrdinalIgnoreCase)
                        || commandResult.Contains("1 packets received", StringComparison.OrdinalIgnoreCase);
             }, cancellationToken).ConfigureAwait(false);
@@ -2459,7 +2458,7 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
 
             _totalFiles = Math.Max(1, totalFiles);
             _filesTransferred = 0;
-            var txDownloads = new List<XTemReceiverFileDownload>();
+            var txDownloads = new List<XTemTransmitterFileDownload>();
 
             foreach (var plan in downloadPlans)
             {
@@ -2478,7 +2477,7 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
                     var relativeTxPath = GetRelativeRemotePath(plan.Mapping.TxProjectPath, remoteTxFilePath)
                         .Replace('/', Path.DirectorySeparatorChar);
                     var localTxFile = Path.Combine(plan.StagedItem.StagedLocalPath, relativeTxPath);
-                    txDownloads.Add(new XTemReceiverFileDownload(remoteTxFilePath, localTxFile, plan.TxClient));
+                    txDownloads.Add(new XTemTransmitterFileDownload(remoteTxFilePath, localTxFile, plan.TxClient));
                 }
             }
 
@@ -2889,7 +2888,7 @@ namespace ZalraZo.Avalonia.MVVM.Services.DataTransfer
             SftpClient TxClient,
             List<string> RemoteTxFiles);
 
-        private sealed record XTemReceiverFileDownload(
+        private sealed record XTemTransmitterFileDownload(
             string RemotePath,
             string LocalPath,
             SftpClient SourceClient);

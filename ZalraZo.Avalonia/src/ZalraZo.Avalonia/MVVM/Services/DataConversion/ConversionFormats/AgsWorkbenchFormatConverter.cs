@@ -57,8 +57,8 @@ public sealed class AgsWorkbenchFormatConverter : IConverter
 
     private async Task<ConversionOutcome> ConvertWithExeAsync(ConversionRequest request, IReadOnlyList<string> targets, ConversionExecutionContext context, CancellationToken cancellationToken)
     {
-        var converterPath = request.InstrumentType.IsStemFamily() ? "sTEM_ralnevan2xyz" : "ralnevan2xyz";
-        var executablePath = context.ConverterLocator.GetExecutablePath(converterPath);
+        var converterName = request.InstrumentType.IsStemFamily() ? "sTEM_ralnevan2xyz" : "ralnevan2xyz";
+        var executablePath = context.ConverterLocator.GetExecutablePath(converterName);
         if (!context.ConverterLocator.ConverterExists(executablePath))
         {
             return new ConversionOutcome(
