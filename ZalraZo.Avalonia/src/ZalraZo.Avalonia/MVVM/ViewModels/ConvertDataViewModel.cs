@@ -31,7 +31,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
 
         private string _projectFolder = string.Empty;
         private bool _enableAutoConversion;
-        private string _instrumentDataTypeSummary = "Detecting instrument type, please wait...";
+        private string _instrumentDataTypeSummary = DetectingInstrumentMessage;
         private bool _isLoadingConfiguration;
         private bool _suppressFormatPersistence;
         private InstrumentType _instrumentType = InstrumentType.Unknown;
@@ -449,8 +449,7 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
                 {
                     try
                     {
-                        var result = await _conversionOrchestrator.ConvertAsync(request, progress, cancellationToken).ConfigureAwait(false);
-                        summary = result;
+                        summary = await _conversionOrchestrator.ConvertAsync(request, progress, cancellationToken).ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {

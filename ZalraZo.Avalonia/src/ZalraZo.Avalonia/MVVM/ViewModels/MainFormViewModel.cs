@@ -937,10 +937,9 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
                         {
                             try
                             {
-                                var result = await _conversionOrchestrator
+                                summary = await _conversionOrchestrator
                                     .ConvertAsync(request, progress, cancellationToken)
                                     .ConfigureAwait(false);
-                                summary = result;
                             }
                             catch (Exception convertEx)
                             {
@@ -1198,7 +1197,6 @@ namespace ZalraZo.Avalonia.MVVM.ViewModels
             // Pick the longest run of digits
             var digitMatch = System.Text.RegularExpressions.Regex
                 .Matches(sanitized, @"\d+")
-                .Cast<System.Text.RegularExpressions.Match>()
                 .OrderByDescending(match => match.Value.Length)
                 .FirstOrDefault();
 
