@@ -52,6 +52,7 @@ public static class Lag
         var topoOut = (double[])topo.Clone();
         var topoIn = (double[])topo.Clone();
         var waterDepthOut = (double[])waterDepth.Clone();
+        var waterDepthIn = (double[])waterDepth.Clone();
         var speedC = (double[])speed.Clone();
         var lagDistC = (double[])lagDist.Clone();
 
@@ -64,6 +65,7 @@ public static class Lag
             topoOut = NumPyCompat.Flip(topoOut);
             topoIn = NumPyCompat.Flip(topoIn);
             waterDepthOut = NumPyCompat.Flip(waterDepthOut);
+            waterDepthIn = NumPyCompat.Flip(waterDepthIn);
             speedC = NumPyCompat.Flip(speedC);
             lagDistC = NumPyCompat.Flip(lagDistC);
         }
@@ -121,8 +123,8 @@ public static class Lag
                 topoOut[k] = tA + frac * (tB - tA);
                 if (floatEm)
                 {
-                    double wA = waterDepth[forward ? n - 1 - (k - nposdist) : k - nposdist];
-                    double wB = waterDepth[forward ? n - 2 - (k - nposdist) : k - nposdist + 1];
+                    double wA = waterDepthIn[k - nposdist];
+                    double wB = waterDepthIn[k - nposdist + 1];
                     waterDepthOut[k] = wA + frac * (wB - wA);
                 }
 
