@@ -12,10 +12,9 @@ namespace ZalraZo.Avalonia.MVVM.Services
     {
         private const string BootPartition = "/run/media/mmcblk0p1";
         private const string BootPartitionSapi = "/media/tem/teminstrument/Sapi";
-        private const string LinuxSshOptions =
-            "-o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -o ConnectTimeout=10";
+        private const string LinuxSshOptions = RemoteUpdateCommands.LinuxSshOptions;
         private const string WindowsSshOptions =
-            "-o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=NUL -o ConnectTimeout=10";
+            "-o BatchMode=yes -o StrictHostKeyChecking=accept-new -o ConnectTimeout=10";
 
         public Task ValidateLinuxPayloadAsync(SshClient sshClient, string firmwarePayloadPath)
         {

@@ -1084,7 +1084,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
 
             progress.Report(($"Copying package to {routingPlan.PeerNodeLabel}...", 4, 9, 40));
             var scpCommand =
-                "scp -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -o ConnectTimeout=10 " +
+                "scp " + RemoteUpdateCommands.LinuxSshOptions + " " +
                 RemoteUpdateCommands.QuoteLinux(connectedZipPath) + " " +
                 RemoteUpdateCommands.QuoteLinux($"{_connectionService.SshClient.ConnectionInfo.Username}@{routingPlan.PeerHostIp}:{peerZipPath}");
             var scpResult = await ExecuteCommandWithResultAsync(_connectionService.SshClient, scpCommand);
@@ -1478,7 +1478,7 @@ namespace ZalraZo.Avalonia.MVVM.Services
 
             progress.Report(("Copying package to Rx...", 4, 9, 40));
             var scpCommand =
-                "scp -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -o ConnectTimeout=10 " +
+                "scp " + RemoteUpdateCommands.LinuxSshOptions + " " +
                 RemoteUpdateCommands.QuoteLinux(primaryZipPath) + " " +
                 RemoteUpdateCommands.QuoteLinux($"{_connectionService.SshClient.ConnectionInfo.Username}@{remoteNode.HostIp}:{remoteZipPath}");
             var scpResult = await ExecuteCommandWithResultAsync(_connectionService.SshClient, scpCommand);
