@@ -177,6 +177,9 @@ public class MaintenanceTests : StandIn
         var original = Read(Sapi + "/InstConfig.ini");
         try
         {
+            // a section's other keys and comments stay, whichever profile is changed
+            Connection.SftpClient!.WriteAllText(Sapi + "/InstConfig.ini", System.Text.Encoding.UTF8.GetString(original)
+                .Replace("[Calibration_2]", "; checked on the test loop\nCoilArea=3.14\n\n[Calibration_2]"));
             var service = new UpdateCalibrationIdService(Connection.SftpClient!, Sapi);
             var (calibrations, header) = await service.LoadAsync();
             Assert.Equal(new[] { 1, 2 }, calibrations.Select(c => c.CalibrationID));
@@ -187,7 +190,7 @@ public class MaintenanceTests : StandIn
             var written = System.Text.Encoding.UTF8.GetString(Read(Sapi + "/InstConfig.ini"));
             Assert.StartsWith("; InstConfig.ini of the instrument stand-in", written);
             Assert.Contains("InstrumentType=tTEM", written);
-            Assert.Contains("[Calibration_2]\nLM_GateTimeShift=-0.45e-6\nLM_DataFactor=0.990\n", written.ReplaceLineEndings("\n"));
+            Assert.Contains("HM_DataFactor=1.000\n; checked on the test loop\nCoilArea=3.14\n\n[Calibration_2]\nLM_GateTimeShift=-0.45e-6\nLM_DataFactor=0.990\n", written.ReplaceLineEndings("\n"));
             Assert.Contains("[Calibration_3]\nLM_GateTimeShift=-0.50e-6\nLM_DataFactor=1.000\nHM_GateTimeShift=-0.70e-6", written.ReplaceLineEndings("\n"));
         }
         finally

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ComponentModel;
 
 namespace ZalraZo.Avalonia.MVVM.Models;
@@ -76,6 +77,9 @@ public class Calibration : INotifyPropertyChanged
             }
         }
     }
+
+    /// <summary>The section's other keys and comments, as read from InstConfig.ini.</summary>
+    public List<string> OtherLines { get; } = new();
 
     // INotifyPropertyChanged implementation
     public event PropertyChangedEventHandler? PropertyChanged;

@@ -187,6 +187,11 @@ namespace ZalraZo.Avalonia.MVVM.Services
                                 currentProfile.HM_DataFactor = parsedFactor;
                             }
                         }
+                        else
+                        {
+                            // Other keys and comments are kept and written back with the profile.
+                            currentProfile.OtherLines.Add(rawLine);
+                        }
                     }
                 }
 
@@ -217,6 +222,8 @@ namespace ZalraZo.Avalonia.MVVM.Services
                 sb.AppendLine($"LM_DataFactor={profile.LM_DataFactor.ToString("0.000", CultureInfo.InvariantCulture)}");
                 sb.AppendLine($"HM_GateTimeShift={(profile.HM_GateTimeShift * 1_000_000).ToString("0.00", CultureInfo.InvariantCulture)}e-6");
                 sb.AppendLine($"HM_DataFactor={profile.HM_DataFactor.ToString("0.000", CultureInfo.InvariantCulture)}");
+                foreach (string otherLine in profile.OtherLines)
+                    sb.AppendLine(otherLine);
                 sb.AppendLine();
             }
 
