@@ -31,7 +31,9 @@ public class SettingsTests : SettingsFolder
         Assert.Equal("secret-pw", configuration.GetSetting<string>("Connection.Password", ""));
         var host = await new ConnectionService(configuration, new SilentMessages()).DetermineHostAsync(validateWifi: false);
         Assert.Equal("127.0.0.1", host!.HostIp);
-        Assert.DoesNotContain("secret-pw", File.ReadAllText(Directory.GetFiles(Folder, "settings.json", SearchOption.AllDirectories).Single()));
+        var stored = File.ReadAllText(Directory.GetFiles(Folder, "settings.json", SearchOption.AllDirectories).Single());
+        Assert.DoesNotContain("secret-pw", stored);
+        Assert.DoesNotContain(Convert.ToBase64String("secret-pw"u8.ToArray()), stored);
     }
 
     [Fact]

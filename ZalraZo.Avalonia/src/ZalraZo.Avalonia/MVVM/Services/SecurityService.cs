@@ -20,6 +20,8 @@ public class SecurityService : ISecurityService
     // Use a serialization lock for file access to prevent concurrent write crashes
     private static readonly object _credentialFileLock = new object();
     private const string ServiceDisplayName = "ZalraZo";
+    private const int NonceSize = 12;
+    private const int TagSize = 16;
 
     public SecurityService()
     {
@@ -46,9 +48,13 @@ public class SecurityService : ISecurityService
                 }
                 else
                 {
-                    // For Linux/macOS, use base64 encoding
+                    // For Linux/macOS, use AES-GCM with the user's own key file: nonce, tag and cipher text in base64
                     var bytes = Encoding.UTF8.GetBytes(plainText);
-                    return Convert.ToBase64String(bytes);
+                    var sealedBytes = new byte[NonceSize + TagSize + bytes.Length];
+                    RandomNumberGenerator.Fill(sealedBytes.AsSpan(0, NonceSize));
+                    using var aes = new AesGcm(GetOrCreateFileKey(), TagSize);
+                    aes.Encrypt(sealedBytes.AsSpan(0, NonceSize), bytes, sealedBytes.AsSpan(NonceSize + TagSize), sealedBytes.AsSpan(NonceSize, TagSize), _entropy);
+                    return Convert.ToBase64String(sealedBytes);
                 }
             }
             catch (Exception)
@@ -84,7 +90,8 @@ public class SecurityService : ISecurityService
                 else
                 {
                     bytes = Convert.FromBase64String(encryptedText);
-                    result = Encoding.UTF8.GetString(bytes);
+                    // Values stored before AES-GCM are base64 only: they fail the tag check and read as they are
+                    result = Encoding.UTF8.GetString(OpenWithFileKey(bytes) ?? bytes);
                 }
             }
             catch (FormatException)
@@ -340,6 +347,46 @@ public class SecurityService : ISecurityService
             {
                 File.Delete(filePath);
             }
+        }
+    }
+
+    private static string KeyFilePath => Path.Combine(
+        ZalraZo.Avalonia.Configuration.PlatformConfigurationHelper.GetAppDataDirectory(ServiceDisplayName), "credentials.key");
+
+    private static byte[] GetOrCreateFileKey()
+    {
+        lock (_credentialFileLock)
+        {
+            if (!File.Exists(KeyFilePath))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(KeyFilePath)!);
+                using var stream = new FileStream(KeyFilePath, new FileStreamOptions
+                {
+                    Mode = FileMode.CreateNew,
+                    Access = FileAccess.Write,
+                    UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
+                });
+                stream.Write(RandomNumberGenerator.GetBytes(32));
+            }
+            return File.ReadAllBytes(KeyFilePath);
+        }
+    }
+
+    private byte[]? OpenWithFileKey(byte[] sealedBytes)
+    {
+        if (sealedBytes.Length < NonceSize + TagSize || !File.Exists(KeyFilePath))
+            return null;
+
+        var plain = new byte[sealedBytes.Length - NonceSize - TagSize];
+        try
+        {
+            using var aes = new AesGcm(File.ReadAllBytes(KeyFilePath), TagSize);
+            aes.Decrypt(sealedBytes.AsSpan(0, NonceSize), sealedBytes.AsSpan(NonceSize + TagSize), sealedBytes.AsSpan(NonceSize, TagSize), plain, _entropy);
+            return plain;
+        }
+        catch (CryptographicException)
+        {
+            return null;
         }
     }
 
