@@ -355,12 +355,13 @@ public class SecurityService : ISecurityService
 
     private static byte[] GetOrCreateFileKey()
     {
+        var keyFilePath = KeyFilePath;
         lock (_credentialFileLock)
         {
-            if (!File.Exists(KeyFilePath))
+            if (!File.Exists(keyFilePath))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(KeyFilePath)!);
-                using var stream = new FileStream(KeyFilePath, new FileStreamOptions
+                ZalraZo.Avalonia.Configuration.PlatformConfigurationHelper.EnsureDirectoryExists(Path.GetDirectoryName(keyFilePath)!);
+                using var stream = new FileStream(keyFilePath, new FileStreamOptions
                 {
                     Mode = FileMode.CreateNew,
                     Access = FileAccess.Write,
@@ -368,19 +369,20 @@ public class SecurityService : ISecurityService
                 });
                 stream.Write(RandomNumberGenerator.GetBytes(32));
             }
-            return File.ReadAllBytes(KeyFilePath);
+            return File.ReadAllBytes(keyFilePath);
         }
     }
 
     private byte[]? OpenWithFileKey(byte[] sealedBytes)
     {
-        if (sealedBytes.Length < NonceSize + TagSize || !File.Exists(KeyFilePath))
+        var keyFilePath = KeyFilePath;
+        if (sealedBytes.Length < NonceSize + TagSize || !File.Exists(keyFilePath))
             return null;
 
         var plain = new byte[sealedBytes.Length - NonceSize - TagSize];
         try
         {
-            using var aes = new AesGcm(File.ReadAllBytes(KeyFilePath), TagSize);
+            using var aes = new AesGcm(File.ReadAllBytes(keyFilePath), TagSize);
             aes.Decrypt(sealedBytes.AsSpan(0, NonceSize), sealedBytes.AsSpan(NonceSize + TagSize), sealedBytes.AsSpan(NonceSize, TagSize), plain, _entropy);
             return plain;
         }
